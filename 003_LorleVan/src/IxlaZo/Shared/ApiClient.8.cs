@@ -26,17 +26,6 @@ namespace IxlaZo.Shared
             protected override bool TryComputeLength(out long length) { length = _compressed.Length; return true; }
         }
 
-        public class ProjectCreateOutcome
-        {
-            public ProjectDetailDto Project { get; set; }
-            public string Error { get; set; }
-            /// <summary>
-            /// Success needs both a project and an empty error, so a project returned with an error
-            /// message still counts as a failure.
-            /// </summary>
-            public bool Success => Project != null && string.IsNullOrEmpty(Error);
-        }
-
         public async Task<(ElementSourcesResponse Response, bool Success)> DetectElementSourcesAsync(string clashSetId, DetectElementSourcesRequest request)
         {
             try
