@@ -775,9 +775,12 @@ namespace LorleVan.Shared.Services
             return outcome;
         }
 
-        internal Document EnsureDocument(TitleRunSettings settings, bool validateMappings = true)
+        internal Document EnsureDocument(TitleRunSettings settings, bool validateMappings = true, bool requireSaved = false)
         {
             var document = Autodesk.Navisworks.Api.Application.ActiveDocument;
+            // Batches key their recovery and fingerprint by the saved path, so they refuse an unsaved document.
+            if (requireSaved && string.IsNullOrWhiteSpace(document?.FileName))
+                throw new InvalidOperationException("Save the federation before generating titles.");
             // The first call pins the document. Later calls compare by reference, so reopening the
             // same file still counts as a change.
             settings.OriginalDocument ??= document;
