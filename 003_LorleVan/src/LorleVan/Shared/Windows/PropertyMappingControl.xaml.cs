@@ -2335,9 +2335,9 @@ namespace LorleVan.Shared.Windows
                         physicalChanges.Select(x => x.SourceId));
                 }
                 var result = await NavisworksAssignmentContext.SaveAsync(_assignmentDraft);
-                // Element configs are written only after the assignment save reports Saved. A
+                // Element configs are written only after the assignment save reports Ready (saved). A
                 // rejected or conflicting save leaves them as draft and keeps the cache file.
-                if (result.State == LorleVan.Shared.Services.ModelSourceMappingState.Saved)
+                if (result.State == LorleVan.Shared.Services.ModelSourceMappingOperationState.Ready)
                 {
                     // Commit only after the confirmed mapping is durable.
                     foreach (var config in _elementDraft.ChangedConfigs)
