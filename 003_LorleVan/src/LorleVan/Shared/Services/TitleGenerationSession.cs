@@ -38,12 +38,14 @@ namespace LorleVan.Shared.Services
     /// <summary>Review/apply state per row.</summary>
     public enum ReviewRowStatus
     {
+        Pending,
         Generated,
         Edited,
-        RejectedByUser,
+        Rejected,
         FailedDuringAi,
         FailedDuringMapping,
-        Applied
+        Applied,
+        Skipped
     }
 
     /// <summary>One row bound to the Review grid.</summary>

@@ -22,7 +22,7 @@ namespace LorleVan.Shared.Windows
 
             var mixedName = LocalizationHelper.GetString("NamingStandard_Mixed");
             // The Mixed entry is left out so it cannot be chosen as one of its own members.
-            var allNames = namingStandardService.GetNamingStandards().Select(s => s.DisplayName)
+            var allNames = namingStandardService.GetNamingStandards().Select(s => s.Name)
                 .Where(n => n != mixedName).ToList();
             var included = new HashSet<string>(MixedComposition.SelectIncluded(allNames, Settings.Default.mixedIncludedStandards));
             // With no saved setting, every box starts unchecked whatever SelectIncluded returns.
