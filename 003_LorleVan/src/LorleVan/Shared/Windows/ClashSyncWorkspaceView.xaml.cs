@@ -26,7 +26,6 @@ using Color = System.Windows.Media.Color;
 using ClashPriority = LorleVan.Shared.Models.ClashPriority;
 using ContactRecord = LorleVan.Shared.Models.Contact;
 using Document = Autodesk.Navisworks.Api.Document;
-using GroupItem = Autodesk.Navisworks.Api.GroupItem;
 
 namespace LorleVan.Shared.Windows
 {

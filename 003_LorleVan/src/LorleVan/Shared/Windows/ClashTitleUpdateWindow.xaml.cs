@@ -23,7 +23,6 @@ using LorleVan.Shared.Entitlement;
 using LorleVan.Shared.Settings;
 using System.Windows.Forms.Integration;
 using ApiClashUpdateOption = IxlaZo.Shared.Models.UpdateClashOption;
-using Color = System.Windows.Media.Color;
 
 namespace LorleVan.Shared.Windows;
 
