@@ -38,6 +38,14 @@ namespace Autodesk.Navisworks.Api
             && Selection.ValueEquals(o.Selection) && SearchConditions.Count == o.SearchConditions.Count
             && SearchConditions.Zip(o.SearchConditions, (a, b) => a.ValueEquals(b)).All(x => x);
 
+        /// <summary>Runs the search over the document; hidden items only when asked.</summary>
+        public ModelItemCollection FindAll(Document doc, bool searchHidden)
+        {
+            var found = new ModelItemCollection();
+            found.AddRange(Evaluate(doc).Where(i => searchHidden || !i.AncestorsAndSelf.Any(a => a.IsHidden)));
+            return found;
+        }
+
         /// <summary>Items under the selection (at the search's locations) that meet any condition group.</summary>
         internal IEnumerable<ModelItem> Evaluate(Document doc, int depth = 0)
         {
