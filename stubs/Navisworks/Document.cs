@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.Navisworks.Api.Clash;
+using Autodesk.Navisworks.Api.DocumentParts;
 using Autodesk.Navisworks.Api.Interop;
 
 namespace Autodesk.Navisworks.Api
@@ -61,54 +62,6 @@ namespace Autodesk.Navisworks.Api
 
         public Comment CreateCommentWithUniqueId(string body, CommentStatus status, Assignee author) =>
             new Comment(body, status, author?.DisplayName);
-    }
-
-    public class DocumentModels : IEnumerable<Model>
-    {
-        private readonly List<Model> _models = new List<Model>();
-        internal DocumentModels(Document doc) { }
-
-        /// <summary>The host's part: appends a loaded model.</summary>
-        public void Add(Model model) => _models.Add(model);
-
-        public int Count => _models.Count;
-        public IEnumerable<ModelItem> RootItems => _models.Select(m => m.RootItem);
-        private IEnumerable<ModelItem> All => RootItems.SelectMany(r => r.DescendantsAndSelf);
-
-        public void SetHidden(IEnumerable<ModelItem> items, bool hidden) { foreach (var i in items.ToList()) i.IsHidden = hidden; }
-        public void ResetAllHidden() { foreach (var i in All) i.IsHidden = false; }
-        /// <summary>Models built here carry no hidden items of their own, so their state is "all shown".</summary>
-        public void ResetAllHiddenToModelState() => ResetAllHidden();
-
-        public void OverridePermanentColor(IEnumerable<ModelItem> items, Color color) { foreach (var i in items) i.PermanentColor = color; }
-        public void OverridePermanentTransparency(IEnumerable<ModelItem> items, double t) { foreach (var i in items) i.PermanentTransparency = t; }
-        public void OverrideTemporaryColor(IEnumerable<ModelItem> items, Color color) { foreach (var i in items) i.TemporaryColor = color; }
-        public void OverrideTemporaryTransparency(IEnumerable<ModelItem> items, double t) { foreach (var i in items) i.TemporaryTransparency = t; }
-        public void ResetPermanentMaterials(IEnumerable<ModelItem> items) { foreach (var i in items) { i.PermanentColor = null; i.PermanentTransparency = null; } }
-        public void ResetTemporaryMaterials(IEnumerable<ModelItem> items) { foreach (var i in items) { i.TemporaryColor = null; i.TemporaryTransparency = null; } }
-        public void ResetAllPermanentMaterials() => ResetPermanentMaterials(All);
-        public void ResetAllTemporaryMaterials() => ResetTemporaryMaterials(All);
-
-        public IEnumerator<Model> GetEnumerator() => _models.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public class DocumentCurrentSelection
-    {
-        public ModelItemCollection SelectedItems { get; } = new ModelItemCollection();
-        public event EventHandler Changed;
-        public bool IsEmpty => SelectedItems.Count == 0;
-        public void Add(ModelItem item) { SelectedItems.Add(item); Changed?.Invoke(this, EventArgs.Empty); }
-        public void AddRange(IEnumerable<ModelItem> items) { SelectedItems.AddRange(items); Changed?.Invoke(this, EventArgs.Empty); }
-        public void Clear() { SelectedItems.Clear(); Changed?.Invoke(this, EventArgs.Empty); }
-        public void CopyFrom(IEnumerable<ModelItem> items) { SelectedItems.CopyFrom(items); Changed?.Invoke(this, EventArgs.Empty); }
-    }
-
-    public class DocumentGrids
-    {
-        /// <summary>The host's part: the document's grid systems.</summary>
-        public List<GridSystem> Systems { get; } = new List<GridSystem>();
-        public GridSystem ActiveSystem { get; set; }
     }
 
     public sealed class Transaction : IDisposable
@@ -174,5 +127,56 @@ namespace Autodesk.Navisworks.Api
         public string DisplayName { get; set; }
         public string InternalId { get; set; }
         public void Dispose() { }
+    }
+}
+
+namespace Autodesk.Navisworks.Api.DocumentParts
+{
+    public class DocumentModels : IEnumerable<Model>
+    {
+        private readonly List<Model> _models = new List<Model>();
+        internal DocumentModels(Document doc) { }
+
+        /// <summary>The host's part: appends a loaded model.</summary>
+        public void Add(Model model) => _models.Add(model);
+
+        public int Count => _models.Count;
+        public IEnumerable<ModelItem> RootItems => _models.Select(m => m.RootItem);
+        private IEnumerable<ModelItem> All => RootItems.SelectMany(r => r.DescendantsAndSelf);
+
+        public void SetHidden(IEnumerable<ModelItem> items, bool hidden) { foreach (var i in items.ToList()) i.IsHidden = hidden; }
+        public void ResetAllHidden() { foreach (var i in All) i.IsHidden = false; }
+        /// <summary>Models built here carry no hidden items of their own, so their state is "all shown".</summary>
+        public void ResetAllHiddenToModelState() => ResetAllHidden();
+
+        public void OverridePermanentColor(IEnumerable<ModelItem> items, Color color) { foreach (var i in items) i.PermanentColor = color; }
+        public void OverridePermanentTransparency(IEnumerable<ModelItem> items, double t) { foreach (var i in items) i.PermanentTransparency = t; }
+        public void OverrideTemporaryColor(IEnumerable<ModelItem> items, Color color) { foreach (var i in items) i.TemporaryColor = color; }
+        public void OverrideTemporaryTransparency(IEnumerable<ModelItem> items, double t) { foreach (var i in items) i.TemporaryTransparency = t; }
+        public void ResetPermanentMaterials(IEnumerable<ModelItem> items) { foreach (var i in items) { i.PermanentColor = null; i.PermanentTransparency = null; } }
+        public void ResetTemporaryMaterials(IEnumerable<ModelItem> items) { foreach (var i in items) { i.TemporaryColor = null; i.TemporaryTransparency = null; } }
+        public void ResetAllPermanentMaterials() => ResetPermanentMaterials(All);
+        public void ResetAllTemporaryMaterials() => ResetTemporaryMaterials(All);
+
+        public IEnumerator<Model> GetEnumerator() => _models.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class DocumentCurrentSelection
+    {
+        public ModelItemCollection SelectedItems { get; } = new ModelItemCollection();
+        public event EventHandler Changed;
+        public bool IsEmpty => SelectedItems.Count == 0;
+        public void Add(ModelItem item) { SelectedItems.Add(item); Changed?.Invoke(this, EventArgs.Empty); }
+        public void AddRange(IEnumerable<ModelItem> items) { SelectedItems.AddRange(items); Changed?.Invoke(this, EventArgs.Empty); }
+        public void Clear() { SelectedItems.Clear(); Changed?.Invoke(this, EventArgs.Empty); }
+        public void CopyFrom(IEnumerable<ModelItem> items) { SelectedItems.CopyFrom(items); Changed?.Invoke(this, EventArgs.Empty); }
+    }
+
+    public class DocumentGrids
+    {
+        /// <summary>The host's part: the document's grid systems.</summary>
+        public List<GridSystem> Systems { get; } = new List<GridSystem>();
+        public GridSystem ActiveSystem { get; set; }
     }
 }

@@ -63,7 +63,10 @@ namespace Autodesk.Navisworks.Api
         public Transform3D Transform { get; set; }
         public bool IsHidden { get; internal set; }
         public ModelItem Parent { get; private set; }
-        public Model Model => AncestorsAndSelf.Last().OwnerModel;
+        /// <summary>The nearest model whose root is this item or an ancestor (models can be nested in a federation).</summary>
+        public Model Model => AncestorsAndSelf.FirstOrDefault(i => i.OwnerModel != null)?.OwnerModel;
+        /// <summary>True for the root item of a loaded model.</summary>
+        public bool HasModel => OwnerModel != null;
         public bool HasGeometry => Geometry != null;
         public PropertyCategoryCollection PropertyCategories { get; } = new PropertyCategoryCollection();
 

@@ -169,7 +169,10 @@ namespace Autodesk.Navisworks.Api
             else if (item is GroupItem g) foreach (var c in g.Children) Collect(doc, c, into, depth + 1);
         }
     }
+}
 
+namespace Autodesk.Navisworks.Api.DocumentParts
+{
     public class DocumentSelectionSets
     {
         private readonly Document _doc;

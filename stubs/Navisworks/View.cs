@@ -3,6 +3,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using Autodesk.Navisworks.Api.DocumentParts;
 
 namespace Autodesk.Navisworks.Api
 {
@@ -66,13 +67,6 @@ namespace Autodesk.Navisworks.Api
         }
     }
 
-    public class DocumentCurrentViewpoint
-    {
-        public Viewpoint Value { get; private set; } = new Viewpoint();
-        public void CopyFrom(Viewpoint vp) => Value = vp.CreateCopy();
-        public Viewpoint CreateCopy() => Value.CreateCopy();
-    }
-
     public class View
     {
         private readonly Document _doc;
@@ -95,5 +89,15 @@ namespace Autodesk.Navisworks.Api
         public void LookFromFrontRightTop() => _doc.CurrentViewpoint.Value.LookAt(_doc.GetBoundingBox(false), 1, -1, 1);
         public void RequestDelayedRedraw(ViewRedrawRequests request) => RedrawRequests++;
         public Bitmap GenerateImage(ImageGenerationStyle style, int width, int height, bool forceRender) => new Bitmap(width, height);
+    }
+}
+
+namespace Autodesk.Navisworks.Api.DocumentParts
+{
+    public class DocumentCurrentViewpoint
+    {
+        public Viewpoint Value { get; private set; } = new Viewpoint();
+        public void CopyFrom(Viewpoint vp) => Value = vp.CreateCopy();
+        public Viewpoint CreateCopy() => Value.CreateCopy();
     }
 }

@@ -976,7 +976,7 @@ namespace LorleVan.Shared.Navisworks
 							var group = item as ClashResultGroup;
 							if (group?.Children != null)
 							{
-								foreach (var result in group.Children)
+								foreach (ClashResult result in group.Children)
 								{
 									// The null check is on Item1/Item2, but the properties are
 									// read from CompositeItem1/CompositeItem2.
@@ -1462,7 +1462,7 @@ namespace LorleVan.Shared.Navisworks
 						break;
 				}
 
-				Viewpoint originalViewpoint = doc.CurrentViewpoint;
+				Viewpoint originalViewpoint = doc.CurrentViewpoint.Value;
 				if (clashItemsCombined.Count > 0)
 				{
 					ModelItemCollection otherItems = new ModelItemCollection();

@@ -40,7 +40,7 @@ namespace LorleVan.Shared.Services
 
             var synced = 0;
 
-            foreach (var test in LorleVan.Shared.Helpers.NavCompat.GetTests(clashTests))
+            foreach (ClashTest test in LorleVan.Shared.Helpers.NavCompat.GetTests(clashTests))
             {
                 // The groups are copied to a list first, because the loop body edits the test.
                 foreach (var group in test.Children

@@ -35,7 +35,7 @@ namespace LorleVan.Shared.Services
             }
 
             var tests = new List<TestData>();
-            foreach (var test in NavCompat.GetTests(clash.TestsData))
+            foreach (ClashTest test in NavCompat.GetTests(clash.TestsData))
             {
                 try
                 {

@@ -129,7 +129,7 @@ namespace LorleVan.Shared.Services
                 var clash = doc.GetClash();
                 if (clash?.TestsData != null)
                 {
-                    foreach (var t in NavCompat.GetTests(clash.TestsData))
+                    foreach (ClashTest t in NavCompat.GetTests(clash.TestsData))
                     {
                         tests.Add(t);
                     }

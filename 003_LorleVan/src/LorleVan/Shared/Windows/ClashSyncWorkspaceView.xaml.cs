@@ -23,6 +23,7 @@ using System.Windows.Threading;
 using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Clash;
 using Color = System.Windows.Media.Color;
+using GroupItem = Autodesk.Navisworks.Api.GroupItem;
 using ClashPriority = LorleVan.Shared.Models.ClashPriority;
 using ContactRecord = LorleVan.Shared.Models.Contact;
 using Document = Autodesk.Navisworks.Api.Document;

@@ -14,6 +14,7 @@ using Autodesk.Navisworks.Api.Clash;
 using IxlaZo.Shared;
 using IxlaZo.Shared.Models;
 using Autodesk.Navisworks.Api;
+using Color = System.Windows.Media.Color;
 using LorleVan.Shared.Helpers;
 using LorleVan.Shared.Localization;
 using LorleVan.Shared.Properties;
