@@ -111,7 +111,7 @@ namespace LorleVan.Shared.Helpers
             }
             // The segment is extracted only after a single distinct value is confirmed, and a
             // blank extraction is reported as a missing value, not as ambiguity.
-            var extracted = SegmentExtractor.Apply(values[0], binding.Segment);
+            var extracted = Services.CoordinationInventoryAccumulator.Segment(values[0], binding.Segment);
             if (!string.IsNullOrWhiteSpace(extracted)) return extracted;
             diagnostics.Add(Error(PropertyValueMissing, field, sourceId, levelIdentity, $"The selected {FieldName(field)} property resolves to a blank value."));
             return null;

@@ -1,0 +1,38 @@
+using System.Linq;
+using Autodesk.Navisworks.Api;
+using LorleVan.Shared.SearchSets;
+using Xunit;
+
+namespace LorleVan.Tests
+{
+    public class ModelsAreaTests
+    {
+        private static SearchCondition Display(string category, string property) => SearchCondition.HasPropertyByDisplayName(category, property);
+
+        [Fact]
+        public void NativeSearchSetImportKeepsOrGroupsAndReportsRefusedConditions()
+        {
+            var search = new Search();
+            search.SearchConditions.AddGroup(new[]
+            {
+                Display("Element", "Category").EqualValue(VariantData.FromDisplayString("Walls")),
+                Display("Element", "Name").DisplayStringContains("Ext").Negate()
+            });
+            search.SearchConditions.AddGroup(new[] { Display("Element", "Mark").Negate() });
+            var result = NativeSearchSetReader.Read(new SelectionSet(search) { DisplayName = " Walls " });
+
+            var def = result.Definition;
+            Assert.Equal("Walls", def.Name);
+            Assert.True(result.HasUsableConditions);
+            Assert.Equal(new[] { SearchOperator.Equals, SearchOperator.NotDefined },
+                def.Groups.Select(g => g.Conditions.Single().Operator).ToArray());
+            Assert.Equal("Walls", def.Groups[0].Conditions[0].Value);
+            Assert.Contains("negated 'contains'", result.Report.DroppedConditions.Single());
+
+            // A set whose every condition is refused imports nothing.
+            var refused = new Search();
+            refused.SearchConditions.AddGroup(new[] { Display("Element", "Name").DisplayStringContains("Ext").Negate() });
+            Assert.False(NativeSearchSetReader.Read(new SelectionSet(refused)).HasUsableConditions);
+        }
+    }
+}
