@@ -775,7 +775,7 @@ namespace LorleVan.Shared.Services
             return outcome;
         }
 
-        internal Document EnsureDocument(TitleRunSettings settings, bool validateMappings = true, bool requireSaved = false)
+        internal Document EnsureDocument(TitleRunSettings settings, bool validateMappings = true)
         {
             var document = Autodesk.Navisworks.Api.Application.ActiveDocument;
             // The first call pins the document. Later calls compare by reference, so reopening the
@@ -785,9 +785,6 @@ namespace LorleVan.Shared.Services
                 || (!string.IsNullOrEmpty(settings.DocumentPathKey)
                 && !string.Equals(document.FileName, settings.DocumentPathKey, StringComparison.OrdinalIgnoreCase)))
                 throw new InvalidOperationException("The original Navisworks document changed. Stop and start a new batch.");
-            // A batch keys its recovery by the document path, so it needs a saved document.
-            if (requireSaved && string.IsNullOrEmpty(document.FileName))
-                throw new InvalidOperationException("Save the Navisworks document before starting a title batch.");
             // Mapping and assignment checks are skipped when validateMappings is false. Restore
             // uses that, since it only writes back staged titles.
             if (validateMappings && settings.PropertyMappingSnapshot != null

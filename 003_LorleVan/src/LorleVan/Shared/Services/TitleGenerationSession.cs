@@ -38,14 +38,12 @@ namespace LorleVan.Shared.Services
     /// <summary>Review/apply state per row.</summary>
     public enum ReviewRowStatus
     {
-        Pending,
         Generated,
         Edited,
-        Rejected,
+        RejectedByUser,
         FailedDuringAi,
         FailedDuringMapping,
-        Applied,
-        Skipped
+        Applied
     }
 
     /// <summary>One row bound to the Review grid.</summary>
