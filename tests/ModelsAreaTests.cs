@@ -1,5 +1,6 @@
 using System.Linq;
 using Autodesk.Navisworks.Api;
+using LorleVan.Shared.Helpers;
 using LorleVan.Shared.SearchSets;
 using Xunit;
 
@@ -33,6 +34,19 @@ namespace LorleVan.Tests
             var refused = new Search();
             refused.SearchConditions.AddGroup(new[] { Display("Element", "Name").DisplayStringContains("Ext").Negate() });
             Assert.False(NativeSearchSetReader.Read(new SelectionSet(refused)).HasUsableConditions);
+        }
+
+        [Fact]
+        public void MeshNormalsStayPerpendicularUnderScaleAndFlipWithAMirror()
+        {
+            // Column-major 4x4 matrices: x scaled by 2 (with a translation), and x mirrored.
+            var scaled = new double[] { 2, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 5, 5, 5, 1 };
+            ClashGlbNormals.TransformNormal(scaled, 1, 1, 0, out var x, out var y, out var z);
+            Assert.Equal(0.5 / System.Math.Sqrt(1.25), x, 9);
+            Assert.Equal(1 / System.Math.Sqrt(1.25), y, 9);
+            var mirrored = new double[] { -1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+            ClashGlbNormals.TransformNormal(mirrored, 1, 0, 0, out x, out y, out z);
+            Assert.Equal(-1, x, 9);
         }
     }
 }
