@@ -778,9 +778,6 @@ namespace LorleVan.Shared.Services
         internal Document EnsureDocument(TitleRunSettings settings, bool validateMappings = true, bool requireSaved = false)
         {
             var document = Autodesk.Navisworks.Api.Application.ActiveDocument;
-            // Batches key their recovery and fingerprint by the saved path, so they refuse an unsaved document.
-            if (requireSaved && string.IsNullOrWhiteSpace(document?.FileName))
-                throw new InvalidOperationException("Save the federation before generating titles.");
             // The first call pins the document. Later calls compare by reference, so reopening the
             // same file still counts as a change.
             settings.OriginalDocument ??= document;
@@ -788,6 +785,9 @@ namespace LorleVan.Shared.Services
                 || (!string.IsNullOrEmpty(settings.DocumentPathKey)
                 && !string.Equals(document.FileName, settings.DocumentPathKey, StringComparison.OrdinalIgnoreCase)))
                 throw new InvalidOperationException("The original Navisworks document changed. Stop and start a new batch.");
+            // A batch keys its recovery by the document path, so it needs a saved document.
+            if (requireSaved && string.IsNullOrEmpty(document.FileName))
+                throw new InvalidOperationException("Save the Navisworks document before starting a title batch.");
             // Mapping and assignment checks are skipped when validateMappings is false. Restore
             // uses that, since it only writes back staged titles.
             if (validateMappings && settings.PropertyMappingSnapshot != null
