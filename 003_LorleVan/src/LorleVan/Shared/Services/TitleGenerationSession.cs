@@ -42,13 +42,13 @@ namespace LorleVan.Shared.Services
     /// <summary>Review/apply state per row.</summary>
     public enum ReviewRowStatus
     {
-        Pending,
         Generated,
         Edited,
         Rejected,
         FailedDuringAi,
         FailedDuringMapping,
         Applied,
+        Pending,
         Skipped
     }
 
