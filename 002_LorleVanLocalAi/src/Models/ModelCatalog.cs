@@ -135,10 +135,11 @@ namespace LorleVan.LocalAi.Models
                     }
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
-                // Cancellation is rethrown rather than served from cache, so a cancelled caller
-                // never sees stale data as success.
+                // The caller's cancellation is rethrown rather than served from cache, so a
+                // cancelled caller never sees stale data as success; the client's own timeout
+                // falls through to the cache like any other failure.
                 throw;
             }
             catch (Exception ex)

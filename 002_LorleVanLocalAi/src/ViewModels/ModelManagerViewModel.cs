@@ -182,7 +182,7 @@ namespace LorleVan.LocalAi.ViewModels
             {
                 // ConfigureAwait(true) keeps the code after the await on the UI thread. This is
                 // required, because it mutates ObservableCollections bound to the view.
-                var list = await _manager.GetAvailableModelsAsync().ConfigureAwait(true);
+                var list = await _manager.GetAvailableModelsAsync(CancellationToken.None).ConfigureAwait(true);
                 _allRows.Clear();
                 // Recommended models are listed first, then sorted by name. Filtering keeps this
                 // order, because ApplyFilter walks _allRows in sequence.
@@ -419,7 +419,7 @@ namespace LorleVan.LocalAi.ViewModels
                         request.OriginalClashTitle);
                 }
 
-                var result = await provider.GetTitleAsync(request).ConfigureAwait(true);
+                var result = await provider.GetTitleAsync(request, CancellationToken.None).ConfigureAwait(true);
                 sw.Stop();
 
                 // A Success outcome with an empty title is treated as a failure, so the panel

@@ -7,6 +7,7 @@ using LorleVan.Shared.Properties;
 
 namespace LorleVan.Shared.Grouping
 {
+    using Settings = LorleVan.Shared.Properties.Settings;
     /// <summary>
     /// Persists named grouping presets as a single JSON dictionary in user settings.
     /// </summary>

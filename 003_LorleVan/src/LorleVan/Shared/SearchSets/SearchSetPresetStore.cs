@@ -8,6 +8,7 @@ using NLog;
 
 namespace LorleVan.Shared.SearchSets
 {
+    using Settings = LorleVan.Shared.Properties.Settings;
 /// <summary>
 /// Holds presets in two scopes: a shared "legacy" dictionary and one bucket per saved model file
 /// path. Preset names match ignoring case in both scopes, and every dictionary that crosses the

@@ -5,6 +5,7 @@ using LorleVan.Shared.Properties;
 
 namespace LorleVan.Shared.Security
 {
+    using Settings = LorleVan.Shared.Properties.Settings;
     public static class ProtectedSetting
     {
         /// <summary>

@@ -25,6 +25,7 @@ using System.Windows.Threading;
 
 namespace LorleVan.Shared.Windows
 {
+    using Settings = LorleVan.Shared.Properties.Settings;
     /// <summary>
     /// Groups the active document's clash results into folders by an ordered list of rules,
     /// with a preview and saved presets.

@@ -8,6 +8,7 @@ using System.Windows.Controls;
 
 namespace LorleVan.Shared.Windows
 {
+    using Settings = LorleVan.Shared.Properties.Settings;
     /// <summary>
     /// Picks which naming standards the "Mixed (All)" option alternates through. The checked
     /// selection is saved to Settings.Default.mixedIncludedStandards when OK is pressed.

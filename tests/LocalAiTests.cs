@@ -1,0 +1,218 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Threading.Tasks;
+using IxlaZo.Shared.Assistant;
+using LiteDB;
+using LorleVan.LocalAi.Models;
+using LorleVan.LocalAi.Providers;
+using LorleVan.LocalAi.Sidecar;
+using LorleVan.LocalAi.Storage;
+using LorleVan.LocalAi.Transcription;
+using Xunit;
+
+namespace LorleVan.Tests
+{
+    public class LocalAiTests
+    {
+        static LocalAiTests()
+        {
+            // LocalAppData and the user settings resolve through these on Mono: keep the user's own
+            // models, audit database and settings out of the tests.
+            var root = Path.Combine(Path.GetTempPath(), "lorlevan-localai-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+        }
+
+        // ---- model manager ------------------------------------------------------------------
+
+        [Fact]
+        public async Task DownloadResumesPartialRestartsWhenRangeIgnoredAndRejectsBadHash()
+        {
+            var payload = Payload(200_000);
+            using (var server = new FileServer(payload))
+            {
+                var downloader = new ModelDownloader();
+                var model = CatalogEntry("resume", server, payload);
+                var final = Path.Combine(LocalAppData.Models, model.Filename);
+                LocalAppData.EnsureExists();
+
+                File.WriteAllBytes(final + ".partial", payload.Take(50_000).ToArray());
+                await downloader.DownloadAsync(model, null, CancellationToken.None);
+                Assert.Equal("bytes=50000-", server.Ranges.Last());
+                Assert.Equal(payload, File.ReadAllBytes(final));
+
+                // A server that ignores Range sends the whole file: the partial must not be appended to.
+                server.HonourRange = false;
+                model = CatalogEntry("restart", server, payload);
+                final = Path.Combine(LocalAppData.Models, model.Filename);
+                File.WriteAllBytes(final + ".partial", payload.Take(70_000).ToArray());
+                await downloader.DownloadAsync(model, null, CancellationToken.None);
+                Assert.Equal(payload, File.ReadAllBytes(final));
+
+                model = CatalogEntry("badhash", server, payload);
+                model.Sha256 = new string('0', 64);
+                await Assert.ThrowsAsync<IOException>(() => downloader.DownloadAsync(model, null, CancellationToken.None));
+                Assert.False(File.Exists(Path.Combine(LocalAppData.Models, model.Filename)));
+                Assert.False(File.Exists(Path.Combine(LocalAppData.Models, model.Filename + ".partial")));
+            }
+        }
+
+        // ---- titles -------------------------------------------------------------------------
+
+        [Fact]
+        public void ModelOutputIsCleanedToOneBareTitle()
+        {
+            Assert.Equal("Duct clashing with Beam at L2", TitleOutputSanitizer.Clean("<think>two items...</think>\n\n**Title:** \"Duct clashing with Beam at L2.\"\nThis title names both.", null));
+            Assert.Equal("Pipe vs Wall", TitleOutputSanitizer.Clean("Title:\n- Pipe vs Wall", null));
+            Assert.Equal("", TitleOutputSanitizer.Clean("Element type and level.", "Element type and level"));
+            Assert.Equal("", TitleOutputSanitizer.Clean("  \n ", null));
+        }
+
+        // ---- dictation ----------------------------------------------------------------------
+
+        [Fact]
+        public async Task DictationCutsAtPausesAndWhisperStandInTranscribesEachSegment()
+        {
+            var dir = Path.Combine(LocalAppData.Root, "whisper");
+            Directory.CreateDirectory(dir);
+            var wavPath = Path.Combine(dir, "dictation.wav");
+            var pcm = Tone(440, 0.5).Concat(Silence(1.0)).Concat(Tone(880, 0.5)).Concat(Silence(1.0)).ToArray();
+            File.WriteAllBytes(wavPath, PcmWav.Wrap(pcm, pcm.Length, 16000, 1));
+            File.WriteAllText(Path.Combine(dir, "ggml-base.bin"), "model");
+
+            var options = new LocalTranscriptionOptions { ModelPath = Path.Combine(dir, "ggml-base.bin") };
+            using (var sidecar = new WhisperSidecarManager(options))
+            using (var http = new HttpClient())
+            {
+                var baseUrl = await sidecar.EnsureRunningAsync(null, CancellationToken.None);
+                var transcriber = new WhisperSegmentTranscriber(baseUrl, http, options, sidecar, "en");
+                var segments = new List<string>();
+                using (var session = new StreamingTranscriptionSession(new WavFileSource(wavPath), transcriber, new StreamingTranscriptionOptions()))
+                {
+                    session.TextAvailable += (s, text) => { lock (segments) segments.Add(text); };
+                    session.Start();
+                    Assert.Equal("440Hz 880Hz", await session.StopAsync());
+                }
+                Assert.Equal(new[] { "440Hz", "880Hz" }, segments);
+            }
+        }
+
+        // ---- audit log ----------------------------------------------------------------------
+
+        [Fact]
+        public async Task ModificationsAreAppendedLookedUpAndMarkedUploaded()
+        {
+            var repo = new ModificationRepository();
+            var guid = Guid.NewGuid().ToString();
+            await repo.AppendAsync(new ModificationRecord { OriginalGuid = guid, OriginalClashTitle = "Clash1", Title = "Pipe vs Beam", DateUtc = DateTime.UtcNow.AddMinutes(-1) });
+            await repo.AppendAsync(new ModificationRecord { OriginalGuid = guid, OriginalClashTitle = "Pipe vs Beam", Title = "Pipe vs Beam at L2" });
+
+            var history = await repo.GetForGuidAsync(guid);
+            Assert.Equal(new[] { "Clash1", "Pipe vs Beam" }, history.Select(r => r.OriginalClashTitle));
+            var pending = (await repo.GetPendingUploadAsync(100)).Where(r => r.OriginalGuid == guid).ToList();
+            Assert.Equal(2, pending.Count);
+            await repo.MarkUploadedAsync(pending.Select(r => r.Id));
+            Assert.DoesNotContain(await repo.GetPendingUploadAsync(100), r => r.OriginalGuid == guid);
+        }
+
+        // ---- helpers ------------------------------------------------------------------------
+
+        private static byte[] Payload(int size)
+        {
+            var bytes = new byte[size];
+            new Random(size).NextBytes(bytes);
+            return bytes;
+        }
+
+        private static ModelInfo CatalogEntry(string id, FileServer server, byte[] payload)
+        {
+            using (var sha = SHA256.Create())
+                return new ModelInfo
+                {
+                    Id = id, Name = id, Provider = "Test", Filename = id + ".gguf", Url = server.Url, SizeBytes = payload.Length,
+                    Sha256 = BitConverter.ToString(sha.ComputeHash(payload)).Replace("-", "").ToLowerInvariant()
+                };
+        }
+
+        /// <summary>A client whose every request fails the way an unreachable host does.</summary>
+        private static HttpClient Offline() => new HttpClient(new OfflineHandler());
+
+        private sealed class OfflineHandler : HttpMessageHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+                => throw new HttpRequestException("No such host is known.");
+        }
+
+        private static IEnumerable<byte> Tone(double hz, double seconds) =>
+            Enumerable.Range(0, (int)(16000 * seconds)).SelectMany(i => BitConverter.GetBytes((short)(8000 * Math.Sin(2 * Math.PI * hz * i / 16000))));
+
+        private static IEnumerable<byte> Silence(double seconds) => new byte[(int)(16000 * seconds) * 2];
+
+        /// <summary>Plays a 16-bit WAV file as 100 ms frames, the way the microphone delivers them.</summary>
+        private sealed class WavFileSource : IAudioSource
+        {
+            private readonly string _path;
+            public WavFileSource(string path) { _path = path; }
+            public event EventHandler<PcmFrameEventArgs> FrameAvailable;
+            public event EventHandler<AudioSourceFailedEventArgs> Failed { add { } remove { } }
+
+            public void Start()
+            {
+                var pcm = File.ReadAllBytes(_path).Skip(44).ToArray();
+                for (var i = 0; i < pcm.Length; i += 3200)
+                    FrameAvailable?.Invoke(this, new PcmFrameEventArgs(pcm.Skip(i).Take(3200).ToArray(), Math.Min(3200, pcm.Length - i)));
+            }
+
+            public Task StopAsync() => Task.CompletedTask;
+            public void Dispose() { }
+        }
+
+        /// <summary>Serves one file on 127.0.0.1, honouring "Range: bytes=N-" unless told not to.</summary>
+        private sealed class FileServer : IDisposable
+        {
+            private readonly HttpListener _listener = new HttpListener();
+            private readonly byte[] _payload;
+            public readonly List<string> Ranges = new List<string>();
+            public bool HonourRange = true;
+            public string Url { get; }
+
+            public FileServer(byte[] payload)
+            {
+                _payload = payload;
+                Url = "http://127.0.0.1:" + SidecarProcessUtils.FindFreePort() + "/";
+                _listener.Prefixes.Add(Url);
+                _listener.Start();
+                Task.Run(Serve);
+                Url += "model.gguf";
+            }
+
+            private async Task Serve()
+            {
+                while (_listener.IsListening)
+                {
+                    HttpListenerContext ctx;
+                    try { ctx = await _listener.GetContextAsync(); } catch { return; }
+                    var range = ctx.Request.Headers["Range"];
+                    lock (Ranges) Ranges.Add(range);
+                    var from = HonourRange && range != null ? int.Parse(range.Substring(6).TrimEnd('-')) : 0;
+                    if (from > 0)
+                    {
+                        ctx.Response.StatusCode = 206;
+                        ctx.Response.AddHeader("Content-Range", "bytes " + from + "-" + (_payload.Length - 1) + "/" + _payload.Length);
+                    }
+                    ctx.Response.ContentLength64 = _payload.Length - from;
+                    ctx.Response.OutputStream.Write(_payload, from, _payload.Length - from);
+                    ctx.Response.Close();
+                }
+            }
+
+            public void Dispose() => _listener.Close();
+        }
+    }
+}
