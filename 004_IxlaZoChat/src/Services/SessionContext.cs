@@ -84,7 +84,7 @@ namespace IxlaZo.Chat.Services
             {
                 // Only replaces the collection when the call succeeds; otherwise the previous
                 // history is kept and errors are swallowed.
-                var (chats, ok) = await Global.ApiClient.GetUserConversationsAsync();
+                var (chats, ok) = await Global.ApiClient.GetConversationsAsync();
                 if (ok && chats != null)
                     HistoricalChats = new ObservableCollection<AIConversationSummary>(chats);
             }

@@ -586,7 +586,7 @@ namespace IxlaZo.Chat.Windows
             Logger.Info("Loading conversation messages for session {SessionId}", SelectedConversation.SessionId);
             try
             {
-                var (conversation, isSuccess) = await Global.ApiClient.GetUserConversationBySessionId(SelectedConversation.SessionId);
+                var (conversation, isSuccess) = await Global.ApiClient.GetConversationBySessionAsync(SelectedConversation.SessionId);
                 // A failed call or an empty body leaves the current messages, title and session
                 // untouched.
                 if (isSuccess && conversation is not null)

@@ -669,9 +669,9 @@ namespace IxlaZo.Shared
             catch (ObjectDisposedException ex)
             {
                 Logger.Error(ex, "HttpClient was disposed during API call");
-                // This rebuilds the client without credentials, puts back the current bearer
+                // This rebuilds the ordinary (non-publishing) client, puts back the current bearer
                 // token, then makes one more attempt. A second ObjectDisposedException propagates.
-                _httpClient = CreateHttpClient(useCredentials: false);
+                _httpClient = CreateHttpClient(publishing: false);
                 _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
                 await EnsureValidTokenAsync();
                 return await apiCall();

@@ -392,8 +392,8 @@ namespace IxlaZo.Shared
             using var response = await SendPublishOperationAsync(
                 HttpMethod.Get,
                 endpoint,
-                operationBody: null,
-                operationHeaders: null,
+                contentFactory: null,
+                configure: null,
                 ClashPublishStatusTimeout,
                 ct).ConfigureAwait(false);
             // A non-success status throws HttpRequestException. Unlike the tuple-returning

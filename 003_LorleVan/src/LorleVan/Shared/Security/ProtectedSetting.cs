@@ -79,9 +79,9 @@ namespace LorleVan.Shared.Security
             string plaintextOrEmpty = ProtectedSetting.Protect(refreshToken) ?? string.Empty;
             RefreshTokenPersistence.Replace(
                 plaintextOrEmpty,
-                () => Settings.Default.RefreshToken,
-                value => Settings.Default.RefreshToken = value,
-                () => Settings.Default.Save());
+                () => Properties.Settings.Default.RefreshToken,
+                value => Properties.Settings.Default.RefreshToken = value,
+                () => Properties.Settings.Default.Save());
         }
 
         /// <summary>
@@ -90,7 +90,7 @@ namespace LorleVan.Shared.Security
         /// </summary>
         public static string Load()
         {
-            return ProtectedSetting.Unprotect(Settings.Default.RefreshToken);
+            return ProtectedSetting.Unprotect(Properties.Settings.Default.RefreshToken);
         }
 
         /// <summary>
@@ -103,9 +103,9 @@ namespace LorleVan.Shared.Security
             // it.
             RefreshTokenPersistence.Replace(
                 string.Empty,
-                () => Settings.Default.RefreshToken,
-                value => Settings.Default.RefreshToken = value,
-                () => Settings.Default.Save());
+                () => Properties.Settings.Default.RefreshToken,
+                value => Properties.Settings.Default.RefreshToken = value,
+                () => Properties.Settings.Default.Save());
         }
     }
 

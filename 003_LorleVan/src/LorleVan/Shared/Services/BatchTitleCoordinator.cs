@@ -110,11 +110,11 @@ namespace LorleVan.Shared.Services
         {
             return new ClashUpdateService.TitleRunSettings
             {
-                UpdateClashOption = LorleVan.Shared.Models.UpdateClashOption.ByTitle,
-                TitleScope = LorleVan.Shared.Models.ClashTitleScope.IndividualOnly,
+                UpdateClashOption = IxlaZo.Shared.Models.UpdateClashOption.ByTitle,
+                TitleScope = IxlaZo.Shared.Models.ClashTitleScope.IndividualOnly,
                 NewClashesOnly = false,
                 CanIncludeCompleted = false,
-                SelectedUpdatePreviouslyByOption = LorleVan.Shared.Models.UpdatePreviouslyByOption.None
+                SelectedUpdatePreviouslyByOption = IxlaZo.Shared.Models.UpdatePreviouslyByOption.None
             };
         }
 
@@ -161,7 +161,7 @@ namespace LorleVan.Shared.Services
             s.BatchId = batchId;
             // Forced to ByTitle whatever the caller passed, because this batch always keys updates
             // by title.
-            s.UpdateClashOption = LorleVan.Shared.Models.UpdateClashOption.ByTitle;
+            s.UpdateClashOption = IxlaZo.Shared.Models.UpdateClashOption.ByTitle;
             s.RequireVerifiedHistory = true;
             s.ContinuationAllowed = continuationAllowed ?? s.ContinuationAllowed;
             s.BatchCancellationToken = token;

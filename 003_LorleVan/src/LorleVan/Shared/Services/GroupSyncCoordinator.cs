@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.Clash;
 using LorleVan.Shared.Helpers;
-using IxlaZo.Shared.Global;
+using static IxlaZo.Shared.Global;
 using NLog;
 using Newtonsoft.Json;
 

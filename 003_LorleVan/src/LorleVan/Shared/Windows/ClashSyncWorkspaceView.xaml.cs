@@ -918,7 +918,7 @@ namespace LorleVan.Shared.Windows
 
             Logger.Info("Loading priority and status options for matrix: " + matrixId);
 
-            var (prioritiesResponse, prioritiesSuccess) = await Global.ApiClient.GetMatrixPriorityOptionsAsync(matrixId, isActive: true);
+            var (prioritiesResponse, prioritiesSuccess) = await Global.ApiClient.GetMatrixPriorityOptionsAsync(matrixId, activeOnly: true);
             if (prioritiesSuccess && prioritiesResponse != null)
             {
                 // If the response succeeds with a null PriorityOptions list, this throws, and the
@@ -932,7 +932,7 @@ namespace LorleVan.Shared.Windows
                 _priorityOptions = new List<Models.ClashPriorityOption>();
             }
 
-            var (statusResponse, statusSuccess) = await Global.ApiClient.GetMatrixStatusOptionsAsync(matrixId, isActive: true);
+            var (statusResponse, statusSuccess) = await Global.ApiClient.GetMatrixStatusOptionsAsync(matrixId, activeOnly: true);
             if (statusSuccess && statusResponse != null)
             {
                 _statusOptions = statusResponse.StatusOptions
