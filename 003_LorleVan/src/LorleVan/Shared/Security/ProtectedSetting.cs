@@ -5,6 +5,7 @@ using LorleVan.Shared.Properties;
 
 namespace LorleVan.Shared.Security
 {
+    using Settings = LorleVan.Shared.Properties.Settings;
     public static class ProtectedSetting
     {
         /// <summary>
@@ -79,9 +80,9 @@ namespace LorleVan.Shared.Security
             string plaintextOrEmpty = ProtectedSetting.Protect(refreshToken) ?? string.Empty;
             RefreshTokenPersistence.Replace(
                 plaintextOrEmpty,
-                () => Properties.Settings.Default.RefreshToken,
-                value => Properties.Settings.Default.RefreshToken = value,
-                () => Properties.Settings.Default.Save());
+                () => Settings.Default.RefreshToken,
+                value => Settings.Default.RefreshToken = value,
+                () => Settings.Default.Save());
         }
 
         /// <summary>
@@ -90,7 +91,7 @@ namespace LorleVan.Shared.Security
         /// </summary>
         public static string Load()
         {
-            return ProtectedSetting.Unprotect(Properties.Settings.Default.RefreshToken);
+            return ProtectedSetting.Unprotect(Settings.Default.RefreshToken);
         }
 
         /// <summary>
@@ -103,9 +104,9 @@ namespace LorleVan.Shared.Security
             // it.
             RefreshTokenPersistence.Replace(
                 string.Empty,
-                () => Properties.Settings.Default.RefreshToken,
-                value => Properties.Settings.Default.RefreshToken = value,
-                () => Properties.Settings.Default.Save());
+                () => Settings.Default.RefreshToken,
+                value => Settings.Default.RefreshToken = value,
+                () => Settings.Default.Save());
         }
     }
 
