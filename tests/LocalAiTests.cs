@@ -8,12 +8,16 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using IxlaZo.Shared.Assistant;
+using IxlaZo.Shared.Models;
 using LiteDB;
 using LorleVan.LocalAi.Models;
 using LorleVan.LocalAi.Providers;
 using LorleVan.LocalAi.Sidecar;
 using LorleVan.LocalAi.Storage;
 using LorleVan.LocalAi.Transcription;
+using LorleVan.LocalAi.ViewModels;
+using LorleVan.Shared.Services;
+using LorleVan.Shared.Settings;
 using Xunit;
 
 namespace LorleVan.Tests
@@ -30,6 +34,40 @@ namespace LorleVan.Tests
         }
 
         // ---- model manager ------------------------------------------------------------------
+
+        [Fact]
+        public async Task ModelManagerListsCachedCatalogDownloadsVerifiesAndDeletes()
+        {
+            var payload = Payload(300_000);
+            using (var server = new FileServer(payload))
+            {
+                var model = CatalogEntry("mm-job", server, payload);
+                LocalAppData.EnsureExists();
+                File.WriteAllText(Path.Combine(LocalAppData.Models, ".catalog.json"),
+                    Newtonsoft.Json.JsonConvert.SerializeObject(new ModelCatalogDocument { Models = { model } }));
+                var manager = new ModelManager(new ModelCatalog(Offline()));
+
+                var listed = (await manager.GetAvailableModelsAsync(CancellationToken.None)).Single(m => m.Id == "mm-job");
+                Assert.False(listed.IsDownloaded);
+                await manager.DownloadAsync(listed, null, CancellationToken.None);
+                Assert.True(manager.TryGetModelPath("mm-job", out var path));
+                Assert.Equal(payload, File.ReadAllBytes(path));
+
+                await manager.GetAvailableModelsAsync(CancellationToken.None);
+                var row = new ModelRowViewModel(listed);
+                Assert.True(row.CanSetActive);
+                LocalAiSettings.SelectedLocalModelId = "mm-job";
+                Assert.True(row.IsActive);
+                // Saved to user.config: a fresh settings object reads it back.
+                Assert.Equal("mm-job", new LorleVan.Shared.Properties.Settings().SelectedLocalModelId);
+
+                manager.DeleteModel("mm-job");
+                Assert.False(File.Exists(path));
+                await manager.GetAvailableModelsAsync(CancellationToken.None);
+                Assert.False(row.IsActive);
+                Assert.True(row.CanDownload);
+            }
+        }
 
         [Fact]
         public async Task DownloadResumesPartialRestartsWhenRangeIgnoredAndRejectsBadHash()
@@ -63,7 +101,61 @@ namespace LorleVan.Tests
             }
         }
 
+        // ---- llama sidecar ------------------------------------------------------------------
+
+        [Fact]
+        public async Task LlamaSidecarGivesUpAfterMaxRestartsAndNeedsItsExecutable()
+        {
+            LocalAppData.EnsureExists();
+            var broken = Path.Combine(LocalAppData.Models, "broken.gguf");
+            File.WriteAllText(broken, "not a model");
+            using (var sidecar = new LlamaSidecarManager(new LlamaSidecarOptions { MaxRestartAttempts = 2 }))
+            {
+                // The stand-in refuses a file without the GGUF magic and exits: first start + 2 restarts.
+                for (var i = 0; i < 3; i++)
+                    await Assert.ThrowsAsync<InvalidOperationException>(() => sidecar.EnsureRunningAsync(broken, CancellationToken.None));
+                Assert.Equal(SidecarState.Failed, sidecar.State);
+                var e = await Assert.ThrowsAsync<InvalidOperationException>(() => sidecar.EnsureRunningAsync(broken, CancellationToken.None));
+                Assert.Contains("not restarted", e.Message);
+                Assert.Null(sidecar.BaseUrl);
+            }
+
+            using (var missing = new LlamaSidecarManager(new LlamaSidecarOptions { ExecutablePath = Path.Combine(LocalAppData.Root, "none.exe") }))
+                await Assert.ThrowsAsync<FileNotFoundException>(() => missing.EnsureRunningAsync(broken, CancellationToken.None));
+        }
+
         // ---- titles -------------------------------------------------------------------------
+
+        [Fact]
+        public async Task ClashTitleIsGeneratedThroughTheLlamaSidecar()
+        {
+            LocalAppData.EnsureExists();
+            var model = Path.Combine(LocalAppData.Models, "title-test.gguf");
+            File.WriteAllText(model, "GGUF weights");
+            using (var sidecar = new LlamaSidecarManager(new LlamaSidecarOptions()))
+            {
+                await sidecar.EnsureRunningAsync(model, CancellationToken.None);
+                Assert.Equal(SidecarState.Ready, sidecar.State);
+                var raw = await new OpenAiChatClient(sidecar.BaseUrl).CompleteAsync(PromptTemplates.BuildMessages(Request()), 1.0, CancellationToken.None);
+                Assert.Equal("Ø150 CHW Pipe clashing with W12x26 Beam at L2 (240)", TitleOutputSanitizer.Clean(raw, Request().NamingStructure));
+            }
+        }
+
+        [Fact]
+        public void PromptCarriesTheClashDataAndEnglishIsNotTranslated()
+        {
+            var request = Request();
+            request.IsGroup = true;
+            var user = PromptTemplates.BuildMessages(request).Last();
+            Assert.Equal("user", user.Role);
+            Assert.Contains("Structure: " + request.NamingStructure, user.Content);
+            Assert.Contains("A group of 2 clashing elements:", user.Content);
+            Assert.Contains("2. Name: W12x26 Beam | Type: Beam | Category: Structural Framing | Discipline: Structural", user.Content);
+            Assert.Contains("Location: L2 (240)", user.Content);
+            Assert.Contains("\"de\"", PromptTemplates.BuildTranslationMessages("Pipe vs Beam", "de").Last().Content);
+            Assert.True(PromptTemplates.IsEnglishCode(null) && PromptTemplates.IsEnglishCode("en-GB"));
+            Assert.False(PromptTemplates.IsEnglishCode("de"));
+        }
 
         [Fact]
         public void ModelOutputIsCleanedToOneBareTitle()
@@ -122,6 +214,22 @@ namespace LorleVan.Tests
         }
 
         // ---- helpers ------------------------------------------------------------------------
+
+        private static ClashTitleRequest Request() => new ClashTitleRequest
+        {
+            NamingStandard = "Detailed Descriptive",
+            NamingStructure = "Element, action verb, element, location",
+            ClashTestName = "MEP vs Structural",
+            ClashData = new ClashModel
+            {
+                GridLocation = "L2 (240)",
+                ClashModelItems = new List<ClashModelItem>
+                {
+                    new ClashModelItem { Name = "Ø150 CHW Pipe", Type = "Pipe", Category = "Pipes", Discipline = "Plumbing", Layer = "Level 2" },
+                    new ClashModelItem { Name = "W12x26 Beam", Type = "Beam", Category = "Structural Framing", Discipline = "Structural", Layer = "Level 2" },
+                },
+            },
+        };
 
         private static byte[] Payload(int size)
         {
