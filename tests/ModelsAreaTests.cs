@@ -1,5 +1,6 @@
 using System.Linq;
 using Autodesk.Navisworks.Api;
+using LorleVan.Shared.Grouping;
 using LorleVan.Shared.Helpers;
 using LorleVan.Shared.SearchSets;
 using Xunit;
@@ -34,6 +35,38 @@ namespace LorleVan.Tests
             var refused = new Search();
             refused.SearchConditions.AddGroup(new[] { Display("Element", "Name").DisplayStringContains("Ext").Negate() });
             Assert.False(NativeSearchSetReader.Read(new SelectionSet(refused)).HasUsableConditions);
+        }
+
+        [Fact]
+        public void SearchSetSavedForAFileIsReadBackThroughThePresetStore()
+        {
+            var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "lv-presets", "Tower.nwf");
+            var def = new SearchSetDefinition
+            {
+                Name = "Ducts",
+                Scope = new SearchScopeDef { Kind = SearchScopeKind.CurrentSelection, Depth = SearchLocationDepth.Descendants },
+                Groups =
+                {
+                    new SearchConditionGroup { SourceId = "src-1", Conditions = { new SearchConditionDef { Category = "Element", Property = "Mark", Operator = SearchOperator.Undefined } } },
+                    new SearchConditionGroup { Conditions = { new SearchConditionDef { IsEnabled = false, Category = "Element", Property = "Width", Operator = SearchOperator.GreaterThan, Value = "2.5" },
+                        new SearchConditionDef { Source = SearchConditionSource.GridLocation, GridComponent = GridComponent.Level, Value = "L2" } } }
+                }
+            };
+            try
+            {
+                SearchSetPresetStore.Save(def, path);
+                var back = SearchSetPresetStore.LoadForFile(path.ToUpperInvariant())["DUCTS"];
+                Assert.Equal(SearchSetSerialization.Serialize(def), SearchSetSerialization.Serialize(back));
+                Assert.Equal(SearchOperator.NotDefined, back.Groups[0].Conditions[0].Operator);
+                Assert.True(back.RequiresComputedEvaluation && back.IsValid());
+                Assert.False(SearchSetPresetStore.LoadLegacy().ContainsKey("Ducts"));
+            }
+            finally { SearchSetPresetStore.Delete("Ducts", path); }
+
+            // A library saved before versioning is a plain name-to-preset map; a condition saved
+            // without the enabled flag stays enabled.
+            var legacy = SearchSetPresetLibrary.Parse("{\"Walls\":{\"name\":\"Walls\",\"groups\":[{\"conditions\":[{\"category\":\"Element\",\"property\":\"Category\",\"operator\":\"Equals\",\"value\":\"Walls\"}]}]}}");
+            Assert.True(legacy.LoadLegacy()["walls"].IsValid());
         }
 
         [Fact]

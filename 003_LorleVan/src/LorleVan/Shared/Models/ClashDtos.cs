@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 
 namespace LorleVan.Shared.Models
 {
@@ -19,6 +20,12 @@ namespace LorleVan.Shared.Models
         [JsonProperty("dateFound")] public DateTime? DateFound { get; set; }
         [JsonProperty("navGroupGuid")] public string NavGroupGuid { get; set; }
         [JsonProperty("navGroupName")] public string NavGroupName { get; set; }
+        [JsonProperty("status"), JsonConverter(typeof(StringEnumConverter))] public ClashStatus Status { get; set; }
+        [JsonProperty("priority"), JsonConverter(typeof(StringEnumConverter))] public ClashPriority Priority { get; set; }
+        [JsonProperty("lastModifiedInfo")] public ClashModificationInfo LastModifiedInfo { get; set; }
+        [JsonProperty("history")] public List<ClashHistoryEntry> History { get; set; }
+        [JsonProperty("elementA")] public ElementProperty ElementA { get; set; }
+        [JsonProperty("elementB")] public ElementProperty ElementB { get; set; }
     }
 
     /// <summary>The editable fields of one stored clash (PUT clash-sets/{id}/clashes/{cid}).</summary>
@@ -97,6 +104,10 @@ namespace LorleVan.Shared.Models
         [JsonProperty("clashPoint")] public double[] ClashPoint { get; set; }
         [JsonProperty("elementAMetadata")] public ModelSourceElementMetadata ElementAMetadata { get; set; }
         [JsonProperty("elementBMetadata")] public ModelSourceElementMetadata ElementBMetadata { get; set; }
+        [JsonProperty("elementA")] public List<ClashPropertyValue> ElementA { get; set; }
+        [JsonProperty("elementB")] public List<ClashPropertyValue> ElementB { get; set; }
+        [JsonProperty("elementABoundingBox")] public BoundingBox3DPayload ElementABoundingBox { get; set; }
+        [JsonProperty("elementBBoundingBox")] public BoundingBox3DPayload ElementBBoundingBox { get; set; }
     }
 
     /// <summary>A priority of a clash matrix ({id, name, color, displayOrder}).</summary>

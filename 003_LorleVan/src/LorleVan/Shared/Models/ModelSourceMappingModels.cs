@@ -101,6 +101,8 @@ namespace LorleVan.Shared.Models
         [JsonProperty("levelIdentity")] public string LevelIdentity { get; set; }
         [JsonProperty("affectedCount")] public int AffectedCount { get; set; }
         [JsonProperty("message")] public string Message { get; set; }
+        /// <summary>Display names of affected elements, for the message shown to the user.</summary>
+        [JsonIgnore] public List<string> Examples { get; set; } = new List<string>();
     }
 
     /// <summary>Which mapping revision and binding modes produced an element's source label and discipline.</summary>
