@@ -327,3 +327,7 @@ namespace LorleVan.Shared.Services
         }
     }
 }
+
+// This file imports IxlaZo.Shared.Services, whose types (the session-activity presenter and its
+// entries) come with the chat's session activity window; declared here so the import resolves.
+namespace IxlaZo.Shared.Services { }
