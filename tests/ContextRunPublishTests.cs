@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using LorleVan.Shared.ContextLibrary;
 using LorleVan.Shared.Helpers;
+using LorleVan.Shared.Models;
 using LorleVan.Shared.RunPublish;
 using LorleVan.Shared.Services;
 using Newtonsoft.Json.Linq;
@@ -87,6 +89,91 @@ namespace LorleVan.Tests
             Assert.Equal(2, ContextSpatialPartitioner.Partition(triangles, 48, 100, 2).Count);
             Assert.Equal(3, ContextSpatialPartitioner.CellsAvailableToCurrentBand(5, 2));
             Assert.Equal(1, ContextSpatialPartitioner.CellsAvailableToCurrentBand(2, 4));
+        }
+
+        [Fact]
+        public void ContextBudgetKeepsSmallModelsWholeAndDropsSmallDetailFirst()
+        {
+            var budget = ContextPublishPlanner.AllocateBudget(new List<(string, long)> { ("A", 100), ("B", 15000), ("C", 25000) }, 20100 * ContextGlbBuilder.BytesPerTriangle);
+            Assert.Equal(100, budget["A"]);
+            Assert.Equal(7500, budget["B"]);
+            Assert.Equal(12500, budget["C"]);
+            var fragments = new List<ContextFragmentInfo> { new ContextFragmentInfo { Index = 0, TriangleCount = 60, BboxVolume = 1 },
+                new ContextFragmentInfo { Index = 1, TriangleCount = 50, BboxVolume = 100 }, new ContextFragmentInfo { Index = 2, TriangleCount = 40, BboxVolume = 10 } };
+            Assert.Equal(new[] { 1, 2 }, ContextPublishPlanner.FitToBudget(fragments, 100));
+            Assert.Equal(new[] { 0, 1, 2 }, ContextPublishPlanner.FitToBudget(fragments, 150));
+        }
+
+        [Fact]
+        public void ContextDiffKeepsUnchangedModelsAndDeletesTilesOfChangedOrDroppedOnes()
+        {
+            var old = new ContextManifest
+            {
+                SourceModels = new List<ContextManifestSourceModel> { new ContextManifestSourceModel { Name = "A", Fingerprint = "1", TileKeys = { "a1" } },
+                    new ContextManifestSourceModel { Name = "B", Fingerprint = "2", TileKeys = { "b1" } }, new ContextManifestSourceModel { Name = "C", Fingerprint = "3", TileKeys = { "c1" } } },
+                Tiles = new List<ContextManifestTile> { new ContextManifestTile { Key = "a1", SourceModel = "A" }, new ContextManifestTile { Key = "b1", SourceModel = "B" }, new ContextManifestTile { Key = "c1", SourceModel = "C" } }
+            };
+            var plan = ContextPublishPlanner.Diff(old, new List<(string, string)> { ("a", "1"), ("B", "9"), ("D", "4") });
+            Assert.Equal(new[] { "a" }, plan.UnchangedModels);
+            Assert.Equal(new[] { "B", "D" }, plan.ModelsToExport);
+            Assert.Equal(new[] { "b1", "c1" }, plan.TileKeysToDelete.OrderBy(k => k));
+        }
+
+        [Fact]
+        public void LibraryPlannerAddsReusesOrReplacesAndKeepsProjectsApart()
+        {
+            var source = new NativeContextSource { SourceKey = "k", Name = "Arch", Fingerprint = "f1" };
+            var asset = new ContextLibraryAsset { Id = "x", SourceBinding = "k", Fingerprint = "f1", ActiveVersion = 3 };
+            var usage = new ContextLibraryUsage { AssetRevision = 7, UsageRevision = 8, ClashSets = { new ContextLibraryUsageSet { ClashSetId = "s1" } } };
+            Assert.Equal(ContextLibraryAction.Create, ContextLibraryPlanner.Review(source, null, null, null).Action);
+            Assert.Equal(ContextLibraryAction.Reuse, ContextLibraryPlanner.Review(source, asset, usage, null).Action);
+            asset.Fingerprint = "f0";
+            var entry = ContextLibraryPlanner.Review(source, asset, usage, null);
+            Assert.Equal(ContextLibraryAction.Replace, entry.Action);
+            Assert.Equal(("x", 7L, 8L, "s1"), (entry.AssetId, entry.ReviewedAssetRevision.Value, entry.ReviewedUsageRevision.Value, entry.UsedBy.Single().ClashSetId));
+            Assert.True(Guid.TryParse(entry.RequestId, out _));
+            Assert.Throws<InvalidOperationException>(() => ContextLibraryPlanner.Review(source, asset, usage, "p2"));
+        }
+
+        [Fact]
+        public void ContextUploadJournalTilesAndBindingsSurviveARestart()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var scope = NativeContextIdentity.Scope("u", "prod", null, "fed");
+            var request = Guid.NewGuid().ToString();
+            var store = new ContextLibraryStore(dir);
+            store.Save(new ContextLibraryJournalRecord { ScopeKey = scope, ExportComplete = true, Reservation = new NativeContextReservation { RequestId = request, Frame = new NativeContextFrame { FederationId = "fed" } } });
+            store.WriteTile(scope, request, "tile/1", new byte[] { 1, 2, 3 });
+            store.Bind(scope, "personal:", "k", "asset-1");
+            var reopened = new ContextLibraryStore(dir);
+            Assert.Equal("fed", reopened.Pending(scope).Single().Reservation.Frame.FederationId);
+            Assert.Equal(new byte[] { 1, 2, 3 }, reopened.ReadTile(scope, request, "tile/1"));
+            Assert.Equal("asset-1", reopened.GetBinding(scope, "personal:", "k"));
+            Assert.Null(reopened.GetBinding(NativeContextIdentity.Scope("u", "prod", "org", "fed"), "personal:", "k"));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void PublicationRecoveryIsWrittenRestoredAndClearedOnlyForItsRequest()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var store = new RunPublishRecoveryStore(dir);
+            var key = Guid.NewGuid();
+            var plan = new RunPublishPlan { BatchId = "b1" };
+            var destination = new RunPublishDestination { Name = "Tower", RequestKey = key };
+            store.Save("scope", destination.Id, new RunPublishRecovery { Request = new PreparedPublicationRequest { RequestKey = key, Name = "Tower" },
+                Payload = new PreparedPublicationPayload { ClashCount = 12 }, BatchId = plan.BatchId, ConfigurationJson = RunPublishRecoveryStore.Configuration(plan, destination) });
+            var latest = new RunPublishRecoveryStore(dir).Load("scope", destination.Id);
+            Assert.Equal((12, "b1", key), (latest.Payload.ClashCount, latest.BatchId, latest.Request.RequestKey));
+            latest.Submission = new PreparedPublicationSubmission { Accepted = true, JobId = "j1" };
+            store.Save("scope", destination.Id, latest);
+            Assert.Equal("j1", store.Load("scope", destination.Id).Submission.JobId);
+            Assert.Null(store.Load("other", destination.Id));
+            store.MarkResolved("scope", destination.Id, Guid.NewGuid());
+            Assert.NotNull(store.Load("scope", destination.Id));
+            store.MarkResolved("scope", destination.Id, key);
+            Assert.Null(store.Load("scope", destination.Id));
+            Directory.Delete(dir, true);
         }
 
         [Fact]

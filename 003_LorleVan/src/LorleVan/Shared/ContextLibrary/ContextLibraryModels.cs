@@ -14,6 +14,10 @@ namespace LorleVan.Shared.ContextLibrary
     public sealed class ContextLibraryCapabilities
     {
         [JsonProperty("protocolVersion")] public int ProtocolVersion { get; set; }
+        [JsonProperty("libraryEnabled")] public bool LibraryEnabled { get; set; }
+        [JsonProperty("canPublishNative")] public bool CanPublishNative { get; set; }
+        [JsonProperty("maxTileBytes")] public long MaxTileBytes { get; set; }
+        [JsonProperty("maxTotalBytes")] public long MaxTotalBytes { get; set; }
     }
 
     /// <summary>A context model in the organization's library (context-models).</summary>
@@ -32,6 +36,7 @@ namespace LorleVan.Shared.ContextLibrary
     {
         [JsonProperty("assetRevision")] public long AssetRevision { get; set; }
         [JsonProperty("usageRevision")] public long UsageRevision { get; set; }
+        [JsonProperty("clashSets")] public List<ContextLibraryUsageSet> ClashSets { get; set; } = new List<ContextLibraryUsageSet>();
     }
 
     /// <summary>A request to upload a native context model (context-models/native/reserve).</summary>
@@ -46,6 +51,7 @@ namespace LorleVan.Shared.ContextLibrary
         [JsonProperty("fingerprint")] public string Fingerprint { get; set; }
         [JsonProperty("reviewedAssetRevision")] public long? ReviewedAssetRevision { get; set; }
         [JsonProperty("reviewedUsageRevision")] public long? ReviewedUsageRevision { get; set; }
+        [JsonProperty("frame")] public NativeContextFrame Frame { get; set; }
         [JsonProperty("tiles")] public List<ContextManifestTile> Tiles { get; set; } = new List<ContextManifestTile>();
     }
 

@@ -33,7 +33,7 @@ namespace LorleVan.Shared.ContextLibrary
             if (System.Threading.Thread.CurrentThread.GetApartmentState() != System.Threading.ApartmentState.STA)
                 throw new InvalidOperationException("Native model discovery must run on the Navisworks UI thread.");
             if (doc == null || string.IsNullOrWhiteSpace(doc.CurrentFileName) || !File.Exists(doc.CurrentFileName)) throw new InvalidOperationException("Save this federation before publishing reusable context models.");
-            var federation=CoordinationModelScanner.FederationIdentity(doc);
+            var federation=CoordinationModelScanner.FederationIdentity(doc, null);
             var federationStamp=FileStamp(doc.CurrentFileName);
             var foundKeys = selectedKeys == null ? null : new HashSet<string>(selectedKeys, StringComparer.Ordinal);
             var discovered=new List<ResolvedSource>();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -10,10 +11,18 @@ namespace LorleVan.Shared.ContextLibrary
     /// <summary>Stable identities of native context sources, scopes and uploads (lower-case SHA-256 hex).</summary>
     public static class NativeContextIdentity
     {
-        /// <summary>Each part is length-prefixed, so ("ab","c") and ("a","bc") differ and null differs from "".</summary>
-        public static string Hash(params string[] parts)
+        /// <summary>
+        /// Parts are written in the invariant culture and length-prefixed, so ("ab","c") and ("a","bc")
+        /// differ and null differs from "".
+        /// </summary>
+        public static string Hash(params object[] parts)
         {
-            var text = string.Concat((parts ?? new string[0]).Select(p => p == null ? "~;" : p.Length + ":" + p + ";"));
+            var text = string.Concat((parts ?? new object[0]).Select(p =>
+            {
+                if (p == null) return "~;";
+                var t = Convert.ToString(p, CultureInfo.InvariantCulture);
+                return t.Length + ":" + t + ";";
+            }));
             using (var sha = SHA256.Create())
                 return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
         }
@@ -34,7 +43,7 @@ namespace LorleVan.Shared.ContextLibrary
             Hash("context-source", NormalizePath(path), locator, sourceGuid, federation);
 
         public static string Fingerprint(string sourceKey, string stamp, string units, IEnumerable<string> placement, string profile) =>
-            Hash("context-fingerprint", sourceKey, stamp, units, profile, Hash((placement ?? Enumerable.Empty<string>()).ToArray()));
+            Hash("context-fingerprint", sourceKey, stamp, units, profile, Hash((placement ?? Enumerable.Empty<string>()).ToArray<object>()));
 
         /// <summary>One source at one fingerprint under one scope and ownership.</summary>
         public static string CacheKey(string scope, string bindingScope, NativeContextSource source) =>

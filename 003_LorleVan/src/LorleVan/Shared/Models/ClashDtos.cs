@@ -44,6 +44,7 @@ namespace LorleVan.Shared.Models
     {
         [JsonProperty("schemaVersion")] public int SchemaVersion { get; set; }
         [JsonProperty("publishedAt")] public DateTimeOffset PublishedAt { get; set; }
+        [JsonProperty("sourceModels")] public List<LorleVan.Shared.Services.ContextManifestSourceModel> SourceModels { get; set; } = new List<LorleVan.Shared.Services.ContextManifestSourceModel>();
         [JsonProperty("tiles")] public List<ContextManifestTile> Tiles { get; set; } = new List<ContextManifestTile>();
     }
 

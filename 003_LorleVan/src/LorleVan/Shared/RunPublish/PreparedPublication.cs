@@ -29,6 +29,8 @@ namespace LorleVan.Shared.RunPublish
         public bool PublishUnbound { get; set; }
         public bool IndependentMatrixSelection { get; set; }
         public string SelectedMatrixId { get; set; }
+        public string MatrixChoiceMode { get; set; }
+        public LorleVan.Shared.Services.PreparedContextSelection Context { get; set; }
     }
 
     public sealed class PreparedPublicationProgress

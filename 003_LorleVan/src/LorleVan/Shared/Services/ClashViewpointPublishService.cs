@@ -155,7 +155,7 @@ namespace LorleVan.Shared.Services
 
             {
                 // Pre-collect each clash's GUID, items and centre in one pass.
-                var perClash = new List<(string ClashGuid, ModelItem Item1, ModelItem Item2, Point3D Center)>(totalClashes);
+                var perClash = new List<(string ClashGuid, ModelItem ItemA, ModelItem ItemB, Point3D Center)>(totalClashes);
                 try
                 {
                     foreach (ClashTest test in NavCompat.GetTests(tests))

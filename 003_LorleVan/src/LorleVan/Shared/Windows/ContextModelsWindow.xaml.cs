@@ -367,7 +367,7 @@ namespace LorleVan.Shared.Windows
                     StatusText.Text = "Exporting and publishing reviewed models…";
                     await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Background);
                     var result = await service.PublishAsync(document, reviewed, destination,
-                        cancellation.Token, ValidateDocument, advanceProductScope: true);
+                        cancellation.Token, ValidateDocument, operationGateAlreadyHeld: true);
                     FinishUploadProgress();
                     StatusText.Text = "Upload successful — " + result.AssetIds.Count +
                         " model(s) available in Models" + (destination == null ? ". " : " and attached to the selected clashset. ") +
