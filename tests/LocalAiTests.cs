@@ -248,13 +248,13 @@ namespace LorleVan.Tests
                 };
         }
 
-        /// <summary>A client whose every request fails the way an unreachable host does.</summary>
+        /// <summary>A client whose every request times out; HttpClient reports its own timeout as a cancellation.</summary>
         private static HttpClient Offline() => new HttpClient(new OfflineHandler());
 
         private sealed class OfflineHandler : HttpMessageHandler
         {
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-                => throw new HttpRequestException("No such host is known.");
+                => throw new TaskCanceledException();
         }
 
         private static IEnumerable<byte> Tone(double hz, double seconds) =>
