@@ -17,8 +17,11 @@ namespace IxlaZo.Shared.Models
         public string Information { get; set; }
     }
 
-    /// <summary>How a test's result count is compared with the threshold.</summary>
-    public enum ClashResultCountComparison { Any, AtLeast, None }
+    /// <summary>
+    /// How a test's result count is compared with the threshold. The list's "Any" item carries
+    /// None and the chat window asks for IsGreaterThanOrEqualTo: other names of Any and AtLeast.
+    /// </summary>
+    public enum ClashResultCountComparison { Any, AtLeast, None = Any, IsGreaterThanOrEqualTo = AtLeast }
 
     public enum ClashTestSelectionEmptyState { None, NoTests, NoFilterMatches }
 
@@ -37,7 +40,6 @@ namespace IxlaZo.Shared.Models
             switch (ResultComparison)
             {
                 case ClashResultCountComparison.AtLeast: return test.NumOfClashes >= ResultThreshold;
-                case ClashResultCountComparison.None: return test.NumOfClashes == 0;
                 default: return true;
             }
         }
