@@ -69,7 +69,7 @@ namespace LorleVan.Shared.RunPublish
         /// <summary>The server accepted (or may have accepted) a submission that has not finished.</summary>
         public bool UnresolvedSubmission { get; set; }
 
-        public IEnumerable<Guid> EffectiveTestIds => TestIds.Concat(RequiredTestIds ?? new List<Guid>()).Except(ExcludedTestIds ?? new List<Guid>()).Distinct();
+        public IEnumerable<Guid> EffectiveTestIds => TestIds.Concat(RequiredTestIds ?? new List<Guid>()).Except(ExcludedTestIds ?? new List<Guid>());
 
         /// <summary>Why the chosen tests cannot be published against the document's tests, or null.</summary>
         public string ValidateExclusions(IEnumerable<Guid> liveTestIds)
@@ -92,8 +92,8 @@ namespace LorleVan.Shared.RunPublish
         public int GroupCount { get; set; }
         public string BlockedReason { get; set; }
         public bool Repaired { get; set; }
-        /// <summary>Never run, results out of date, or definition repaired since the last run.</summary>
-        public bool NeedsRun => Repaired || LastRun == null || Status is "New" or "Old" or "Partial";
+        /// <summary>Never run, results not current ("Ok"), or definition repaired since the last run.</summary>
+        public bool NeedsRun => Repaired || LastRun == null || Status != "Ok";
     }
 
     public sealed class RunPublishStepResult

@@ -9,7 +9,7 @@ namespace LorleVan.Shared.Services
     public enum PreparedContextMode { Unchanged, Selected, RemoveAll }
 
     /// <summary>How one step of a prepared publication ended.</summary>
-    public enum PreparedPublicationStepState { Pending, Completed, Skipped, Warning, Cancelled }
+    public enum PreparedPublicationStepState { Completed, Skipped, Warning, Cancelled }
 
     public sealed class PreparedContextModelChoice
     {
