@@ -26,7 +26,10 @@ namespace IxlaZo.Shared
         public static event PropertyChangedEventHandler PropertyChanged;
 
         public static ApiClient ApiClient { get; set; }
-        public static LorleVan.Shared.Windows.LoginView LoginView { get; set; }
+        public static LorleVan.Shared.Windows.LoginView LoginView { get => WindowSlots.LoginView; set => WindowSlots.LoginView = value; }
+        // The window-typed slots live in a nested class, so loading Global (the API client does at sign-in)
+        // needs no WPF assembly where there is none, as under Mono in the tests.
+        private static class WindowSlots { public static LorleVan.Shared.Windows.LoginView LoginView; public static Action<System.Windows.Window> OpenModelManagerWindow; }
         public static string UserId { get; set; } = string.Empty;
         public static string UserFullName { get; set; } = string.Empty;
         public static double UserClashDataLimit { get; set; }
@@ -54,7 +57,7 @@ namespace IxlaZo.Shared
         public static Func<Task> SyncModificationsAsync { get; set; }
         public static Func<LorleVan.Shared.Models.TitleAuditEntry, Task> AppendTitleAuditAsync { get; set; }
         public static Func<ClashTitleRequest> GetSampleClashRequest { get; set; }
-        public static Action<System.Windows.Window> OpenModelManagerWindow { get; set; }
+        public static Action<System.Windows.Window> OpenModelManagerWindow { get => WindowSlots.OpenModelManagerWindow; set => WindowSlots.OpenModelManagerWindow = value; }
         public static Action OpenSearchSetWindow { get; set; }
         public static Action<RunPublishLaunchOptions> OpenRunPublish { get; set; }
         public static Func<Autodesk.Navisworks.Api.Document, IPreparedClashPublisher> PreparedClashPublisherFactory { get; set; }

@@ -104,6 +104,8 @@ namespace IxlaZo.Shared.Models
         [JsonProperty("decisionCount")] public int DecisionCount { get; set; }
         [JsonProperty("actionItemCount")] public int ActionItemCount { get; set; }
         [JsonProperty("aiSummary")] public CoordinationSessionSummary AiSummary { get; set; }
+        /// <summary>The session's activity timeline (reviews, notes, changes …).</summary>
+        [JsonProperty("activity")] public List<IxlaZo.Shared.Services.SessionActivityEntry> Activity { get; set; }
     }
 
     public class CoordinationSessionSummary
@@ -116,7 +118,7 @@ namespace IxlaZo.Shared.Models
     {
         [JsonProperty("sessionId")] public string SessionId { get; set; }
         [JsonProperty("title")] public string Title { get; set; }
-        [JsonProperty("pinned")] public bool Pinned { get; set; }
+        [JsonProperty("pinned")] public bool? Pinned { get; set; }
     }
 
     public class AIConversation
