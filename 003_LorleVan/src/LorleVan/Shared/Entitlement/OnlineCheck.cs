@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using LorleVan.Shared.Security;
 using Newtonsoft.Json;
@@ -91,6 +92,9 @@ namespace LorleVan.Shared.Entitlement
             Directory.CreateDirectory(Path.GetDirectoryName(_path));
             File.WriteAllText(_path, ProtectedSetting.Protect(entitlementToken));
         }
+
+        /// <summary>The token last saved, or null when none is stored.</summary>
+        public string LoadToken() => File.Exists(_path) ? ProtectedSetting.Unprotect(File.ReadAllText(_path)) : null;
     }
 
     /// <summary>The claims of an access token (a JWT) the client reads without verifying it.</summary>
@@ -100,6 +104,10 @@ namespace LorleVan.Shared.Entitlement
         public string Email { get; private set; }
         public string OrganizationId { get; private set; }
         public DateTimeOffset? ExpiresAt { get; private set; }
+        /// <summary>When the server issued the token ("iat").</summary>
+        public DateTimeOffset? IssuedAt { get; private set; }
+        /// <summary>The features the token covers ("features"), or null when it names none.</summary>
+        public System.Collections.Generic.List<string> Features { get; private set; }
 
         public static bool TryParse(string jwt, out JwtMetadata metadata)
         {
@@ -112,12 +120,17 @@ namespace LorleVan.Shared.Entitlement
                 payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
                 var claims = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload)));
                 var exp = (long?)claims["exp"];
+                var iat = (long?)claims["iat"];
+                var features = claims["features"];
                 metadata = new JwtMetadata
                 {
                     Subject = (string)claims["sub"],
                     Email = (string)claims["email"],
                     OrganizationId = (string)claims["organizationId"],
-                    ExpiresAt = exp.HasValue ? DateTimeOffset.FromUnixTimeSeconds(exp.Value) : (DateTimeOffset?)null
+                    ExpiresAt = exp.HasValue ? DateTimeOffset.FromUnixTimeSeconds(exp.Value) : (DateTimeOffset?)null,
+                    IssuedAt = iat.HasValue ? DateTimeOffset.FromUnixTimeSeconds(iat.Value) : (DateTimeOffset?)null,
+                    Features = features == null ? null : features.Type == JTokenType.Array
+                        ? features.Values<string>().ToList() : ((string)features).Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).ToList()
                 };
                 return true;
             }

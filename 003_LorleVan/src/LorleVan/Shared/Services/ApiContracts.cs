@@ -54,6 +54,7 @@ namespace LorleVan.Shared.Services
     {
         string Description { get; }
         int MaxParallelism { get; }
+        System.Threading.Tasks.Task<TitleResult> GetTitleAsync(ClashTitleRequest request, System.Threading.CancellationToken cancellationToken);
     }
 
     /// <summary>What the title history knows about a clash before it is renamed.</summary>

@@ -162,11 +162,11 @@ namespace LorleVan.Shared.Services
     /// </summary>
     public class TitleGenerationSession
     {
-        private readonly System.Windows.Threading.Dispatcher _dispatcher;
+        private readonly System.Threading.SynchronizationContext _uiContext;
         private int _expectedWork;
 
-        /// <summary>With a dispatcher, row changes made on other threads are marshalled to it.</summary>
-        public TitleGenerationSession(System.Windows.Threading.Dispatcher dispatcher) => _dispatcher = dispatcher;
+        /// <summary>With a UI context, row changes made on other threads are sent to it (the rows are bound to a grid).</summary>
+        public TitleGenerationSession(System.Threading.SynchronizationContext uiContext) => _uiContext = uiContext;
 
         public System.Collections.ObjectModel.ObservableCollection<TitleReviewRow> Rows { get; } =
             new System.Collections.ObjectModel.ObservableCollection<TitleReviewRow>();
@@ -322,8 +322,8 @@ namespace LorleVan.Shared.Services
 
         private void OnUi(System.Action action)
         {
-            if (_dispatcher == null || _dispatcher.CheckAccess()) action();
-            else _dispatcher.Invoke(action);
+            if (_uiContext == null || System.Threading.SynchronizationContext.Current == _uiContext) action();
+            else _uiContext.Send(_ => action(), null);
         }
     }
 }
