@@ -70,6 +70,21 @@ namespace LorleVan.Tests
         }
 
         [Fact]
+        public void ClashTestListShowsEveryTestWhenItsAnyItemIsChosen()
+        {
+            var presenter = new LorleVan.Shared.Services.ClashTestSelectionPresenter(new[]
+            {
+                new IxlaZo.Shared.Models.TestData { TestName = "Clean", Guid = "a", NumOfClashes = 0 },
+                new IxlaZo.Shared.Models.TestData { TestName = "Ducts", Guid = "b", NumOfClashes = 5 }
+            });
+            Assert.Equal(1, presenter.VisibleTestCount);
+            // The list's "Any" item carries None.
+            presenter.ResultComparison = IxlaZo.Shared.Models.ClashResultCountComparison.None;
+            Assert.Equal(2, presenter.VisibleTestCount);
+            Assert.False(presenter.IsResultThresholdEnabled);
+        }
+
+        [Fact]
         public void MeshNormalsStayPerpendicularUnderScaleAndFlipWithAMirror()
         {
             // Column-major 4x4 matrices: x scaled by 2 (with a translation), and x mirrored.
