@@ -377,7 +377,7 @@ namespace LorleVan.WebApiStandIn
         {
             var profile = Profile(r["p"]);
             var requestId = (string)r.Obj["requestId"] ?? NewId();
-            if ((string)profile["matrixGeneration"]?["requestId"] == requestId)
+            if ((string)(profile["matrixGeneration"] as JObject)?["requestId"] == requestId)
                 return Json(new JObject { ["profile"] = ProfileView(profile), ["operation"] = profile["matrixGeneration"] });
             var names = Objects(profile["sources"]).Select(SourceName).Where(n => !string.IsNullOrWhiteSpace(n)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             var rules = names.SelectMany((a, i) => names.Skip(i).Select(b => new JObject { ["classA"] = a, ["classB"] = b, ["priority"] = "Medium", ["status"] = "New" }));
@@ -475,7 +475,7 @@ namespace LorleVan.WebApiStandIn
                     diagnostics.Add(new JObject { ["code"] = "invalid_source_id", ["sourceId"] = id, ["affectedCount"] = 1, ["message"] = (source["sourceFileName"] ?? "A source") + " needs a unique source id." });
                 else
                     foreach (var (binding, field) in new[] { ("sourceLabelBinding", 0), ("disciplineBinding", 1) })
-                        if (((int?)source[binding]?["mode"] ?? 0) == 0)
+                        if (((int?)(source[binding] as JObject)?["mode"] ?? 0) == 0)
                             diagnostics.Add(new JObject { ["code"] = "binding_required", ["field"] = field, ["sourceId"] = id, ["affectedCount"] = 1, ["message"] = id + ": the " + binding + " is not set." });
             }
             return diagnostics;

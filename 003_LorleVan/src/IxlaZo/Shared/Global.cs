@@ -26,7 +26,10 @@ namespace IxlaZo.Shared
         public static event PropertyChangedEventHandler PropertyChanged;
 
         public static ApiClient ApiClient { get; set; }
-        public static LorleVan.Shared.Windows.LoginView LoginView { get; set; }
+        // The two members that name WPF types are held as object so that Global loads where WPF is
+        // absent (Mono, the tests); a field of a window type makes the whole class fail to load there.
+        private static object _loginView;
+        public static LorleVan.Shared.Windows.LoginView LoginView { get => (LorleVan.Shared.Windows.LoginView)_loginView; set => _loginView = value; }
         public static string UserId { get; set; } = string.Empty;
         public static string UserFullName { get; set; } = string.Empty;
         public static double UserClashDataLimit { get; set; }
@@ -54,7 +57,8 @@ namespace IxlaZo.Shared
         public static Func<Task> SyncModificationsAsync { get; set; }
         public static Func<LorleVan.Shared.Models.TitleAuditEntry, Task> AppendTitleAuditAsync { get; set; }
         public static Func<ClashTitleRequest> GetSampleClashRequest { get; set; }
-        public static Action<System.Windows.Window> OpenModelManagerWindow { get; set; }
+        private static object _openModelManagerWindow;
+        public static Action<System.Windows.Window> OpenModelManagerWindow { get => (Action<System.Windows.Window>)_openModelManagerWindow; set => _openModelManagerWindow = value; }
         public static Action OpenSearchSetWindow { get; set; }
         public static Action<RunPublishLaunchOptions> OpenRunPublish { get; set; }
         public static Func<Autodesk.Navisworks.Api.Document, IPreparedClashPublisher> PreparedClashPublisherFactory { get; set; }
