@@ -26,17 +26,10 @@ namespace IxlaZo.Shared
         public static event PropertyChangedEventHandler PropertyChanged;
 
         public static ApiClient ApiClient { get; set; }
-<<<<<<< HEAD
-        public static LorleVan.Shared.Windows.LoginView LoginView { get => WindowSlots.LoginView; set => WindowSlots.LoginView = value; }
-        // The window-typed slots live in a nested class, so loading Global (the API client does at sign-in)
-        // needs no WPF assembly where there is none, as under Mono in the tests.
-        private static class WindowSlots { public static LorleVan.Shared.Windows.LoginView LoginView; public static Action<System.Windows.Window> OpenModelManagerWindow; }
-=======
         // The two members that name WPF types are held as object so that Global loads where WPF is
         // absent (Mono, the tests); a field of a window type makes the whole class fail to load there.
         private static object _loginView;
         public static LorleVan.Shared.Windows.LoginView LoginView { get => (LorleVan.Shared.Windows.LoginView)_loginView; set => _loginView = value; }
->>>>>>> stub-webapi
         public static string UserId { get; set; } = string.Empty;
         public static string UserFullName { get; set; } = string.Empty;
         public static double UserClashDataLimit { get; set; }
@@ -64,12 +57,8 @@ namespace IxlaZo.Shared
         public static Func<Task> SyncModificationsAsync { get; set; }
         public static Func<LorleVan.Shared.Models.TitleAuditEntry, Task> AppendTitleAuditAsync { get; set; }
         public static Func<ClashTitleRequest> GetSampleClashRequest { get; set; }
-<<<<<<< HEAD
-        public static Action<System.Windows.Window> OpenModelManagerWindow { get => WindowSlots.OpenModelManagerWindow; set => WindowSlots.OpenModelManagerWindow = value; }
-=======
         private static object _openModelManagerWindow;
         public static Action<System.Windows.Window> OpenModelManagerWindow { get => (Action<System.Windows.Window>)_openModelManagerWindow; set => _openModelManagerWindow = value; }
->>>>>>> stub-webapi
         public static Action OpenSearchSetWindow { get; set; }
         public static Action<RunPublishLaunchOptions> OpenRunPublish { get; set; }
         public static Func<Autodesk.Navisworks.Api.Document, IPreparedClashPublisher> PreparedClashPublisherFactory { get; set; }
