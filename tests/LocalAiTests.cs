@@ -24,15 +24,6 @@ namespace LorleVan.Tests
 {
     public class LocalAiTests
     {
-        static LocalAiTests()
-        {
-            // LocalAppData and the user settings resolve through these on Mono: keep the user's own
-            // models, audit database and settings out of the tests.
-            var root = Path.Combine(Path.GetTempPath(), "lorlevan-localai-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
-        }
-
         // ---- model manager ------------------------------------------------------------------
 
         [Fact]

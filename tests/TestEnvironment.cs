@@ -1,0 +1,24 @@
+using System;
+using System.IO;
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class ModuleInitializerAttribute : Attribute { }
+}
+
+namespace LorleVan.Tests
+{
+    static class TestEnvironment
+    {
+        // LocalAppData and the user settings resolve through these on Mono: every test of the run shares
+        // one fresh folder, so the user's own models, audit database and settings stay out of the tests.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Initialize()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "lorlevan-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+        }
+    }
+}
