@@ -5,9 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using IxlaZo.Shared.Models;
-#if ENTITLEMENT_GATE_IN_BUILD
-using LorleVan.Shared.Entitlement;
-#endif
 using LorleVan.Shared.Localization;
 using LorleVan.Shared.Models;
 using LorleVan.Shared.Services;
@@ -129,45 +126,5 @@ namespace LorleVan.Tests
             }
             finally { settings.mixedIncludedStandards = saved; }
         }
-
-#if ENTITLEMENT_GATE_IN_BUILD // the gate builds on ApiClient, out of the build until TaskProgressWindow's state types exist
-        [Fact]
-        public async Task EntitlementGateAllowsOnlyWhatTheServerConfirms()
-        {
-            var baseUrl = IxlaZo.Shared.ApiEndpoints.BaseUrl;
-            var store = new EntitlementStore(System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".dat"));
-            using (var server = new System.Net.HttpListener())
-            {
-                server.Prefixes.Add(baseUrl);
-                server.Start();
-                _ = Task.Run(async () =>
-                {
-                    while (server.IsListening)
-                    {
-                        var ctx = await server.GetContextAsync();
-                        var body = new System.IO.StreamReader(ctx.Request.InputStream).ReadToEnd();
-                        // Only the subscription check answers; the session refresh is "busy".
-                        bool check = ctx.Request.Url.AbsolutePath.EndsWith("subscription/check");
-                        var reply = !check ? "" : body.Contains("AIClashTitleUpdate")
-                            ? "{\"hasValidSubscription\":true}" : "{\"hasValidSubscription\":false,\"message\":\"Upgrade to Workflow.\"}";
-                        ctx.Response.StatusCode = check ? 200 : 503;
-                        var bytes = System.Text.Encoding.UTF8.GetBytes(reply);
-                        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                        ctx.Response.Close();
-                    }
-                });
-                var gate = EntitlementGateFactory.Create(new IxlaZo.Shared.ApiClient(), store);
-                var confirmed = await gate.EvaluateAsync("AIClashTitleUpdate");
-                Assert.True(confirmed.Allowed && !confirmed.IsOffline);
-                var denied = await gate.EvaluateAsync("ListAndUpdate");
-                Assert.False(denied.Allowed);
-                Assert.Equal("Upgrade to Workflow.", EntitlementMessages.ForDecision(denied));
-                server.Stop();
-            }
-            var offline = await EntitlementGateFactory.Create(new IxlaZo.Shared.ApiClient(), store).EvaluateAsync("AIClashTitleUpdate");
-            Assert.False(offline.Allowed);
-            Assert.True(offline.IsOffline);
-        }
-#endif
     }
 }
