@@ -15,6 +15,9 @@ namespace IxlaZo.Shared.Models
             Property = property;
         }
 
+        /// <summary>An empty identifier; a level override holding one inherits that field.</summary>
+        public PropertyIdentifier() { }
+
         public string Category { get; }
         public string Property { get; }
 

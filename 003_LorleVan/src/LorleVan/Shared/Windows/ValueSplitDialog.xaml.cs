@@ -765,7 +765,7 @@ namespace LorleVan.Shared.Windows
                     overwrite = outcome == MessageBoxResult.Yes;
                 }
 
-                var result = SearchSetPresetStore.SaveMany(defs, overwrite, targetFilePath: sourcePath);
+                var result = SearchSetPresetStore.SaveMany(defs, overwrite, documentPath: sourcePath);
                 var updated = result.Overwritten > 0
                     ? LocalizationHelper.GetFormattedString("ValueSplit_UpdatedSuffix", result.Overwritten)
                     : string.Empty;
