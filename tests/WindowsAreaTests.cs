@@ -2,7 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Autodesk.Navisworks.Api;
+using Autodesk.Navisworks.Api.Clash;
+using IxlaZo.Shared;
 using IxlaZo.Shared.Models;
+using LorleVan.Shared.Services;
 using LorleVan.Shared.SearchSets;
 using LorleVan.Shared.Windows;
 using Xunit;
@@ -11,6 +17,22 @@ namespace LorleVan.Tests
 {
     public class WindowsAreaTests
     {
+        /// <summary>A saved federation of two models whose boxes overlap, made the active document.</summary>
+        internal static Document Federation()
+        {
+            var doc = new Document(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".nwf"));
+            foreach (var (file, x) in new[] { ("Arch.nwc", 0.0), ("Struct.nwc", 0.5) })
+            {
+                var root = new ModelItem(file);
+                var layer = root.Add(new ModelItem("Level 1"));
+                for (int i = 0; i < 2; i++)
+                    layer.Add(new ModelItem(file + " item " + i, "Wall", new BoundingBox3D(new Point3D(x + i * 3, 0, 0), new Point3D(x + i * 3 + 1, 1, 1))) { IsObject = true });
+                doc.Models.Add(new Model(file, root));
+            }
+            Autodesk.Navisworks.Api.Application.SetActiveDocument(doc);
+            return doc;
+        }
+
         [Fact]
         public void ProgressLifecycleKeepsFinishedJobsFinishedAndOffersTheRightButton()
         {

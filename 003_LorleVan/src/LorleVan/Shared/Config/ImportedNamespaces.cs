@@ -1,7 +1,5 @@
-// Namespaces that files import (SetupWindow.xaml.cs: Config.*; the chat's ClashSetSelectionWindow: Theming)
-// while using no type from them; declared here so those imports resolve.
+// Namespaces SetupWindow.xaml.cs imports while using no type from them; declared here so the imports resolve.
 namespace LorleVan.Shared.Config { }
 namespace LorleVan.Shared.Config.ModelProperties { }
 namespace LorleVan.Shared.Config.Project { }
 namespace LorleVan.Shared.Config.Users { }
-namespace LorleVan.Shared.Theming { }
