@@ -26,7 +26,10 @@ namespace LorleVan.Tests
                 var root = new ModelItem(file);
                 var layer = root.Add(new ModelItem("Level 1"));
                 for (int i = 0; i < 2; i++)
-                    layer.Add(new ModelItem(file + " item " + i, "Wall", new BoundingBox3D(new Point3D(x + i * 3, 0, 0), new Point3D(x + i * 3 + 1, 1, 1))) { IsObject = true });
+                    layer.Add(new ModelItem(file + " item " + i, "Wall", new BoundingBox3D(new Point3D(x + i * 3, 0, 0), new Point3D(x + i * 3 + 1, 1, 1))) { IsObject = true, InstanceGuid = Guid.NewGuid() })
+                        .SetProperty("Item", "Name", VariantData.FromDisplayString((x == 0 ? "Wall " : "Beam ") + i)).SetProperty("Item", "Source File", VariantData.FromDisplayString(file))
+                        .SetProperty("Item", "GUID", VariantData.FromDisplayString("g-" + file + i)).SetProperty("Element", "Category", VariantData.FromDisplayString(x == 0 ? "Walls" : "Framing"))
+                        .SetProperty("Item", "Layer", VariantData.FromDisplayString("Level 1")).SetProperty("Element", "Type", VariantData.FromDisplayString("Generic"));
                 doc.Models.Add(new Model(file, root));
             }
             Autodesk.Navisworks.Api.Application.SetActiveDocument(doc);
@@ -145,6 +148,56 @@ namespace LorleVan.Tests
             Assert.Null(draft.GetLevel("A.nwc", "L1"));
             Assert.True(draft.IsDirty);
             Assert.True(draft.Get("C.nwc").IsEmpty());
+        }
+    }
+}
+namespace LorleVan.Tests
+{
+    using LorleVan.Shared.RunPublish;
+
+    public class RunPublishPresenterTests
+    {
+        /// <summary>Operations that record the steps asked of them; tests needing a run have no LastRun.</summary>
+        private sealed class RecordingOperations : IRunPublishOperations
+        {
+            public readonly List<string> Calls = new List<string>();
+            public List<RunPublishTest> Tests = new List<RunPublishTest>();
+            public RunPublishTitleResult Titles = new RunPublishTitleResult { ApplicationCompleted = true, Message = "2 applied" };
+            public bool IsDocumentCurrent => true;
+            public Task<IReadOnlyList<RunPublishTest>> LoadTestsAsync(CancellationToken ct) => Task.FromResult<IReadOnlyList<RunPublishTest>>(Tests);
+            public Task<RunPublishTest> RunTestAsync(Guid id, CancellationToken ct) { Calls.Add("run " + Name(id)); return Task.FromResult(Tests.First(t => t.Id == id)); }
+            public Task<RunPublishStepResult> GroupTestAsync(Guid id, CancellationToken ct) { Calls.Add("group " + Name(id)); return Task.FromResult(new RunPublishStepResult { Success = true }); }
+            public Task<RunPublishTitleResult> UpdateTitlesAsync(IReadOnlyList<Guid> ids, CancellationToken ct) { Calls.Add("titles " + ids.Count); return Task.FromResult(Titles); }
+            public Task<RunPublishCapture> CaptureAsync(RunPublishDestination d, CancellationToken ct) { Calls.Add("capture"); return Task.FromResult(new RunPublishCapture { ResultCount = 7 }); }
+            public Task<RunPublishPublicationResult> PublishAsync(RunPublishDestination d, RunPublishCapture c, CancellationToken ct) { Calls.Add("publish " + d.Name); return Task.FromResult(new RunPublishPublicationResult { State = RunPublishState.Completed, ClashSetId = "set-1" }); }
+            private string Name(Guid id) => Tests.First(t => t.Id == id).Name;
+        }
+
+        [Fact]
+        public async Task BatchRunsOnlyStaleTestsThenPublishesAndStopsWhenTitlesDidNotApply()
+        {
+            var ops = new RecordingOperations { Tests = { new RunPublishTest { Id = Guid.NewGuid(), Name = "A", Status = "Ok", LastRun = DateTime.Now }, new RunPublishTest { Id = Guid.NewGuid(), Name = "B", Status = "New" } } };
+            var presenter = new RunPublishPresenter(new RunPublishLaunchOptions { CreateDestination = true, Name = "Tower", ExistingSetId = "old" });
+            var destination = presenter.Destination(ops.Tests.Select(t => t.Id));
+            Assert.Null(destination.ExistingSetId);   // a new destination ignores a stale set id
+            var steps = new List<string>();
+            var result = await presenter.RunAsync(ops, destination, group: false, titles: true, (key, state, detail) => steps.Add(key + ":" + state), CancellationToken.None);
+            Assert.Equal("set-1", result.ClashSetId);
+            Assert.Equal(new[] { "run B", "titles 2", "capture", "publish Tower" }, ops.Calls);
+            Assert.Equal("run:Running run:Done group:Skipped titles:Running titles:Done capture:Running capture:Done publish:Running publish:Done", string.Join(" ", steps));
+
+            // Titles left half applied stop the batch before anything is captured; the step shows why.
+            ops.Calls.Clear(); steps.Clear();
+            ops.Titles = new RunPublishTitleResult { ApplicationCompleted = false, Message = "1 failed" };
+            await Assert.ThrowsAsync<InvalidOperationException>(() => presenter.RunAsync(ops, destination, true, true, (key, state, detail) => steps.Add(key + ":" + state + ":" + detail), CancellationToken.None));
+            Assert.DoesNotContain("capture", ops.Calls);
+            Assert.Equal("titles:Failed:1 failed", steps.Last());
+            Assert.True(presenter.ReceiveLaunch(new RunPublishLaunchOptions { ExistingSetId = "set-1" }));   // not running any more
+
+            // A chosen test that is gone refuses the batch before any step runs.
+            ops.Calls.Clear();
+            await Assert.ThrowsAsync<InvalidOperationException>(() => presenter.RunAsync(ops, presenter.Destination(new[] { Guid.NewGuid() }), false, false, null, CancellationToken.None));
+            Assert.Empty(ops.Calls);
         }
     }
 }
