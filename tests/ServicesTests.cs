@@ -121,12 +121,10 @@ namespace LorleVan.Tests
                 var basic = LocalizationHelper.GetString("NamingStandard_Basic");
                 var byDiscipline = LocalizationHelper.GetString("NamingStandard_ByDiscipline");
                 settings.mixedIncludedStandards = MixedComposition.Serialize(new[] { byDiscipline, basic });
-                settings.Save();
-                settings.Reload();
                 var mixed = new NamingStandardService().GetStandardByName(LocalizationHelper.GetString("NamingStandard_Mixed")).Value;
                 Assert.Equal("[Name1] vs. [Name2] or [Name1] ([Discipline1]) clash with [Name2] ([Discipline2])", mixed.Example);
             }
-            finally { settings.mixedIncludedStandards = saved; settings.Save(); }
+            finally { settings.mixedIncludedStandards = saved; }
         }
     }
 }
