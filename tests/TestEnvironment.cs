@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 
 namespace System.Runtime.CompilerServices
 {
@@ -19,6 +21,13 @@ namespace LorleVan.Tests
             var root = Path.Combine(Path.GetTempPath(), "lorlevan-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+            // The client's API address setting points at a free local port, where the tests start the
+            // web-API stand-in, so runs side by side don't meet on one port.
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Environment.SetEnvironmentVariable("LORLEVAN_API_BASE_URL", $"http://127.0.0.1:{port}/");
         }
     }
 }
