@@ -84,7 +84,8 @@ namespace LorleVan.Shared.Windows
 
         /// <summary>
         /// Creates the setup (first time) or rescans it with the chosen sources, then connects the
-        /// given matrix or, without one, generates a matrix when the setup has none it can use.
+        /// given matrix (when it is not already the setup's) or, without one, generates a matrix
+        /// when the setup has none it can use.
         /// </summary>
         public async Task ConnectAsync(string setupName, string projectId, string matrixId, IProgress<MatrixGenerationOperation> progress, CancellationToken ct)
         {
@@ -101,7 +102,7 @@ namespace LorleVan.Shared.Windows
                 MatrixAvailable = false;
             }
             else Profile = await _api.RescanCoordinationModelProfileAsync(Profile.Id, new RescanCoordinationModelProfileRequest { ExpectedRevision = Profile.Revision, Sources = chosen }, ct);
-            if (!string.IsNullOrWhiteSpace(matrixId))
+            if (!string.IsNullOrWhiteSpace(matrixId) && matrixId != Profile.DefaultMatrixId)
                 Profile = await _api.SetCoordinationProfileMatrixAsync(Profile.Id, new SetCoordinationProfileMatrixRequest { MatrixId = matrixId, ExpectedRevision = Profile.Revision });
             else if (!MatrixAvailable)
                 Profile = await _api.GenerateCoordinationProfileMatrixAsync(Profile.Id, new GenerateCoordinationProfileMatrixRequest(), ct, progress);
