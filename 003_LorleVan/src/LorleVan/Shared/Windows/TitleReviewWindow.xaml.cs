@@ -33,8 +33,20 @@ namespace LorleVan.Shared.Windows
             _applyImmediately = applyImmediately;
             RowsGrid.ItemsSource = session.Rows;
             ApplyButton.Visibility = showApply ? Visibility.Visible : Visibility.Collapsed;
-            RowsGrid.CellEditEnding += (s, e) => Dispatcher.BeginInvoke(new Action(Refresh));
+            // Counts and buttons follow the rows as generation, edits and ticks change them.
+            foreach (var row in session.Rows) row.PropertyChanged += (s, e) => QueueRefresh();
+            session.Rows.CollectionChanged += (s, e) => { foreach (TitleReviewRow row in e.NewItems ?? new TitleReviewRow[0]) row.PropertyChanged += (r, a) => QueueRefresh(); QueueRefresh(); };
             Refresh();
+        }
+
+        private bool _refreshQueued;
+
+        /// <summary>Many row changes in a burst cost one refresh.</summary>
+        private void QueueRefresh()
+        {
+            if (_refreshQueued) return;
+            _refreshQueued = true;
+            Dispatcher.BeginInvoke(new Action(() => { _refreshQueued = false; Refresh(); }));
         }
 
         /// <summary>Generates the titles of the selected tests into the session; without a review step they are applied at once.</summary>

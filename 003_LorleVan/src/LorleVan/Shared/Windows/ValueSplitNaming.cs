@@ -92,10 +92,12 @@ namespace LorleVan.Shared.Windows
 
         private static bool Same(ValueSplitNameFormat f, string name, int count) => f.DimensionCount == count && string.Equals(f.Name?.Trim(), name?.Trim(), StringComparison.OrdinalIgnoreCase);
 
-        // A missing file is no saved formats; an unreadable one is reported, so a save never overwrites it unseen.
-        private static List<ValueSplitNameFormat> ReadAll() => File.Exists(FilePath)
-            ? JsonConvert.DeserializeObject<List<ValueSplitNameFormat>>(File.ReadAllText(FilePath)) ?? new List<ValueSplitNameFormat>()
-            : new List<ValueSplitNameFormat>();
+        // A missing or unreadable file reads as no saved formats, as the naming-format store does.
+        private static List<ValueSplitNameFormat> ReadAll()
+        {
+            try { return File.Exists(FilePath) ? JsonConvert.DeserializeObject<List<ValueSplitNameFormat>>(File.ReadAllText(FilePath)) ?? new List<ValueSplitNameFormat>() : new List<ValueSplitNameFormat>(); }
+            catch (Exception) { return new List<ValueSplitNameFormat>(); }
+        }
 
         private static void Write(List<ValueSplitNameFormat> all)
         {
