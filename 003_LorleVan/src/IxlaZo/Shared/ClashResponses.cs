@@ -12,6 +12,8 @@ namespace IxlaZo.Shared
         [JsonProperty("clashGuid")] public string ClashGuid { get; set; }
         [JsonProperty("recommendedStatus")] public ClashStatusOption RecommendedStatus { get; set; }
         [JsonProperty("recommendedPriority")] public ClashPriorityOption RecommendedPriority { get; set; }
+        [JsonProperty("recommendedPriorityColor")] public string RecommendedPriorityColor { get; set; }
+        [JsonProperty("recommendedStatusColor")] public string RecommendedStatusColor { get; set; }
         [JsonProperty("recommendedContact")] public Contact RecommendedContact { get; set; }
         [JsonProperty("tags")] public List<string> Tags { get; set; }
         [JsonProperty("matchedClashRuleId")] public string MatchedClashRuleId { get; set; }

@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Autodesk.Navisworks.Api;
+using Autodesk.Navisworks.Api.Clash;
+using IxlaZo.Chat.Services;
+using IxlaZo.Shared;
+using IxlaZo.Shared.Models;
+using LorleVan.Shared.Helpers;
+using LorleVan.Shared.RunPublish;
+using Xunit;
+
+namespace LorleVan.Tests
+{
+    /// <summary>"Publish Clashes", "Update Clashes" and Run and Publish's publisher, on a stand-in document and the web API stand-in.</summary>
+    [Collection("WebApi")]
+    public class ClashSetServiceTests
+    {
+        private readonly DocumentClashTests _tests;
+        private readonly Document _doc = new Document();
+        private readonly List<string> _testIds;
+
+        public ClashSetServiceTests()
+        {
+            var root = new ModelItem("Building.nwc");
+            var duct = root.Add(new ModelItem("Duct", "Duct") { IsObject = true });
+            var beam = root.Add(new ModelItem("Beam", "Beam") { IsObject = true });
+            var wall = root.Add(new ModelItem("Wall", "Wall") { IsObject = true });
+            _doc.Models.Add(new Model("Building.nwc", root));
+            Application.SetActiveDocument(_doc);
+            _tests = _doc.GetClash().TestsData;
+            var mep = Test("MEP vs STR");
+            _tests.TestsAddCopy(mep, new ClashResult("Clash1", duct, beam, new Point3D(1, 2, 3), -0.05));
+            _tests.TestsAddCopy(mep, new ClashResultGroup { DisplayName = "Level 2" });
+            _tests.TestsAddCopy((ClashResultGroup)mep.Children.Last(), new ClashResult("Clash2", duct, wall, new Point3D(4, 2, 3), -0.02));
+            var arc = Test("ARC vs STR");
+            _tests.TestsAddCopy(arc, new ClashResult("Clash1", wall, beam, new Point3D(0, 0, 3), -0.1));
+            _testIds = new List<string> { mep.Guid.ToString(), arc.Guid.ToString() };
+        }
+
+        private ClashTest Test(string name)
+        {
+            _tests.AddClashTest(new ClashTest { DisplayName = name });
+            return (ClashTest)_tests.GetTests().Last();
+        }
+
+        private async Task<PreparedPublicationOutcome> PublishAsync(PreparedPublicationRequest request, Action<PreparedPublicationSubmission> submitted = null)
+        {
+            var publisher = new ClashSetService().ForDocument(_doc);
+            var payload = await publisher.CaptureAsync(request, CancellationToken.None, null);
+            Assert.Equal(3, payload.ClashCount);
+            return await publisher.PublishAsync(request, payload, CancellationToken.None, null, submitted);
+        }
+
+        [Fact]
+        public async Task TwoTestsArePublishedAsANewClashSetThenAChangedClashIsUpdatedInIt()
+        {
+            Global.ClearSession();
+            Assert.True((await Global.LoginInteractivelyAsync(WebApiFixture.Email, WebApiFixture.Password, "")).Success);
+
+            PreparedPublicationSubmission submission = null;
+            var created = await PublishAsync(new PreparedPublicationRequest { Name = "Level 2 coordination", TestIds = _testIds, RequestKey = Guid.NewGuid() }, s => submission = s);
+            // Run and Publish reads the state by name.
+            Assert.Equal(RunPublishState.Completed, (RunPublishState)Enum.Parse(typeof(RunPublishState), created.State));
+            Assert.True(submission.Accepted);
+            var set = (await Global.ApiClient.GetAllClashSetsAsync()).ClashSetSummaries.Single(s => s.Id == submission.ClashSetId);
+            Assert.Equal(3, set.ClashCount);
+            Assert.Equal(_testIds.OrderBy(id => id), set.ClashTestGuids.OrderBy(id => id));
+
+            var clash = (ClashResult)((ClashResultGroup)((ClashTest)_tests.GetTests().First()).Children.Last()).Children.Single();
+            _tests.TestsEditDisplayName(clash, "Duct through wall");
+            var updated = await PublishAsync(new PreparedPublicationRequest { ExistingSetId = set.Id, Name = set.Name, TestIds = _testIds, OverwriteWebGroups = true, RequestKey = Guid.NewGuid() });
+            Assert.Equal("Completed", updated.State);
+            var csv = Encoding.UTF8.GetString((await Global.ApiClient.ExportClashesAsync(set.Id, new ClashExportRequestDto { Format = "csv" })).Bytes);
+            // The clash is changed in place (matched by its guid), not added again.
+            Assert.Contains("Duct through wall", csv);
+            Assert.Equal(4, csv.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Length);
+        }
+
+        [Fact]
+        public async Task ARefusedPublicationIsRejectedAndNeverReportedAsSubmitted()
+        {
+            Global.ClearSession();
+            Assert.True((await Global.LoginInteractivelyAsync(WebApiFixture.Email, WebApiFixture.Password, "")).Success);
+            bool submitted = false;
+            var outcome = await PublishAsync(new PreparedPublicationRequest { Name = " ", TestIds = _testIds, RequestKey = Guid.NewGuid() }, s => submitted = true);
+            Assert.Equal(RunPublishState.Rejected, (RunPublishState)Enum.Parse(typeof(RunPublishState), outcome.State));
+            Assert.False(outcome.Completed);
+            Assert.False(submitted);
+            Assert.Equal("The clash set needs a name.", outcome.Error);
+        }
+    }
+}
