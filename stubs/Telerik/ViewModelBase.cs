@@ -1,7 +1,5 @@
-// Stand-in for Telerik's MVVM helpers (ViewModelBase, RelayCommand) that the chat view model uses.
-using System;
+// Stand-in for Telerik's MVVM view-model base (ViewModelBase) that the chat view model derives from.
 using System.ComponentModel;
-using System.Windows.Input;
 
 namespace Telerik.Windows.Controls
 {
@@ -15,31 +13,5 @@ namespace Telerik.Windows.Controls
         }
 
         protected void RaisePropertyChanged(string propertyName) => OnPropertyChanged(propertyName);
-    }
-
-    public class RelayCommand : ICommand
-    {
-        private readonly Action _execute;
-
-        public RelayCommand(Action execute) => _execute = execute;
-
-        public event EventHandler CanExecuteChanged { add { } remove { } }
-
-        public bool CanExecute(object parameter) => true;
-
-        public void Execute(object parameter) => _execute();
-    }
-
-    public class RelayCommand<T> : ICommand
-    {
-        private readonly Action<T> _execute;
-
-        public RelayCommand(Action<T> execute) => _execute = execute;
-
-        public event EventHandler CanExecuteChanged { add { } remove { } }
-
-        public bool CanExecute(object parameter) => true;
-
-        public void Execute(object parameter) => _execute(parameter is T t ? t : default);
     }
 }

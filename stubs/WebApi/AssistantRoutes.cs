@@ -27,7 +27,7 @@ namespace LorleVan.WebApiStandIn
             // The assistant is a paid feature; the client's own check lets a failed check through, so it is enforced here.
             if (!_paid.Contains("AIClashAssistant")) throw Refuse(403, "Your subscription does not include the AI clash assistant.", "subscription_required");
             if (!_conversations.TryGetValue(sessionId, out var conversation))
-                _conversations[sessionId] = conversation = new JObject { ["sessionId"] = sessionId, ["title"] = null, ["pinned"] = false, ["clashSetId"] = null, ["messages"] = new JArray() };
+                _conversations[sessionId] = conversation = new JObject { ["sessionId"] = sessionId, ["createdTime"] = Now(), ["title"] = null, ["pinned"] = false, ["clashSetId"] = null, ["messages"] = new JArray() };
             conversation["updatedAt"] = Now();
             if ((bool?)body["clearPinnedClashSet"] == true) conversation["clashSetId"] = null;
             if ((string)body["pinnedClashSetId"] is string pinned) conversation["clashSetId"] = Set(pinned).Info["id"];
@@ -70,6 +70,12 @@ namespace LorleVan.WebApiStandIn
             }
             else if (lower.Contains("refresh"))
                 Tool("refresh_clash_cards", new JObject(), "Refreshing the clash cards.");
+            // The client's model tools: one reads the selection or the view, one shows clashes of the scoped set in the model.
+            else if (lower.Contains("selection") || lower.Contains("current view"))
+                Tool(lower.Contains("selection") ? "get_selection" : "get_viewpoint_image", new JObject(), "Looking at your model.");
+            else if (set != null && numbers.Count > 0 && lower.Contains("in the model"))
+                Tool("show_clashes", new JObject { ["clashGuids"] = new JArray(set.Clashes.Where(c => numbers.Contains((int)c["clashNumber"])).Select(c => (string)c["clashGuid"])) },
+                    "Showing " + string.Join(", ", numbers.Select(n => "#" + n)) + " in the model.");
             else if (set == null)
             {
                 var sets = _sets.Values.Where(s => (string)s.Info["createdById"] == UserId).OrderBy(s => (string)s.Info["name"]).ToList();

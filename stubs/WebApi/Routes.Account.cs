@@ -187,7 +187,7 @@ namespace LorleVan.WebApiStandIn
             var body = r.Obj;
             var id = (string)body["sessionId"] ?? NewId();
             if (!_conversations.TryGetValue(id, out var conversation))
-                _conversations[id] = conversation = new JObject { ["sessionId"] = id, ["title"] = null, ["pinned"] = false, ["clashSetId"] = body["clashSetId"], ["messages"] = new JArray() };
+                _conversations[id] = conversation = new JObject { ["sessionId"] = id, ["createdTime"] = Now(), ["title"] = null, ["pinned"] = false, ["clashSetId"] = body["clashSetId"], ["messages"] = new JArray() };
             foreach (var message in Objects(body["messages"])) ((JArray)conversation["messages"]).Add(message);
             // Untitled conversations are named after their first user message.
             var first = Objects(conversation["messages"]).Select(m => (string)m["content"]).FirstOrDefault(t => !string.IsNullOrWhiteSpace(t));

@@ -119,6 +119,7 @@ namespace IxlaZo.Shared.Models
         [JsonProperty("sessionId")] public string SessionId { get; set; }
         [JsonProperty("title")] public string Title { get; set; }
         [JsonProperty("pinned")] public bool? Pinned { get; set; }
+        [JsonProperty("createdTime")] public DateTime CreatedTime { get; set; }
     }
 
     public class AIConversation
