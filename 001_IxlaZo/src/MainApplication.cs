@@ -26,6 +26,8 @@ using LorleVan.LocalAi.Models;
 using LorleVan.LocalAi.Providers;
 using LorleVan.LocalAi.Sidecar;
 using LorleVan.LocalAi.Storage;
+// The reset command clears the shared library's settings, which hold everything the plug-in keeps.
+using Properties = LorleVan.Shared.Properties;
 
 namespace IxlaZo
 {
