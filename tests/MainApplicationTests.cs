@@ -95,5 +95,29 @@ namespace LorleVan.Tests
                 Assert.Null(uri);
             }
         }
+
+        [Fact]
+        public void EveryRibbonCommandIsInTheRibbonLayoutAndNamedInTheStringsFile()
+        {
+            var plugin = typeof(IxlaZo.MainApplication);
+            var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "en-US");
+            var layoutIds = XDocument.Load(Path.Combine(folder, plugin.GetCustomAttribute<RibbonLayoutAttribute>().File))
+                .Descendants().Select(e => (string)e.Attribute("Id")).ToList();
+            Assert.Contains(plugin.GetCustomAttribute<RibbonTabAttribute>().Id, layoutIds);
+            var strings = File.ReadAllLines(Path.Combine(folder, plugin.GetCustomAttribute<StringsAttribute>().File))
+                .Select(l => l.Split(new[] { '=' }, 2)).Where(p => p.Length == 2).ToDictionary(p => p[0], p => p[1]);
+            var commands = plugin.GetCustomAttributes<CommandAttribute>().ToList();
+            Assert.Equal(24, commands.Count);
+            foreach (var command in commands)
+            {
+                Assert.Contains(command.Id, layoutIds);
+                // A command the attribute leaves unnamed takes its name and tooltip from the strings file.
+                if (command.DisplayName == null)
+                {
+                    Assert.True(strings.ContainsKey(command.Id + ".DisplayName") && strings.ContainsKey(command.Id + ".ToolTip"), command.Id);
+                }
+                Assert.True(File.Exists(Path.Combine(folder, strings[command.Id + ".LargeIcon"].Replace('\\', '/'))), command.Id);
+            }
+        }
     }
 }
