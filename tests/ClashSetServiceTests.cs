@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -11,6 +12,8 @@ using IxlaZo.Shared;
 using IxlaZo.Shared.Models;
 using LorleVan.Shared.Helpers;
 using LorleVan.Shared.RunPublish;
+using LorleVan.Shared.Services;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace LorleVan.Tests
@@ -78,6 +81,29 @@ namespace LorleVan.Tests
             // The clash is changed in place (matched by its guid), not added again.
             Assert.Contains("Duct through wall", csv);
             Assert.Equal(4, csv.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Length);
+        }
+
+        /// <summary>
+        /// "Sync Clashes" as far as it runs below its window: a group made on the web is applied to
+        /// the native test and reported back. (The server's status, priority and contact are written
+        /// into each result by ClashSyncWorkspaceView itself, which this machine can't run.)
+        /// </summary>
+        [Fact]
+        public async Task AGroupMadeOnTheWebIsSyncedIntoTheNativeTestAndNoLongerPending()
+        {
+            Global.ClearSession();
+            Assert.True((await Global.LoginInteractivelyAsync(WebApiFixture.Email, WebApiFixture.Password, "")).Success);
+            PreparedPublicationSubmission submission = null;
+            await PublishAsync(new PreparedPublicationRequest { Name = "Web groups", TestIds = _testIds, RequestKey = Guid.NewGuid() }, s => submission = s);
+            var clash = ((ClashTest)_tests.GetTests().Last()).Children.OfType<ClashResult>().Single();
+            var group = JsonConvert.SerializeObject(new { name = "Wall at beam", memberClashGuids = new[] { clash.Guid.ToString() } });
+            Assert.True((await Global.ApiClient.PostAsync($"clash-sets/{submission.ClashSetId}/groups", new StringContent(group, Encoding.UTF8, "application/json"))).IsSuccessStatusCode);
+
+            await GroupSyncCoordinator.SyncGroupsToModelAsync(_doc, submission.ClashSetId, CancellationToken.None);
+            var native = ((ClashTest)_tests.GetTests().Last()).Children.OfType<ClashResultGroup>().Single();
+            Assert.Equal("Wall at beam", native.DisplayName);
+            Assert.Equal(clash.Guid, native.Children.OfType<ClashResult>().Single().Guid);
+            Assert.Empty(await Global.ApiClient.GetPendingGroupSyncAsync(submission.ClashSetId, CancellationToken.None));
         }
 
         [Fact]

@@ -29,19 +29,69 @@ namespace LorleVan.Tests
             return Global.ApiClient;
         }
 
+        /// <summary>
+        /// Runs the job with both models' element properties mapped and their sources confirmed (the
+        /// model's name as its discipline), putting the saved property mappings back afterwards.
+        /// </summary>
+        private static async Task WithMappedSourcesAsync(Document doc, Func<Task> job)
+        {
+            var savedMappings = LorleVan.Shared.Properties.Settings.Default.PropertyMappingConfig;
+            try
+            {
+                foreach (var file in new[] { "Arch.nwc", "Struct.nwc" })
+                    PropertyMappingManager.SaveConfig(new PropertyMappingConfig
+                    {
+                        ModelFileName = file, NameIdentifier = new PropertyIdentifier("Item", "Name"), ElementIdIdentifier = new PropertyIdentifier("Item", "GUID"),
+                        CategoryIdentifier = new PropertyIdentifier("Element", "Category"), LayerLevelIdentifier = new PropertyIdentifier("Item", "Layer"), TypeIdentifier = new PropertyIdentifier("Element", "Type")
+                    });
+                await NavisworksAssignmentContext.RefreshAsync(NavisworksAssignmentContext.LocalProjectId);
+                var mapping = NavisworksAssignmentContext.CurrentDraft;
+                mapping.Sources = CoordinationModelScanner.EnumerateSources(doc).Select(x => new ModelSourceAssignment
+                {
+                    SourceId = x.Descriptor.SourceId, SourceFileName = x.Descriptor.DisplayName,
+                    SourceLabelBinding = new ModelLabelBinding { Mode = ModelLabelBindingMode.TypedValue, Value = x.Descriptor.DisplayName },
+                    DisciplineBinding = new ModelLabelBinding { Mode = ModelLabelBindingMode.TypedValue, Value = Path.GetFileNameWithoutExtension(x.Descriptor.DisplayName) }
+                }).ToList();
+                var saved = await NavisworksAssignmentContext.SaveAsync(mapping);
+                Assert.Equal(ModelSourceMappingOperationState.Ready, saved.State);
+                await job();
+            }
+            finally { LorleVan.Shared.Properties.Settings.Default.PropertyMappingConfig = savedMappings; LorleVan.Shared.Properties.Settings.Default.Save(); }
+        }
+
         [Fact]
         public async Task CoordinationSetupConnectsTheFederationOnceAndRescansItAfterwards()
         {
             var api = await SignInAsync();
             var doc = WindowsAreaTests.Federation();
+            await WithMappedSourcesAsync(doc, () => ConnectCoordinationSetupAsync(api, doc));
+        }
+
+        private static async Task ConnectCoordinationSetupAsync(ApiClient api, Document doc)
+        {
             var store = new CoordinationProfileBindingStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json"));
             var setup = new CoordinationSetupPresenter(doc, api, store);
             setup.Load();
             Assert.Equal(2, setup.SourceCount);
             Assert.Equal("04  CREATE", setup.Presentation.FinalRailLabel);
             await setup.ConnectAsync("Tower", null, null, null, CancellationToken.None);
+            Assert.Equal("Framing/Struct Walls/Arch", string.Join(" ", setup.Inventory.Select(e => e.ClassName + "/" + e.Discipline)));
             var matrixId = setup.Profile.DefaultMatrixId;
-            Assert.NotNull(await api.GetMatrixByIdAsync(matrixId));
+            Assert.Equal(3, (await api.GetMatrixByIdAsync(matrixId)).Rules.Count);   // generated over the scanned classes
+
+            // The package holds a class-conditioned search set per class, scoped to its source, and a
+            // test per rule; each search finds exactly its class's elements. (Installing goes through
+            // the executor, whose UI-thread check needs WPF, so the plan is made by its planner here.)
+            var package = await setup.LoadPackageAsync(CancellationToken.None);
+            Assert.Equal("Framing vs Framing, Framing vs Walls, Walls vs Walls", string.Join(", ", package.ClashTests.Select(t => t.Name).OrderBy(n => n)));
+            foreach (var set in package.SearchSets)
+            {
+                var found = SearchSetBuilder.BuildSearch(CoordinationMaterializationMapper.ToSearchSet(set), doc).FindAll(doc, false);
+                Assert.Equal(2, found.Count);
+                Assert.All(found, item => Assert.Equal(set.Name, item.PropertyCategories.FindPropertyByDisplayName("Element", "Category").Value.ToDisplayString()));
+            }
+            var plan = CoordinationReconciliationPlanner.Plan(CoordinationSearchScopes.Expand(package), null, null);
+            Assert.Equal(5, plan.Count(CoordinationReconcileAction.Create));
 
             // Opened again, the federation is found connected: the same setup is rescanned and keeps its matrix.
             var again = new CoordinationSetupPresenter(doc, api, store);
@@ -95,32 +145,14 @@ namespace LorleVan.Tests
         public async Task TitleReviewGeneratesAppliesTheAcceptedTitlesAndRestoresThem()
         {
             var api = await SignInAsync();
-            var savedMappings = LorleVan.Shared.Properties.Settings.Default.PropertyMappingConfig;
-            try { await ReviewTitlesAsync(api); }
-            finally { LorleVan.Shared.Properties.Settings.Default.PropertyMappingConfig = savedMappings; LorleVan.Shared.Properties.Settings.Default.Save(); }
+            var (doc, manager, created) = FederationWithTest();
+            await WithMappedSourcesAsync(doc, () => ReviewTitlesAsync(api, doc, manager, created));
         }
 
-        private static async Task ReviewTitlesAsync(ApiClient api)
+        private static async Task ReviewTitlesAsync(ApiClient api, Document doc, ClashTestManagerPresenter manager, ClashTestDefinitionSnapshot created)
         {
-            var (doc, manager, created) = FederationWithTest();
             var queue = manager.StartRun(new[] { created.Id });
             while (manager.RunNext(doc, queue)) { }
-            foreach (var file in new[] { "Arch.nwc", "Struct.nwc" })
-                PropertyMappingManager.SaveConfig(new PropertyMappingConfig
-                {
-                    ModelFileName = file, NameIdentifier = new PropertyIdentifier("Item", "Name"), ElementIdIdentifier = new PropertyIdentifier("Item", "GUID"),
-                    CategoryIdentifier = new PropertyIdentifier("Element", "Category"), LayerLevelIdentifier = new PropertyIdentifier("Item", "Layer"), TypeIdentifier = new PropertyIdentifier("Element", "Type")
-                });
-            await NavisworksAssignmentContext.RefreshAsync(NavisworksAssignmentContext.LocalProjectId);
-            var mapping = NavisworksAssignmentContext.CurrentDraft;
-            mapping.Sources = CoordinationModelScanner.EnumerateSources(doc).Select(x => new ModelSourceAssignment
-            {
-                SourceId = x.Descriptor.SourceId, SourceFileName = x.Descriptor.DisplayName,
-                SourceLabelBinding = new ModelLabelBinding { Mode = ModelLabelBindingMode.TypedValue, Value = x.Descriptor.DisplayName },
-                DisciplineBinding = new ModelLabelBinding { Mode = ModelLabelBindingMode.TypedValue, Value = "Coordination" }
-            }).ToList();
-            var saved = await NavisworksAssignmentContext.SaveAsync(mapping);
-            Assert.Equal(ModelSourceMappingOperationState.Ready, saved.State);
 
             var naming = new NamingStandardService();
             var standard = naming.GetNamingStandards().First();

@@ -1,6 +1,7 @@
 // Stand-in for the product's web API: clash matrices and rules, priority and status options, a clash
 // set's matrix assignment and its analysis (the matrix's rules applied to the clashes' element
-// sources), coordination profiles (matrix generation and the clash tests built from it), model-source
+// sources), coordination profiles (their class inventory, matrix generation, and the search sets and
+// clash tests built from both), model-source
 // mappings, context manifests and tiles, and the context-model library.
 using System;
 using System.Collections.Generic;
@@ -93,6 +94,8 @@ namespace LorleVan.WebApiStandIn
             {
                 var profile = Revise(r);
                 profile["sources"] = r.Obj["sources"] ?? new JArray();
+                profile["extractionMapping"] = r.Obj["extractionMapping"];
+                profile["classInventory"] = r.Obj["classInventory"] ?? new JArray();
                 return Json(ProfileView(profile));
             });
             Map("PUT", "coordination-model-profiles/{p}/matrix", r =>
@@ -356,6 +359,7 @@ namespace LorleVan.WebApiStandIn
             var profile = new JObject
             {
                 ["id"] = NewId(), ["name"] = body["name"], ["projectId"] = body["projectId"], ["federationIdentity"] = body["federationIdentity"], ["sources"] = body["sources"],
+                ["extractionMapping"] = body["extractionMapping"], ["classInventory"] = body["classInventory"] ?? new JArray(),
                 ["revision"] = 1, ["defaultMatrixId"] = null, ["matrixGeneration"] = null, ["installations"] = new JArray()
             };
             _profiles[(string)profile["id"]] = profile;
@@ -370,18 +374,20 @@ namespace LorleVan.WebApiStandIn
             return profile;
         }
 
-        private static string SourceName(JToken source) => (string)source["displayName"] ?? (string)source["sourceId"];
+        /// <summary>The scanned classes the user kept selected.</summary>
+        private static List<JObject> Classes(JObject profile) => Objects(profile["classInventory"]).Where(e => (bool?)e["selected"] != false && !string.IsNullOrWhiteSpace((string)e["className"])).ToList();
 
-        /// <summary>A matrix over the profile's model sources: one rule for every pair of sources (each with itself too).</summary>
+        /// <summary>A matrix over the profile's scanned classes: one rule for every pair of classes (each with itself too).</summary>
         private Reply GenerateMatrix(Req r)
         {
             var profile = Profile(r["p"]);
             var requestId = (string)r.Obj["requestId"] ?? NewId();
             if ((string)(profile["matrixGeneration"] as JObject)?["requestId"] == requestId)
                 return Json(new JObject { ["profile"] = ProfileView(profile), ["operation"] = profile["matrixGeneration"] });
-            var names = Objects(profile["sources"]).Select(SourceName).Where(n => !string.IsNullOrWhiteSpace(n)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var names = Classes(profile).Select(e => (string)e["className"]).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            if (names.Count == 0) throw Refuse(409, "Scan the model sources' classes before generating a matrix.");
             var rules = names.SelectMany((a, i) => names.Skip(i).Select(b => new JObject { ["classA"] = a, ["classB"] = b, ["priority"] = "Medium", ["status"] = "New" }));
-            var matrix = SaveMatrix(new JObject { ["name"] = profile["name"] + " matrix", ["description"] = "Generated from " + names.Count + " model sources.", ["rules"] = new JArray(rules) });
+            var matrix = SaveMatrix(new JObject { ["name"] = profile["name"] + " matrix", ["description"] = "Generated from " + names.Count + " classes.", ["rules"] = new JArray(rules) });
             profile["defaultMatrixId"] = matrix["id"];
             profile["revision"] = (long)profile["revision"] + 1;
             profile["matrixGeneration"] = new JObject { ["operationId"] = NewId(), ["requestId"] = requestId, ["status"] = 2 /* Completed */, ["message"] = null, ["progress"] = 1.0 };
@@ -390,27 +396,46 @@ namespace LorleVan.WebApiStandIn
 
         private const int PageSize = 100;
 
-        /// <summary>The search sets (one per model source) and clash tests (one per rule of the profile's matrix) to install.</summary>
+        /// <summary>
+        /// The search sets (one per scanned class: a group per source, level and raw value holding the
+        /// class condition, and the discipline condition where the source reads its discipline from a
+        /// property) and clash tests (one per rule of the profile's matrix whose classes were scanned).
+        /// </summary>
         private JObject Materialize(JObject profile, bool manifest, out List<JArray> pages)
         {
             var matrix = Matrix((string)profile["defaultMatrixId"]) ?? throw Refuse(409, "Generate or choose a matrix for this coordination setup first.");
-            var sources = Objects(profile["sources"]).ToList();
-            string KeyOf(string name) => sources.Where(s => Same(SourceName(s), name)).Select(s => "source-" + s["sourceId"]).FirstOrDefault();
-            var searchSets = new JArray(sources.Select(s => new JObject
+            var mapping = profile["extractionMapping"] as JObject;
+            var classes = Classes(profile).GroupBy(e => (string)e["className"], StringComparer.OrdinalIgnoreCase).ToList();
+            if (mapping == null || classes.Count == 0) throw Refuse(409, "Scan the model sources' classes before installing this coordination setup.");
+            string KeyOf(string name) => classes.Any(c => Same(c.Key, name)) ? "class-" + Sha256Hex(System.Text.Encoding.UTF8.GetBytes(name.ToLowerInvariant())).Substring(0, 16) : null;
+            JObject Group(JObject variant)
             {
-                ["key"] = "source-" + s["sourceId"], ["name"] = SourceName(s), ["folder"] = profile["name"],
-                ["groups"] = new JArray(new JObject { ["wholeSource"] = true, ["sourceId"] = s["sourceId"], ["conditions"] = new JArray() })
+                var sourceId = (string)variant["sourceId"];
+                var classProperty = Objects(mapping["perSource"]).FirstOrDefault(p => (string)p["sourceId"] == sourceId)?["classProperty"] ?? throw Refuse(400, "The mapping names no class property for source " + sourceId + ".");
+                var assignment = Objects(mapping["sourceAssignments"]?["sources"]).FirstOrDefault(a => (string)a["sourceId"] == sourceId);
+                var level = Objects(assignment?["levelOverrides"]).FirstOrDefault(l => Same((string)l["levelIdentity"], (string)variant["levelIdentity"]));
+                var discipline = (level?["disciplineBinding"] as JObject) ?? assignment?["disciplineBinding"] as JObject;
+                var conditions = new JArray(new JObject { ["property"] = classProperty, ["value"] = variant["rawClass"] });
+                if ((int?)discipline?["mode"] == 3 /* ModelProperty */) conditions.Add(new JObject { ["property"] = discipline["property"], ["value"] = variant["rawDiscipline"] });
+                return new JObject { ["sourceId"] = sourceId, ["levelIdentity"] = variant["levelIdentity"], ["conditions"] = conditions };
+            }
+            var searchSets = new JArray(classes.Select(c => new JObject
+            {
+                ["key"] = KeyOf(c.Key), ["name"] = c.Key, ["folder"] = profile["name"],
+                ["groups"] = new JArray(c.SelectMany(e => Objects(e["variants"])).Select(Group))
             }));
             var tests = new JArray();
             var skipped = new JArray();
             var absent = new JArray();
+            var named = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var rule in Rules(matrix))
             {
                 string a = (string)rule["classA"], b = (string)rule["classB"];
+                named.Add(a); named.Add(b);
                 var missing = new[] { a, b }.Where(n => KeyOf(n) == null).Distinct().ToList();
                 if (missing.Count > 0)
                 {
-                    skipped.Add(new JObject { ["ruleId"] = rule["id"], ["reason"] = "No model source is named " + string.Join(" or ", missing) + "." });
+                    skipped.Add(new JObject { ["ruleId"] = rule["id"], ["reason"] = "The model has no class " + string.Join(" or ", missing) + "." });
                     foreach (var n in missing) absent.Add(new JObject { ["className"] = n, ["matchDiscipline"] = null });
                     continue;
                 }
@@ -421,12 +446,13 @@ namespace LorleVan.WebApiStandIn
                     ["selfIntersect"] = Same(a, b), ["detectionType"] = 0, ["toleranceMeters"] = 0.0
                 });
             }
+            var unused = new JArray(classes.Where(c => !named.Contains(c.Key)).SelectMany(c => c).Select(e => new JObject { ["className"] = e["className"], ["matchDiscipline"] = e["matchDiscipline"] }));
             var result = new JObject
             {
                 ["profileId"] = profile["id"], ["profileRevision"] = profile["revision"], ["matrixId"] = matrix["id"], ["matrixUpdatedAt"] = matrix["updatedAt"],
                 ["definitionHash"] = Sha256Hex(System.Text.Encoding.UTF8.GetBytes(new JArray(searchSets, tests).ToString(Formatting.None))),
                 ["searchSets"] = searchSets, ["warnings"] = new JArray(), ["skippedRules"] = skipped,
-                ["matrixEndpointsAbsentFromModel"] = absent, ["modelEndpointsAbsentFromMatrix"] = new JArray()
+                ["matrixEndpointsAbsentFromModel"] = absent, ["modelEndpointsAbsentFromMatrix"] = unused
             };
             pages = Enumerable.Range(0, (tests.Count + PageSize - 1) / PageSize).Select(i => new JArray(tests.Skip(i * PageSize).Take(PageSize))).ToList();
             if (!manifest) { result["clashTests"] = tests; return result; }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using LorleVan.Shared.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -21,12 +22,18 @@ namespace LorleVan.Shared.Models
         [JsonProperty("projectId")] public string ProjectId { get; set; }
         [JsonProperty("federationIdentity")] public string FederationIdentity { get; set; }
         [JsonProperty("sources")] public List<CoordinationModelSourceDescriptor> Sources { get; set; } = new List<CoordinationModelSourceDescriptor>();
+        /// <summary>Where each source's class and discipline are read; the server's search-set conditions name these properties.</summary>
+        [JsonProperty("extractionMapping")] public MatrixExtractionMapping ExtractionMapping { get; set; }
+        /// <summary>The scanned classes with their exact raw values per source, from which the server builds the search sets and matrix endpoints.</summary>
+        [JsonProperty("classInventory")] public List<CoordinationClassInventoryEntry> ClassInventory { get; set; } = new List<CoordinationClassInventoryEntry>();
     }
 
     public sealed class RescanCoordinationModelProfileRequest
     {
         [JsonProperty("expectedRevision")] public long ExpectedRevision { get; set; }
         [JsonProperty("sources")] public List<CoordinationModelSourceDescriptor> Sources { get; set; } = new List<CoordinationModelSourceDescriptor>();
+        [JsonProperty("extractionMapping")] public MatrixExtractionMapping ExtractionMapping { get; set; }
+        [JsonProperty("classInventory")] public List<CoordinationClassInventoryEntry> ClassInventory { get; set; } = new List<CoordinationClassInventoryEntry>();
     }
 
     public sealed class SetCoordinationProfileMatrixRequest

@@ -49,6 +49,8 @@ namespace LorleVan.Shared.Windows
         public CoordinationModelProfile Profile { get; private set; }
         public bool MatrixAvailable { get; private set; } = true;
         public CoordinationReconcilePlan Plan { get; private set; }
+        public MatrixExtractionMapping Mapping { get; private set; }
+        public List<CoordinationClassInventoryEntry> Inventory { get; private set; } = new List<CoordinationClassInventoryEntry>();
         public CoordinationSetupResult Result { get; private set; }
         public int SourceCount => Rows.Count;
         public int ReadySourceCount => Rows.Count(r => r.MappingReady);
@@ -83,6 +85,25 @@ namespace LorleVan.Shared.Windows
         }
 
         /// <summary>
+        /// Reads the chosen sources' classes: each source's class from the category property of its
+        /// property mapping, its label and discipline from the confirmed source assignments.
+        /// </summary>
+        public List<CoordinationClassInventoryEntry> Scan(CancellationToken ct)
+        {
+            var chosen = Rows.Where(r => r.IsSelected).ToList();
+            var mapping = new MatrixExtractionMapping
+            {
+                SourceAssignments = NavisworksAssignmentContext.CurrentConfirmed,
+                PerSource = chosen.Select(r => r.PropertyMapping?.CategoryIdentifier?.IsValid() == true
+                    ? new PerSourceMapping { SourceId = r.SourceId, ClassProperty = CoordinationModelScanner.ResolvePropertyKey(new[] { r.Source }, r.PropertyMapping.CategoryIdentifier.Category, r.PropertyMapping.CategoryIdentifier.Property) }
+                    : throw new InvalidOperationException("Map the element category of " + r.DisplayName + " before scanning.")).ToList()
+            };
+            Inventory = CoordinationModelScanner.Scan(chosen.Select(r => r.Source).ToList(), mapping, null, ct);
+            Mapping = mapping;
+            return Inventory;
+        }
+
+        /// <summary>
         /// Creates the setup (first time) or rescans it with the chosen sources, then connects the
         /// given matrix (when it is not already the setup's) or, without one, generates a matrix
         /// when the setup has none it can use.
@@ -92,16 +113,17 @@ namespace LorleVan.Shared.Windows
             var chosen = Rows.Where(r => r.IsSelected).Select(r => r.Source.Descriptor).ToList();
             if (chosen.Count == 0) throw new InvalidOperationException("Choose at least one model source.");
             if (_api == null) throw new InvalidOperationException("Sign in before connecting a coordination setup.");
+            Scan(ct);
             if (Binding?.ProfileId != null) await RefreshProfileAsync();
             if (Profile == null)
             {
                 var name = CoordinationSetupNameResolver.ResolveExistingName(null, setupName, null, _doc.Title);
-                Profile = await _api.CreateCoordinationModelProfileAsync(new CreateCoordinationModelProfileRequest { Name = name, ProjectId = projectId, FederationIdentity = FederationIdentity, Sources = chosen }, ct);
+                Profile = await _api.CreateCoordinationModelProfileAsync(new CreateCoordinationModelProfileRequest { Name = name, ProjectId = projectId, FederationIdentity = FederationIdentity, Sources = chosen, ExtractionMapping = Mapping, ClassInventory = Inventory }, ct);
                 // A binding whose setup was deleted keeps its installed artifacts, so they are updated rather than duplicated.
                 Binding = Binding ?? new CoordinationProfileBinding { OrganizationId = OrganizationId, FederationIdentity = FederationIdentity };
                 MatrixAvailable = false;
             }
-            else Profile = await _api.RescanCoordinationModelProfileAsync(Profile.Id, new RescanCoordinationModelProfileRequest { ExpectedRevision = Profile.Revision, Sources = chosen }, ct);
+            else Profile = await _api.RescanCoordinationModelProfileAsync(Profile.Id, new RescanCoordinationModelProfileRequest { ExpectedRevision = Profile.Revision, Sources = chosen, ExtractionMapping = Mapping, ClassInventory = Inventory }, ct);
             if (!string.IsNullOrWhiteSpace(matrixId) && matrixId != Profile.DefaultMatrixId)
                 Profile = await _api.SetCoordinationProfileMatrixAsync(Profile.Id, new SetCoordinationProfileMatrixRequest { MatrixId = matrixId, ExpectedRevision = Profile.Revision });
             else if (!MatrixAvailable)
@@ -114,11 +136,17 @@ namespace LorleVan.Shared.Windows
             _store.Save(Binding);
         }
 
-        /// <summary>Downloads the setup's search sets and clash tests and plans them against the document (nothing changes yet).</summary>
-        public async Task<CoordinationReconcilePlan> LoadPlanAsync(CancellationToken ct)
+        /// <summary>Downloads the setup's search sets and clash tests, checked and trimmed against the scan's mapping.</summary>
+        public async Task<CoordinationMaterializationPackage> LoadPackageAsync(CancellationToken ct)
         {
             if (Binding?.ProfileId == null) throw new InvalidOperationException("Connect a coordination setup first.");
-            _package = await _api.GetCoordinationMaterializationAsync(Binding.ProfileId, ct);
+            return _package = CoordinationSetupSearchPolicy.Prepare(Mapping, await _api.GetCoordinationMaterializationAsync(Binding.ProfileId, ct));
+        }
+
+        /// <summary>Plans the setup's package against the document (nothing changes yet).</summary>
+        public async Task<CoordinationReconcilePlan> LoadPlanAsync(CancellationToken ct)
+        {
+            await LoadPackageAsync(ct);
             return Plan = _executor.Preview(_package, Binding, _doc);
         }
 
