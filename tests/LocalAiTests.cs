@@ -118,18 +118,38 @@ namespace LorleVan.Tests
         // ---- titles -------------------------------------------------------------------------
 
         [Fact]
-        public async Task ClashTitleIsGeneratedThroughTheLlamaSidecar()
+        public async Task ClashTitleIsGeneratedThroughTheLocalProviderAndTheLlamaSidecar()
         {
             LocalAppData.EnsureExists();
-            var model = Path.Combine(LocalAppData.Models, "title-test.gguf");
-            File.WriteAllText(model, "GGUF weights");
-            using (var sidecar = new LlamaSidecarManager(new LlamaSidecarOptions()))
-            {
-                await sidecar.EnsureRunningAsync(model, CancellationToken.None);
-                Assert.Equal(SidecarState.Ready, sidecar.State);
-                var raw = await new OpenAiChatClient(sidecar.BaseUrl).CompleteAsync(PromptTemplates.BuildMessages(Request()), 1.0, CancellationToken.None);
-                Assert.Equal("Ø150 CHW Pipe clashing with W12x26 Beam at L2 (240)", TitleOutputSanitizer.Clean(raw, Request().NamingStructure));
-            }
+            File.WriteAllText(Path.Combine(LocalAppData.Models, "title-test.gguf"), "GGUF weights");
+            var provider = ClashTitleProviderFactory.CreateLocalBatchProvider("title-test");
+            var result = await provider.GetTitleAsync(Request(), CancellationToken.None);
+            Assert.Equal(TitleOutcome.Success, result.Outcome);
+            Assert.Contains("Ø150 CHW Pipe clashing with W12x26 Beam at L2 (240)", result.Title);
+        }
+
+        [Fact]
+        public async Task LocalFailureHaltsTheRunAndFallsBackToTheServerOnlyOnTheWorkflowTier()
+        {
+            LocalAiSettings.SelectedLocalModelId = "";
+            LocalAiSettings.AutoFallbackToServer = true;
+            var tier = SubscriptionTier.None;
+            var composite = new CompositeClashTitleProvider(ClashTitleProviderFactory.CreateLocalProvider(), new ServerTitles(), () => tier);
+
+            var local = await composite.GetTitleAsync(Request(), CancellationToken.None);
+            Assert.Equal(TitleOutcome.Failed, local.Outcome);
+            Assert.True(local.HaltRun);
+
+            tier = SubscriptionTier.Workflow;
+            Assert.Equal("server title", (await composite.GetTitleAsync(Request(), CancellationToken.None)).Title);
+        }
+
+        private sealed class ServerTitles : IClashTitleProvider
+        {
+            public string Description => "server";
+            public int MaxParallelism => 1;
+            public Task<TitleResult> GetTitleAsync(ClashTitleRequest request, CancellationToken cancellationToken) =>
+                Task.FromResult(TitleResult.Ok("server title"));
         }
 
         [Fact]

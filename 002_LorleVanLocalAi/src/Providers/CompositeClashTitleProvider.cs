@@ -82,10 +82,10 @@ namespace LorleVan.LocalAi.Providers
             {
                 // Primary blew up outright (sidecar crashed, etc.). Local Fail-equivalent.
                 Logger.Warn(ex, "Primary provider threw for {Guid}", request.Guid);
-                localResult = TitleResult.Fail(ex.Message);
+                localResult = TitleResult.Fail(ex.Message, retryable: false);
             }
 
-            if (localResult.Outcome == TitleOutcome.Success)
+            if (localResult.Outcome == TitleOutcome.Ok)
             {
                 LogTelemetry(request, "local", sw.ElapsedMilliseconds, "success");
                 return localResult;
@@ -93,10 +93,10 @@ namespace LorleVan.LocalAi.Providers
 
             // Skip, and Fail without fallback permission, return local's result. Only a Fail can
             // reach the server.
-            if (localResult.Outcome != TitleOutcome.Failed || !ShouldFallback())
+            if (localResult.Outcome != TitleOutcome.Fail || !ShouldFallback())
             {
                 LogTelemetry(request, "local", sw.ElapsedMilliseconds,
-                    localResult.Outcome == TitleOutcome.Skipped ? "skip" : "fail");
+                    localResult.Outcome == TitleOutcome.Skip ? "skip" : "fail");
                 return localResult;
             }
 
@@ -105,10 +105,10 @@ namespace LorleVan.LocalAi.Providers
                 var fallbackResult = await _fallback.GetTitleAsync(request, cancellationToken).ConfigureAwait(false);
                 // Counts only fallbacks that produced a title; failed fallback calls are logged
                 // but not counted.
-                if (fallbackResult.Outcome == TitleOutcome.Success) FallbackCount++;
+                if (fallbackResult.Outcome == TitleOutcome.Ok) FallbackCount++;
                 // Latency here covers both the local attempt and the fallback call.
                 LogTelemetry(request, "fallback", sw.ElapsedMilliseconds,
-                    fallbackResult.Outcome == TitleOutcome.Success ? "fallback" : "fail");
+                    fallbackResult.Outcome == TitleOutcome.Ok ? "fallback" : "fail");
                 return fallbackResult;
             }
             catch (OperationCanceledException)
@@ -119,7 +119,7 @@ namespace LorleVan.LocalAi.Providers
             {
                 Logger.Warn(ex, "Fallback provider threw for {Guid}", request.Guid);
                 LogTelemetry(request, "fallback", sw.ElapsedMilliseconds, "fail");
-                return TitleResult.Fail(ex.Message);
+                return TitleResult.Fail(ex.Message, retryable: false);
             }
         }
 

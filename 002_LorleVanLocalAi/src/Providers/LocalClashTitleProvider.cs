@@ -136,7 +136,7 @@ namespace LorleVan.LocalAi.Providers
                     // Almost always the user hasn't picked a model yet — say so plainly.
                     Logger.Warn("No local model selected or downloaded; cannot run local title generation");
                     LastError = LocalizationHelper.GetString("LocalAi_NoModelSelected");
-                    return TitleResult.Fail(LastError);
+                    return TitleResult.Fail(LastError, retryable: false);
                 }
 
                 // Starts the sidecar with this model if needed; the base URL it exposes is only
@@ -148,7 +148,7 @@ namespace LorleVan.LocalAi.Providers
                     // A non-retryable Fail (same reasoning as NoModelSelected) — the batch must
                     // stop here rather than re-invoking an unreachable endpoint for every row.
                     LastError = LocalizationHelper.GetString("LocalAi_SidecarUnreachable");
-                    return TitleResult.Fail(LastError);
+                    return TitleResult.Fail(LastError, retryable: false);
                 }
 
                 var messages = PromptTemplates.BuildMessages(request);
@@ -165,7 +165,7 @@ namespace LorleVan.LocalAi.Providers
                 {
                     Logger.Warn("Local model returned empty English title for {Guid}", request.Guid);
                     LastError = LocalizationHelper.GetString("LocalAi_EmptyTitle");
-                    return TitleResult.Fail(LastError);
+                    return TitleResult.Fail(LastError, retryable: false);
                 }
 
                 // Marks the sidecar as recently used after each successful completion, once more
@@ -203,13 +203,13 @@ namespace LorleVan.LocalAi.Providers
             catch (OperationCanceledException)
             {
                 LastError = LocalizationHelper.GetString("TitleReview_Cancelled");
-                return TitleResult.Fail(LastError);
+                return TitleResult.Fail(LastError, retryable: false);
             }
             catch (System.IO.FileNotFoundException ex)
             {
                 Logger.Error(ex, "Local title generation failed for {Guid} — sidecar binary missing", request.Guid);
                 LastError = LocalizationHelper.GetFormattedString("LocalAi_SidecarBinaryMissing", ex.Message);
-                return TitleResult.Fail(LastError);
+                return TitleResult.Fail(LastError, retryable: false);
             }
             catch (System.Net.Http.HttpRequestException ex)
             {
@@ -218,13 +218,13 @@ namespace LorleVan.LocalAi.Providers
                 Logger.Error(ex, "Local title generation failed for {Guid} — HTTP error: {Detail}", request.Guid, BuildExceptionChain(ex));
                 // Uses the raw exception text as the user-facing error, not a localized string.
                 LastError = ex.Message;
-                return TitleResult.Fail(LastError);
+                return TitleResult.Fail(LastError, retryable: false);
             }
             catch (System.TimeoutException ex)
             {
                 Logger.Error(ex, "Local title generation failed for {Guid} — timeout", request.Guid);
                 LastError = LocalizationHelper.GetFormattedString("LocalAi_TimedOut", ex.Message);
-                return TitleResult.Fail(LastError);
+                return TitleResult.Fail(LastError, retryable: false);
             }
             catch (Exception ex)
             {
@@ -232,7 +232,7 @@ namespace LorleVan.LocalAi.Providers
                 // or the model is too large for this machine. The user must intervene.
                 Logger.Error(ex, "Local title generation failed for {Guid}: {ExType}", request.Guid, ex.GetType().Name);
                 LastError = LocalizationHelper.GetFormattedString("LocalAi_GenerationFailed", ex.GetType().Name, ex.Message);
-                return TitleResult.Fail(LastError);
+                return TitleResult.Fail(LastError, retryable: false);
             }
         }
 
