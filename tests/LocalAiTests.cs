@@ -208,22 +208,6 @@ namespace LorleVan.Tests
 
         // ---- audit log ----------------------------------------------------------------------
 
-        [Fact]
-        public async Task ModificationsAreAppendedLookedUpAndMarkedUploaded()
-        {
-            var repo = new ModificationRepository();
-            var guid = Guid.NewGuid().ToString();
-            await repo.AppendAsync(new ModificationRecord { OriginalGuid = guid, OriginalClashTitle = "Clash1", Title = "Pipe vs Beam", DateUtc = DateTime.UtcNow.AddMinutes(-1) });
-            await repo.AppendAsync(new ModificationRecord { OriginalGuid = guid, OriginalClashTitle = "Pipe vs Beam", Title = "Pipe vs Beam at L2" });
-
-            var history = await repo.GetForGuidAsync(guid);
-            Assert.Equal(new[] { "Clash1", "Pipe vs Beam" }, history.Select(r => r.OriginalClashTitle));
-            var pending = (await repo.GetPendingUploadAsync(100)).Where(r => r.OriginalGuid == guid).ToList();
-            Assert.Equal(2, pending.Count);
-            await repo.MarkUploadedAsync(pending.Select(r => r.Id));
-            Assert.DoesNotContain(await repo.GetPendingUploadAsync(100), r => r.OriginalGuid == guid);
-        }
-
         // ---- helpers ------------------------------------------------------------------------
 
         private static ClashTitleRequest Request() => new ClashTitleRequest

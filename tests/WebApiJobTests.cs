@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using IxlaZo.Shared;
 using IxlaZo.Shared.Models;
+using LorleVan.LocalAi.Storage;
 using LorleVan.Shared.Entitlement;
 using LorleVan.Shared.Models;
 using LorleVan.Shared.Services;
@@ -54,6 +55,21 @@ namespace LorleVan.Tests
             var outcome = await client.StartCreateClashSetReliableAsync(ClashSet(name, guids), Guid.NewGuid(), CancellationToken.None);
             Assert.True(outcome.Accepted, outcome.FailureDetail);
             return outcome.ClashSetId;
+        }
+
+        [Fact]
+        public async Task TitleModificationIsAppendedLookedUpAndSyncedToTheServer()
+        {
+            await SignInAsync();
+            var guid = Guid.NewGuid().ToString();
+            await ModificationSyncBootstrap.AppendAuditAsync(new TitleAuditEntry { OriginalGuid = guid, OriginalClashTitle = "Clash1", Title = "Pipe vs Beam" });
+            await Task.Delay(20);
+            await ModificationSyncBootstrap.AppendAuditAsync(new TitleAuditEntry { OriginalGuid = guid, OriginalClashTitle = "Pipe vs Beam", Title = "Pipe vs Beam at L2" });
+            Assert.Equal("Clash1", await ModificationSyncBootstrap.LookupOriginalTitleAsync(guid));
+
+            await ModificationSyncBootstrap.SyncPendingAsync();
+            Assert.Equal(2, _server.TitleModifications.Count(m => (string)m["OriginalGuid"] == guid));
+            Assert.DoesNotContain(await new ModificationRepository().GetPendingUploadAsync(100), r => r.OriginalGuid == guid);
         }
 
         [Fact]

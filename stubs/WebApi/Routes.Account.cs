@@ -19,9 +19,13 @@ namespace LorleVan.WebApiStandIn
         private readonly List<JObject> _notifications = new List<JObject>();
         private readonly Dictionary<string, byte[]> _files = new Dictionary<string, byte[]>(); // uploaded bytes by path
         private readonly Dictionary<string, JObject> _conversations = new Dictionary<string, JObject>();
+        private readonly Dictionary<string, JObject> _titleModifications = new Dictionary<string, JObject>(); // record id -> record
 
         /// <summary>The bug reports received so far (e-mail, userDescription, appVersion, files[{name, data (base64)}]).</summary>
         public IReadOnlyList<JObject> BugReports { get { lock (_gate) return _bugReports.Select(r => (JObject)r.DeepClone()).ToList(); } }
+
+        /// <summary>The clash-title modifications uploaded so far (the local audit's records, one per id).</summary>
+        public IReadOnlyList<JObject> TitleModifications { get { lock (_gate) return _titleModifications.Values.Select(r => (JObject)r.DeepClone()).ToList(); } }
 
         private void MapAccount()
         {
@@ -59,6 +63,7 @@ namespace LorleVan.WebApiStandIn
                 return title == null ? Json(Problem("The request names no clash elements to build a title from."), 400) : Json(new JObject { ["title"] = title });
             });
             Map("POST", "clashsets/users/{email}/load", TitleForLoad);
+            Map("POST", "clash-title-modifications", TitleModificationsUpload);
         }
 
         private JObject IssueSession(string sessionId)
@@ -157,6 +162,18 @@ namespace LorleVan.WebApiStandIn
             };
             _bugReports.Add(report);
             return Json(new JObject { ["id"] = report["id"] });
+        }
+
+        private Reply TitleModificationsUpload(Req r)
+        {
+            if (!(r.Json is JArray records) || records.Any(m => string.IsNullOrEmpty((string)m["Id"])))
+                throw Refuse(400, "The body must be a list of title modifications, each with its Id.");
+            foreach (JObject record in records)
+            {
+                record["uploadedBy"] = (string)r.User["sub"];
+                _titleModifications[(string)record["Id"]] = record; // a repeated upload replaces, never doubles
+            }
+            return Json(new JObject { ["accepted"] = records.Count });
         }
 
         private Reply UploadImage(Req r)
