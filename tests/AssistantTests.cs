@@ -34,9 +34,7 @@ namespace LorleVan.Tests
 
         private async Task SignInWithClashSetAsync()
         {
-            Global.ClearSession();
-            var signedIn = await Global.LoginInteractivelyAsync(WebApiFixture.Email, WebApiFixture.Password, "");
-            Assert.True(signedIn.Success, signedIn.Message);
+            await WebApiFixture.SignInAsync();
             var set = new JObject
             {
                 ["name"] = "Level 2",

@@ -62,12 +62,6 @@ namespace LorleVan.Tests
 
         public void Dispose() => _server.SetFeaturePaid("AIClashAssistant", false);
 
-        private static async Task SignInAsync()
-        {
-            Global.ClearSession();
-            Assert.True((await Global.LoginInteractivelyAsync(WebApiFixture.Email, WebApiFixture.Password, "")).Success);
-        }
-
         private async Task<string> SaveConversationAsync(string text)
         {
             var session = Guid.NewGuid().ToString();
@@ -94,7 +88,7 @@ namespace LorleVan.Tests
         [Fact]
         public async Task Conversation_history_is_listed_renamed_and_deleted()
         {
-            await SignInAsync();
+            await WebApiFixture.SignInAsync();
             var first = await SaveConversationAsync("Pipes through beams on level 2");
             var second = await SaveConversationAsync("Ducts");
 
@@ -115,7 +109,7 @@ namespace LorleVan.Tests
         [Fact]
         public async Task Read_tools_answer_with_the_selection_and_an_uploaded_view()
         {
-            await SignInAsync();
+            await WebApiFixture.SignInAsync();
             var (turns, presenter, _) = NewTurns(null);
 
             Assert.Equal("Nothing is selected in the model.", await AskAsync(turns, presenter, "What is in my selection?"));
@@ -139,7 +133,7 @@ namespace LorleVan.Tests
         [Fact]
         public async Task Act_tool_selects_and_frames_the_clashes_a_turn_names()
         {
-            await SignInAsync();
+            await WebApiFixture.SignInAsync();
             var set = new JObject { ["name"] = "Level 2", ["clashes"] = new JArray(new JObject { ["clashGuid"] = _clashGuid, ["clashTitle"] = "Duct vs beam" }) };
             var created = await Api.PostAsync("clash-sets/start-creation", new StringContent(set.ToString(), Encoding.UTF8, "application/json"));
             var setId = (string)JObject.Parse(await created.Content.ReadAsStringAsync())["clashSetId"];

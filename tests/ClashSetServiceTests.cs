@@ -61,8 +61,7 @@ namespace LorleVan.Tests
         [Fact]
         public async Task TwoTestsArePublishedAsANewClashSetThenAChangedClashIsUpdatedInIt()
         {
-            Global.ClearSession();
-            Assert.True((await Global.LoginInteractivelyAsync(WebApiFixture.Email, WebApiFixture.Password, "")).Success);
+            await WebApiFixture.SignInAsync();
 
             PreparedPublicationSubmission submission = null;
             var created = await PublishAsync(new PreparedPublicationRequest { Name = "Level 2 coordination", TestIds = _testIds, RequestKey = Guid.NewGuid() }, s => submission = s);
@@ -91,8 +90,7 @@ namespace LorleVan.Tests
         [Fact]
         public async Task AGroupMadeOnTheWebIsSyncedIntoTheNativeTestAndNoLongerPending()
         {
-            Global.ClearSession();
-            Assert.True((await Global.LoginInteractivelyAsync(WebApiFixture.Email, WebApiFixture.Password, "")).Success);
+            await WebApiFixture.SignInAsync();
             PreparedPublicationSubmission submission = null;
             await PublishAsync(new PreparedPublicationRequest { Name = "Web groups", TestIds = _testIds, RequestKey = Guid.NewGuid() }, s => submission = s);
             var clash = ((ClashTest)_tests.GetTests().Last()).Children.OfType<ClashResult>().Single();
@@ -109,8 +107,7 @@ namespace LorleVan.Tests
         [Fact]
         public async Task ARefusedPublicationIsRejectedAndNeverReportedAsSubmitted()
         {
-            Global.ClearSession();
-            Assert.True((await Global.LoginInteractivelyAsync(WebApiFixture.Email, WebApiFixture.Password, "")).Success);
+            await WebApiFixture.SignInAsync();
             bool submitted = false;
             var outcome = await PublishAsync(new PreparedPublicationRequest { Name = " ", TestIds = _testIds, RequestKey = Guid.NewGuid() }, s => submitted = true);
             Assert.Equal(RunPublishState.Rejected, (RunPublishState)Enum.Parse(typeof(RunPublishState), outcome.State));

@@ -22,6 +22,15 @@ namespace LorleVan.Tests
         public WebApiServer Server { get; } = new WebApiServer(new Uri(ApiEndpoints.BaseUrl).Port, Email, Password, "Pat Coordinator");
         public WebApiFixture() => Server.Start();
         public void Dispose() => Server.Stop();
+
+        /// <summary>Signs the test account in through Global, as the program's login does.</summary>
+        public static async Task<ApiClient> SignInAsync()
+        {
+            Global.ClearSession();
+            var result = await Global.LoginInteractivelyAsync(Email, Password, "");
+            Assert.True(result.Success, result.Message);
+            return Global.ApiClient;
+        }
     }
 
     // Global's session is process-wide, so these run alone.
@@ -35,14 +44,6 @@ namespace LorleVan.Tests
         private readonly WebApiServer _server;
 
         public WebApiJobTests(WebApiFixture fixture) => _server = fixture.Server;
-
-        private static async Task<ApiClient> SignInAsync()
-        {
-            Global.ClearSession();
-            var result = await Global.LoginInteractivelyAsync(WebApiFixture.Email, WebApiFixture.Password, "");
-            Assert.True(result.Success, result.Message);
-            return Global.ApiClient;
-        }
 
         private static CreateClashSetDto ClashSet(string name, params string[] guids) => new CreateClashSetDto
         {
@@ -60,7 +61,7 @@ namespace LorleVan.Tests
         [Fact]
         public async Task TitleModificationIsAppendedLookedUpAndSyncedToTheServer()
         {
-            await SignInAsync();
+            await WebApiFixture.SignInAsync();
             var guid = Guid.NewGuid().ToString();
             await ModificationSyncBootstrap.AppendAuditAsync(new TitleAuditEntry { OriginalGuid = guid, OriginalClashTitle = "Clash1", Title = "Pipe vs Beam" });
             await Task.Delay(20);
@@ -81,7 +82,7 @@ namespace LorleVan.Tests
             Assert.Equal("The e-mail address or password is incorrect.", refused.Message);
             Assert.False(Global.IsLoggedIn);
 
-            var client = await SignInAsync();
+            var client = await WebApiFixture.SignInAsync();
             Assert.True(Global.IsLoggedIn);
             Assert.Equal(_server.UserId, Global.UserId);
             Assert.Equal("Pat Coordinator", Global.UserFullName);
@@ -98,7 +99,7 @@ namespace LorleVan.Tests
             _server.AccessTokenLifetime = TimeSpan.FromSeconds(1);
             try
             {
-                var client = await SignInAsync();
+                var client = await WebApiFixture.SignInAsync();
                 await Task.Delay(1500);
                 var created = await client.CreateProjectAsync("Tower B " + Guid.NewGuid());
                 Assert.True(created.Success, created.Error);
@@ -110,7 +111,7 @@ namespace LorleVan.Tests
         [Fact]
         public async Task ARefusedTokenIsRefreshedOnceAndTheCallRepeated()
         {
-            var client = await SignInAsync();
+            var client = await WebApiFixture.SignInAsync();
             var created = await client.CreateProjectAsync("Tower A " + Guid.NewGuid());
             _server.RevokeAccessTokens();
             // The token still looks valid to the client; the server's 401 makes it refresh and repeat the call.
@@ -121,7 +122,7 @@ namespace LorleVan.Tests
         [Fact]
         public async Task PublishedClashSetIsListedAndARepeatedRequestKeyIsNotPublishedTwice()
         {
-            var client = await SignInAsync();
+            var client = await WebApiFixture.SignInAsync();
             var key = Guid.NewGuid();
             var outcome = await client.StartCreateClashSetReliableAsync(ClashSet("Level 1 MEP", "p-1", "p-2"), key, CancellationToken.None);
             Assert.True(outcome.Accepted, outcome.FailureDetail);
@@ -140,7 +141,7 @@ namespace LorleVan.Tests
         [Fact]
         public async Task WorkflowFieldsOfAClashAreSetAndReadBack()
         {
-            var client = await SignInAsync();
+            var client = await WebApiFixture.SignInAsync();
             var setId = await PublishAsync(client, "Workflow set", "w-1");
             var (analysis, read) = await client.GetAnalyzedClashesForClashSetAsync(setId, includeUnanalyzed: true);
             Assert.True(read);
@@ -162,7 +163,7 @@ namespace LorleVan.Tests
         [Fact]
         public async Task ExportReturnsACsvOfTheChosenClashes()
         {
-            var client = await SignInAsync();
+            var client = await WebApiFixture.SignInAsync();
             var setId = await PublishAsync(client, "Export set", "e-1", "e-2");
             var export = await client.ExportClashesAsync(setId, new ClashExportRequestDto { Format = "csv", ClashNumbers = { 2 } });
             Assert.True(export.Success, export.Error);
@@ -179,7 +180,7 @@ namespace LorleVan.Tests
         [Fact]
         public async Task BugReportIsUploadedWithItsFilesAndTheSignedInAccount()
         {
-            var client = await SignInAsync();
+            var client = await WebApiFixture.SignInAsync();
             // The form BugReportWindow builds, posted the way it posts it for a signed-in user.
             using (var form = new MultipartFormDataContent())
             {
@@ -198,7 +199,7 @@ namespace LorleVan.Tests
         [Fact]
         public async Task RemoteTitleIsBuiltFromTheClashData()
         {
-            await SignInAsync();
+            await WebApiFixture.SignInAsync();
             var provider = new RemoteClashTitleProvider(Global.ApiClient);
             var title = await provider.GetTitleAsync(new ClashTitleRequest
             {
@@ -215,7 +216,7 @@ namespace LorleVan.Tests
         [Fact]
         public async Task VersionRefusalIsRaisedAndTheCallFails()
         {
-            var client = await SignInAsync();
+            var client = await WebApiFixture.SignInAsync();
             VersionBlockInfo seen = null;
             Action<VersionBlockInfo> handler = info => seen = info;
             VersionGateHandler.ClientVersionBlocked += handler;
@@ -235,7 +236,7 @@ namespace LorleVan.Tests
         [Fact]
         public async Task UnpaidFeatureIsDeniedUntilTheTestMarksItPaid()
         {
-            var client = await SignInAsync();
+            var client = await WebApiFixture.SignInAsync();
             var refused = await client.CheckFeatureSubscriptionResilient(FeatureName.ListAndUpdate);
             Assert.Equal(EntitlementOutcome.Denied, refused.Outcome);
             Assert.Null(refused.EntitlementToken);

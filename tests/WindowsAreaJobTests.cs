@@ -21,14 +21,6 @@ namespace LorleVan.Tests
     [Collection("WebApi")]
     public class WindowsAreaJobTests
     {
-        private static async Task<ApiClient> SignInAsync()
-        {
-            Global.ClearSession();
-            var result = await Global.LoginInteractivelyAsync(WebApiFixture.Email, WebApiFixture.Password, "");
-            Assert.True(result.Success, result.Message);
-            return Global.ApiClient;
-        }
-
         /// <summary>
         /// Runs the job with both models' element properties mapped and their sources confirmed (the
         /// model's name as its discipline), putting the saved property mappings back afterwards.
@@ -62,7 +54,7 @@ namespace LorleVan.Tests
         [Fact]
         public async Task CoordinationSetupConnectsTheFederationOnceAndRescansItAfterwards()
         {
-            var api = await SignInAsync();
+            var api = await WebApiFixture.SignInAsync();
             var doc = WindowsAreaTests.Federation();
             await WithMappedSourcesAsync(doc, () => ConnectCoordinationSetupAsync(api, doc));
         }
@@ -144,7 +136,7 @@ namespace LorleVan.Tests
         [Fact]
         public async Task TitleReviewGeneratesAppliesTheAcceptedTitlesAndRestoresThem()
         {
-            var api = await SignInAsync();
+            var api = await WebApiFixture.SignInAsync();
             var (doc, manager, created) = FederationWithTest();
             await WithMappedSourcesAsync(doc, () => ReviewTitlesAsync(api, doc, manager, created));
         }
