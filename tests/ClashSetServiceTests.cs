@@ -13,6 +13,7 @@ using IxlaZo.Shared.Models;
 using LorleVan.Shared.Helpers;
 using LorleVan.Shared.RunPublish;
 using LorleVan.Shared.Services;
+using LorleVan.Shared.Windows;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -63,8 +64,11 @@ namespace LorleVan.Tests
         {
             await WebApiFixture.SignInAsync();
 
+            // The picker's private choice (no project) confirms: the web API takes a set with no project.
+            var picked = ClashTestCatalog.LoadFromActiveDocument().Where(t => _testIds.Contains(t.Guid)).ToList();
+            Assert.True(ClashTestPickerResult.TryConfirm(new ClashTestPickerOptions { Purpose = ClashTestPickerPurpose.Publish }, picked, " Level 2 coordination ", null, out var choice));
             PreparedPublicationSubmission submission = null;
-            var created = await PublishAsync(new PreparedPublicationRequest { Name = "Level 2 coordination", TestIds = _testIds, RequestKey = Guid.NewGuid() }, s => submission = s);
+            var created = await PublishAsync(new PreparedPublicationRequest { Name = choice.ClashSetName, ProjectId = choice.ProjectId, TestIds = choice.Tests.Select(t => t.Guid).ToList(), RequestKey = Guid.NewGuid() }, s => submission = s);
             // Run and Publish reads the state by name.
             Assert.Equal(RunPublishState.Completed, (RunPublishState)Enum.Parse(typeof(RunPublishState), created.State));
             Assert.True(submission.Accepted);

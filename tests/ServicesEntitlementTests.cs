@@ -43,6 +43,24 @@ namespace LorleVan.Tests
             var offline = await EntitlementGateFactory.Create(new IxlaZo.Shared.ApiClient(), store).EvaluateAsync("AIClashTitleUpdate");
             Assert.False(offline.Allowed);
             Assert.True(offline.IsOffline);
+
+            // The stored token is always the last sign-in's: a sign-in after the subscription lapsed
+            // clears it, and so does signing out, so an unreachable server then refuses.
+            var issuer = new LorleVan.WebApiStandIn.WebApiServer(new Uri(baseUrl).Port, "pat@example.com", "secret");
+            issuer.Start();
+            async Task SignIn(bool paid)
+            {
+                issuer.SetFeaturePaid("AIClashTitleUpdate", paid);
+                Assert.True((await IxlaZo.Shared.Global.LoginInteractivelyAsync("pat@example.com", "secret", "")).Success);
+            }
+            await SignIn(true);
+            await SignIn(false);
+            Assert.Null(new EntitlementStore().LoadToken());
+            await SignIn(true);
+            issuer.Stop();
+            Assert.True((await EntitlementGateFactory.Create(IxlaZo.Shared.Global.ApiClient).EvaluateAsync("AIClashTitleUpdate")).Allowed);
+            IxlaZo.Shared.Global.ClearSession();
+            Assert.False((await EntitlementGateFactory.Create(IxlaZo.Shared.Global.ApiClient).EvaluateAsync("AIClashTitleUpdate")).Allowed);
         }
     }
 }

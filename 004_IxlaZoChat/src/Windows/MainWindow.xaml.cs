@@ -658,6 +658,7 @@ namespace IxlaZo.Chat.Windows
                 conversationSessionTitleButton.DataContext = chatViewModel;
                 historyToggleButton.DataContext = chatViewModel;
                 userFullNameTextbox.DataContext = chatViewModel;
+                assistantChat.composerRow.SetBinding(IsEnabledProperty, new System.Windows.Data.Binding(nameof(ChatViewModel.ChatEnabled)) { Source = chatViewModel });
 
                 // Keep the assistant turns on the conversation the view model currently shows.
                 chatViewModel.PropertyChanged += (s, ev) =>

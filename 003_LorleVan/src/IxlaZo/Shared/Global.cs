@@ -116,6 +116,9 @@ namespace IxlaZo.Shared
         {
             try { RefreshTokenStore.Clear(); }
             catch (Exception ex) { Logger.Warn(ex, "Could not remove the stored refresh token"); }
+            // Signed out, the offline fallback has no entitlement to rest on.
+            try { new LorleVan.Shared.Entitlement.EntitlementStore().SaveToken(null); }
+            catch (Exception ex) { Logger.Warn(ex, "Could not remove the stored entitlement token"); }
             lock (SessionGate) ApiClient = new ApiClient();
             UserId = string.Empty;
             UserFullName = string.Empty;

@@ -64,13 +64,14 @@ namespace IxlaZo.Shared
             };
             // A token that cannot be stored only costs the silent sign-in of the next start.
             Persist(saveRefreshToken, response.RefreshToken, "refresh");
-            Persist(saveEntitlementToken, response.EntitlementToken, "entitlement");
+            // The entitlement token is always the last sign-in's: an answer without one clears the stored one.
+            Persist(saveEntitlementToken, response.EntitlementToken ?? string.Empty, "entitlement", clearWhenEmpty: true);
             apply(prepared);
         }
 
-        private static void Persist(Action<string> save, string token, string kind)
+        private static void Persist(Action<string> save, string token, string kind, bool clearWhenEmpty = false)
         {
-            if (string.IsNullOrEmpty(token) || save == null) return;
+            if (string.IsNullOrEmpty(token) && !clearWhenEmpty || save == null) return;
             try { save(token); }
             catch (Exception ex) { Logger.Warn(ex, "Could not store the {Kind} token", kind); }
         }

@@ -22,14 +22,15 @@ namespace LorleVan.Shared.Windows
 
         public static ClashTestPickerResult Cancelled() => new ClashTestPickerResult();
 
-        /// <summary>Needs at least one test; a publish also needs a valid clash set name and a project.</summary>
+        /// <summary>Needs at least one test; a publish also needs a valid clash set name (a null project makes the set private).</summary>
         public static bool TryConfirm(ClashTestPickerOptions options, IEnumerable<TestData> tests, string clashSetName, string projectId, out ClashTestPickerResult result)
         {
             result = null;
             var chosen = (tests ?? Enumerable.Empty<TestData>()).Where(t => t != null).ToList();
             string name = null;
             bool publish = options?.Purpose == ClashTestPickerPurpose.Publish;
-            if (chosen.Count == 0 || publish && (!ClashSetNamePolicy.TryNormalize(clashSetName, out name) || string.IsNullOrWhiteSpace(projectId))) return false;
+            // A publish needs a name; a set with no project is private.
+            if (chosen.Count == 0 || publish && !ClashSetNamePolicy.TryNormalize(clashSetName, out name)) return false;
             result = new ClashTestPickerResult { Confirmed = true, Tests = chosen, ClashSetName = name, ProjectId = publish ? projectId : null };
             return true;
         }
