@@ -15,6 +15,7 @@ using LorleVan.Shared.RunPublish;
 using LorleVan.Shared.Services;
 using LorleVan.Shared.Windows;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace LorleVan.Tests
@@ -26,13 +27,16 @@ namespace LorleVan.Tests
         private readonly DocumentClashTests _tests;
         private readonly Document _doc = new Document();
         private readonly List<string> _testIds;
+        private readonly LorleVan.WebApiStandIn.WebApiServer _server;
 
-        public ClashSetServiceTests()
+        public ClashSetServiceTests(WebApiFixture fixture)
         {
+            _server = fixture.Server;
             var root = new ModelItem("Building.nwc");
-            var duct = root.Add(new ModelItem("Duct", "Duct") { IsObject = true });
-            var beam = root.Add(new ModelItem("Beam", "Beam") { IsObject = true });
-            var wall = root.Add(new ModelItem("Wall", "Wall") { IsObject = true });
+            ModelItem El(string category) => root.Add(new ModelItem(category, category) { IsObject = true }).SetProperty("Element", "Category", VariantData.FromDisplayString(category));
+            var duct = El("Duct");
+            var beam = El("Beam");
+            var wall = El("Wall");
             _doc.Models.Add(new Model("Building.nwc", root));
             Application.SetActiveDocument(_doc);
             _tests = _doc.GetClash().TestsData;
@@ -86,6 +90,31 @@ namespace LorleVan.Tests
             Assert.Equal(4, csv.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Length);
         }
 
+        [Fact]
+        public async Task PublishingUploadsTheGridAndElementPropertiesAndTheCloudLocatesEachClash()
+        {
+            await WebApiFixture.SignInAsync();
+            // Grid lines A and B run north at x 0 and 5, lines 1 and 2 east at y 0 and 5.
+            GridLine Line(string name, double x0, double y0, double x1, double y1) => new GridLine(name, new GridSegment(new Point3D(x0, y0, 0), new Point3D(x1, y1, 0)));
+            var grid = new GridSystem("Grid", new[] { new GridLevel("L1", 0) }, new[] { Line("A", 0, -5, 0, 10), Line("B", 5, -5, 5, 10), Line("1", -5, 0, 10, 0), Line("2", -5, 5, 10, 5) });
+            _doc.Grids.Systems.Add(grid);
+            _doc.Grids.ActiveSystem = grid;
+
+            var outcome = await PublishAsync(new PreparedPublicationRequest { Name = "Located", TestIds = _testIds, RequestKey = Guid.NewGuid() });
+            Assert.Equal("1 levels, 4 lines | 3 clashes | started for 3 clashes | skipped: not chosen | none assigned | skipped: no matrix assigned",
+                string.Join(" | ", outcome.Grid, outcome.Properties, outcome.Locations, outcome.Context, outcome.Matrix, outcome.Analysis));
+            Assert.Empty(outcome.Warnings);
+
+            var set = _server.StoredClashSet(outcome.Submission.ClashSetId);
+            Assert.Equal(4, set["grid"]["lines"].Count());
+            var clashes = set["clashes"].ToList();
+            // One properties entry per clash, holding its elements' properties.
+            Assert.Equal(clashes.Select(c => (string)c["clashGuid"]).OrderBy(g => g), ((JObject)set["properties"]).Properties().Select(p => p.Name).OrderBy(g => g));
+            Assert.All(((JObject)set["properties"]).PropertyValues(), p => Assert.Equal("Category", (string)p["elementA"][0]["name"]));
+            // Each clash is located at the grid crossing nearest its point.
+            Assert.Equal(new[] { "A-1", "A-1", "B-1" }, clashes.Select(c => (string)c["gridLocation"]).OrderBy(l => l));
+        }
+
         /// <summary>
         /// "Sync Clashes" as far as it runs below its window: a group made on the web is applied to
         /// the native test and reported back. (The server's status, priority and contact are written
@@ -118,6 +147,12 @@ namespace LorleVan.Tests
             Assert.False(outcome.Completed);
             Assert.False(submitted);
             Assert.Equal("The clash set needs a name.", outcome.Error);
+
+            // A matrix the server doesn't offer is refused before anything is sent.
+            var unknownMatrix = await PublishAsync(new PreparedPublicationRequest { Name = "Matrix", TestIds = _testIds, RequestKey = Guid.NewGuid(), MatrixChoiceMode = "Selected", SelectedMatrixId = "no-such-matrix" }, s => submitted = true);
+            Assert.Equal("Rejected", unknownMatrix.State);
+            Assert.False(submitted);
+            Assert.StartsWith("This matrix is unavailable", unknownMatrix.Error);
         }
     }
 }

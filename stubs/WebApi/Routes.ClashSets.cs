@@ -115,6 +115,20 @@ namespace LorleVan.WebApiStandIn
             Map("GET", "clash-sets/{id}/coordination-sessions/{sid}/report", SessionReport);
         }
 
+        /// <summary>A copy of what a clash set holds: its clashes, its grid and its element properties by clash guid.</summary>
+        public JObject StoredClashSet(string id)
+        {
+            lock (_gate)
+            {
+                var set = Set(id);
+                return new JObject
+                {
+                    ["clashes"] = new JArray(set.Clashes.Select(c => c.DeepClone())), ["grid"] = set.Grid?.DeepClone(),
+                    ["properties"] = new JObject(set.Properties.Select(p => new JProperty(p.Key, p.Value.DeepClone())))
+                };
+            }
+        }
+
         private ClashSet Set(string id) => id != null && _sets.TryGetValue(id, out var set) ? set : throw Refuse(404, "The clash set was not found.");
 
         private static JObject FindClash(ClashSet set, string id)

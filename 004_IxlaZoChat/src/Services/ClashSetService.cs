@@ -30,6 +30,14 @@ namespace IxlaZo.Chat.Services
     public class ClashSetService : IClashSetService
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+        /// <summary>The progress stage of a submission the cloud is storing; the step text of a publication that did not get that far.</summary>
+        private const string CloudStage = "Cloud", NotRun = "not run";
+        /// <summary>The publisher's progress stages, in order, as the progress window lists them.</summary>
+        private static readonly (string Key, string Title)[] PublishSteps =
+        {
+            ("Capture", "Capture clash results"), ("Upload", "Upload clashes"), ("Grid", "Levels and grids"), ("Properties", "Element properties"),
+            ("Locations", "Grid locations (cloud job)"), ("Context", "Context models"), ("Viewpoints", "Viewpoints"), ("Matrix", "Clash matrix"), ("Analysis", "Matrix analysis")
+        };
 
         public IPreparedClashPublisher ForDocument(Document document) => new PreparedPublisher(document);
 
@@ -116,15 +124,30 @@ namespace IxlaZo.Chat.Services
                 window.Cancelled += (s, e) => cancel.Cancel();
                 window.SetTitle(title);
                 window.SetIndeterminate(true);
+                window.DefineSteps(PublishSteps);
                 window.Show();
                 try
                 {
                     var publisher = ForDocument(document);
-                    var progress = new Progress<PreparedPublicationProgress>(p => window.SetStatus(p.Message));
+                    var progress = new Progress<PreparedPublicationProgress>(p =>
+                    {
+                        // Once the cloud holds the submission it goes on there, so it can no longer be cancelled here.
+                        if (p.Stage == CloudStage) window.EnterCloudContinuationMode(p.Message);
+                        else window.BeginStep(p.Stage);
+                        window.SetStatus(p.Message);
+                    });
                     var payload = await publisher.CaptureAsync(request, cancel.Token, progress);
                     var outcome = await publisher.PublishAsync(request, payload, cancel.Token, progress, null);
+                    ShowSteps(window, outcome);
                     window.SetStatus(outcome.Completed ? $"{payload.ClashCount} clashes uploaded to {request.Name}." : outcome.Error ?? outcome.State);
-                    if (outcome.Completed) window.MarkSucceeded(); else window.MarkFailed();
+                    if (outcome.Completed)
+                    {
+                        window.ShowOpenInWebCta($"{ApiEndpoints.WebBaseUrl}/my/clash-sets/{outcome.Submission.ClashSetId}", "Open in web");
+                        window.MarkSucceeded(outcome.Warnings.Count > 0);
+                    }
+                    // Still stored in the cloud when the wait ended: it may yet complete there.
+                    else if (outcome.State == "Running" || outcome.State == "Submitted") window.MarkCloudUnconfirmed();
+                    else window.MarkFailed();
                 }
                 catch (OperationCanceledException) { window.MarkCancelled(); }
                 catch (Exception ex)
@@ -133,6 +156,20 @@ namespace IxlaZo.Chat.Services
                     window.SetStatus(ex.Message);
                     window.MarkFailed();
                 }
+            }
+        }
+
+        /// <summary>Each step as the outcome tells it: failed, skipped (or not reached), or done with what it did.</summary>
+        private static void ShowSteps(TaskProgressWindow window, PreparedPublicationOutcome outcome)
+        {
+            if (outcome.Completed) window.CompleteStep("Upload"); else window.FailStep("Upload", outcome.Error ?? outcome.State);
+            var steps = new[] { ("Grid", outcome.Grid), ("Properties", outcome.Properties), ("Locations", outcome.Locations), ("Context", outcome.Context),
+                ("Viewpoints", outcome.Viewpoints), ("Matrix", outcome.Matrix), ("Analysis", outcome.Analysis) };
+            foreach (var (key, text) in steps)
+            {
+                if (text.StartsWith("failed")) window.FailStep(key, text);
+                else if (text.StartsWith("skipped") || text == NotRun) window.SkipStep(key, text);
+                else window.CompleteStep(key, text);
             }
         }
 
@@ -149,25 +186,31 @@ namespace IxlaZo.Chat.Services
         /// </summary>
         private static List<NavClash> CollectClashes(Document document, IEnumerable<string> testIds)
         {
-            var ids = new HashSet<string>(testIds ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
             var units = new UnitConverter(document.Units);
-            var clashes = new List<NavClash>();
-            foreach (var test in NavCompat.GetTests(document.GetClash().TestsData).OfType<ClashTest>().Where(t => ids.Contains(t.Guid.ToString())))
-                foreach (SavedItem child in test.Children)
-                {
-                    if (child is ClashResultGroup group)
-                        clashes.AddRange(group.Children.OfType<ClashResult>().Select(r => ClashConversionHelper.ConvertClashResultToNavClash(r, test, Global.UserId, units, group)));
-                    else if (child is ClashResult result)
-                        clashes.Add(ClashConversionHelper.ConvertClashResultToNavClash(result, test, Global.UserId, units));
-                }
+            var clashes = Results(document, testIds).Select(r => ClashConversionHelper.ConvertClashResultToNavClash(r.Result, r.Test, Global.UserId, units, r.Group)).ToList();
             // A result that fails to convert comes back null and is not uploaded.
             clashes.RemoveAll(c => c == null);
             return clashes;
         }
 
+        /// <summary>Every result of the given tests, with its test and the group it sits in (null at the test's top).</summary>
+        private static IEnumerable<(ClashTest Test, ClashResultGroup Group, ClashResult Result)> Results(Document document, IEnumerable<string> testIds)
+        {
+            var ids = new HashSet<string>(testIds ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+            foreach (var test in NavCompat.GetTests(document.GetClash().TestsData).OfType<ClashTest>().Where(t => ids.Contains(t.Guid.ToString())))
+                foreach (SavedItem child in test.Children)
+                {
+                    if (child is ClashResultGroup group)
+                        foreach (var result in group.Children.OfType<ClashResult>()) yield return (test, group, result);
+                    else if (child is ClashResult result)
+                        yield return (test, null, result);
+                }
+        }
+
         /// <summary>Captures the chosen tests' results, then creates the web clash set or updates the existing one.</summary>
         private sealed class PreparedPublisher : IPreparedClashPublisher
         {
+            private const int PropertiesBatchSize = 250;
             private readonly Document _document;
             // The payload carries only the count; the captured clashes stay here until they are published.
             private PreparedPublicationPayload _payload;
@@ -191,7 +234,21 @@ namespace IxlaZo.Chat.Services
                 var clashes = ReferenceEquals(payload, _payload) ? _clashes : CollectClashes(_document, request.TestIds);
                 var units = _document.Units.ToString();
                 progress?.Report(new PreparedPublicationProgress { Stage = "Upload", Message = $"Uploading {clashes.Count} clashes to {request.Name}…" });
-                var outcome = new PreparedPublicationOutcome();
+                // Each step reports what it did; until it runs, it has not.
+                var outcome = new PreparedPublicationOutcome { Grid = NotRun, Locations = NotRun, Context = NotRun, Properties = NotRun, Viewpoints = NotRun, Matrix = NotRun, Analysis = NotRun };
+                IPreparedMatrixClient matrix = Global.ApiClient;
+                // A named matrix is checked before anything is sent, so no set is made with a matrix it can't take.
+                if (!string.IsNullOrWhiteSpace(request.SelectedMatrixId))
+                {
+                    try { await matrix.ValidateAsync(request.SelectedMatrixId, request.ExistingSetId, request.ProjectId, ct); }
+                    catch (Exception ex) when (!(ex is OperationCanceledException))
+                    {
+                        outcome.Submission = new PreparedPublicationSubmission { RequestKey = request.RequestKey, ClashSetId = request.ExistingSetId };
+                        outcome.State = "Rejected";
+                        outcome.Error = ex.Message;
+                        return outcome;
+                    }
+                }
                 if (string.IsNullOrEmpty(request.ExistingSetId))
                 {
                     var start = await Global.ApiClient.StartCreateClashSetReliableAsync(
@@ -216,13 +273,111 @@ namespace IxlaZo.Chat.Services
                 }
                 var submission = outcome.Submission;
                 if (submission.Accepted || submission.Ambiguous) submitted?.Invoke(submission);
+                if (submission.Accepted && !string.IsNullOrEmpty(submission.StatusQueryGetUri))
+                    progress?.Report(new PreparedPublicationProgress { Stage = CloudStage, Message = $"{request.Name} is being stored in the cloud…" });
                 outcome.State = submission.Ambiguous ? "Ambiguous" : !submission.Accepted ? "Rejected" : await FollowAsync(submission.StatusQueryGetUri, ct);
                 outcome.Completed = outcome.IngestionCompleted = outcome.State == "Completed";
-                // Viewpoint capture drives the host's view and waits on its dispatcher, so it runs only on the UI thread
-                // (the ribbon commands and Run and Publish publish from there).
-                if (outcome.Completed && SynchronizationContext.Current is DispatcherSynchronizationContext)
-                    outcome.Viewpoints = await PublishViewpointsAsync(submission.ClashSetId, request.TestIds, progress, ct);
+                if (!outcome.Completed) return outcome;
+
+                var setId = submission.ClashSetId;
+                var converter = new UnitConverter(_document.Units);
+                // The location job reads each clash's point from its element properties, so they go up before it starts.
+                GridUpload grid = null;
+                outcome.Grid = await StepAsync("Grid", "Uploading levels and grids…", outcome, progress, ct, async () =>
+                {
+                    grid = GridExtractor.Extract(_document, converter);
+                    if (grid == null) return "skipped: the document has no grid system";
+                    if (!await Global.ApiClient.UploadGridAsync(setId, grid, ct)) throw new InvalidOperationException("the grid upload failed");
+                    return $"{grid.Levels.Count} levels, {grid.Lines.Count} lines";
+                });
+                outcome.Properties = await StepAsync("Properties", "Uploading element properties…", outcome, progress, ct, async () =>
+                {
+                    var published = new HashSet<string>(clashes.Select(c => c.ClashGuid), StringComparer.OrdinalIgnoreCase);
+                    var uploads = Results(_document, request.TestIds).Where(r => published.Contains(r.Result.Guid.ToString()))
+                        .Select(r => ClashConversionHelper.BuildElementPropertiesUpload(r.Result, converter)).ToList();
+                    if (uploads.Count == 0) return "skipped: no clashes";
+                    int stored = 0;
+                    for (int i = 0; i < uploads.Count; i += PropertiesBatchSize)
+                        stored += (await Global.ApiClient.UploadClashElementPropertiesAsync(setId, uploads.Skip(i).Take(PropertiesBatchSize).ToList())).Upserted;
+                    if (stored < uploads.Count) throw new InvalidOperationException($"{stored} of {uploads.Count} clashes stored");
+                    return $"{stored} clashes";
+                });
+                outcome.Locations = await StepAsync("Locations", "Starting the grid location job…", outcome, progress, ct, async () =>
+                {
+                    if (grid == null) return "skipped: no grid was uploaded";
+                    if (!await Global.ApiClient.TriggerComputeLocationsAsync(setId, ct)) throw new InvalidOperationException("the location job was not started");
+                    return $"started for {clashes.Count} clashes";
+                });
+                // Context export and viewpoint capture drive the host's view and wait on its dispatcher, so they run
+                // only on the UI thread (the ribbon commands and Run and Publish publish from there).
+                bool onUiThread = SynchronizationContext.Current is DispatcherSynchronizationContext;
+                outcome.Context = request.Context == null || request.Context.Mode == PreparedContextMode.Unchanged ? "skipped: not chosen"
+                    : !onUiThread ? "skipped: needs the host's UI thread"
+                    : await StepAsync("Context", "Publishing context models…", outcome, progress, ct, () => PublishContextAsync(request, setId, ct));
+                if (onUiThread)
+                    outcome.Viewpoints = await StepAsync("Viewpoints", LocalizationHelper.GetString("Progress_PublishingAdditionalData"), outcome, progress, ct,
+                        () => PublishViewpointsAsync(setId, request.TestIds, ct));
+                else outcome.Viewpoints = "skipped: needs the host's UI thread";
+                await PublishMatrixAsync(request, setId, matrix, outcome, progress, ct);
                 return outcome;
+            }
+
+            /// <summary>
+            /// Without a matrix choice the set keeps the server's default assignment; with one, the assignment is made
+            /// the chosen matrix (none when no matrix is named). Analysis is queued when a matrix is assigned. A failure
+            /// of a chosen assignment, or of its analysis, leaves the publication to be recovered.
+            /// </summary>
+            private static async Task PublishMatrixAsync(PreparedPublicationRequest request, string setId, IPreparedMatrixClient matrix,
+                PreparedPublicationOutcome outcome, IProgress<PreparedPublicationProgress> progress, CancellationToken ct)
+            {
+                bool chosen = !string.IsNullOrWhiteSpace(request.MatrixChoiceMode);
+                var target = string.IsNullOrWhiteSpace(request.SelectedMatrixId) ? null : request.SelectedMatrixId;
+                PreparedMatrixAssignment assignment = null;
+                outcome.Matrix = await StepAsync("Matrix", "Reading the clash matrix…", outcome, progress, ct, async () =>
+                {
+                    assignment = await matrix.ReadAsync(setId, ct);
+                    if (chosen && assignment.MatrixId != target) assignment = await matrix.ApplyAsync(setId, target, assignment.Revision, ct);
+                    return assignment.MatrixId == null ? "none assigned" : (assignment.Explicit ? "chosen " : "default ") + assignment.MatrixId;
+                });
+                if (assignment == null) { outcome.NeedsMatrixRecovery = chosen && !ct.IsCancellationRequested; outcome.Analysis = "skipped: the matrix step did not finish"; return; }
+                if (assignment.MatrixId == null) { outcome.Analysis = "skipped: no matrix assigned"; return; }
+                outcome.Analysis = await StepAsync("Analysis", "Queuing the matrix analysis…", outcome, progress, ct, async () =>
+                {
+                    outcome.AnalysisState = await matrix.EnqueueAnalysisAsync(setId, request.RequestKey.ToString(), assignment.Revision, ct);
+                    return outcome.AnalysisState;
+                });
+                outcome.NeedsMatrixRecovery = chosen && outcome.AnalysisState == null && !ct.IsCancellationRequested;
+            }
+
+            /// <summary>
+            /// Runs one step after the set is stored, reporting it as its progress stage: its text says what it did
+            /// ("skipped: why" when it had nothing to do). A failure is a warning on the outcome, and a cancelled
+            /// step stops the rest, as the set itself is already published.
+            /// </summary>
+            private static async Task<string> StepAsync(string stage, string message, PreparedPublicationOutcome outcome,
+                IProgress<PreparedPublicationProgress> progress, CancellationToken ct, Func<Task<string>> run)
+            {
+                if (ct.IsCancellationRequested) return "skipped: cancelled";
+                progress?.Report(new PreparedPublicationProgress { Stage = stage, Message = message });
+                try { return await run(); }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { return "skipped: cancelled"; }
+                catch (Exception ex)
+                {
+                    Logger.Warn(ex, "Publication step {Stage} failed", stage);
+                    outcome.Warnings.Add(stage + ": " + ex.Message);
+                    return "failed: " + ex.Message;
+                }
+            }
+
+            /// <summary>The request's context choice, checked against the document again, published to the set.</summary>
+            private async Task<string> PublishContextAsync(PreparedPublicationRequest request, string setId, CancellationToken ct)
+            {
+                var service = new ContextModelPublishService(Global.ApiClient, Logger);
+                var selection = await service.PrepareAsync(_document, request.ExistingSetId, request.Context, ct);
+                var result = await service.RunPreparedAsync(_document, setId, selection, ct);
+                if (result.State == PreparedPublicationStepState.Warning) throw new InvalidOperationException(string.Join("; ", result.Warnings));
+                if (result.State == PreparedPublicationStepState.Cancelled) throw new OperationCanceledException(ct);
+                return result.State == PreparedPublicationStepState.Skipped ? "skipped: nothing to publish" : $"{selection.SelectedCount} models";
             }
 
             /// <summary>Completed or Failed when the job ends; Submitted when it can't be followed, Running when the wait is given up.</summary>
@@ -244,9 +399,8 @@ namespace IxlaZo.Chat.Services
                 catch (OperationCanceledException) { return "Running"; }
             }
 
-            private async Task<string> PublishViewpointsAsync(string clashSetId, List<string> testIds, IProgress<PreparedPublicationProgress> progress, CancellationToken ct)
+            private async Task<string> PublishViewpointsAsync(string clashSetId, List<string> testIds, CancellationToken ct)
             {
-                progress?.Report(new PreparedPublicationProgress { Stage = "Viewpoints", Message = LocalizationHelper.GetString("Progress_PublishingAdditionalData") });
                 var result = await new ClashViewpointPublishService(Global.ApiClient, Logger).RunAsync(_document, clashSetId, testIds, null, ct);
                 return $"{result.Success} of {result.Total}";
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
@@ -27,6 +28,9 @@ namespace LorleVan.Shared.Windows
         private readonly ObservableCollection<ProgressStep> _steps = new ObservableCollection<ProgressStep>();
         private CancellationTokenSource _stop;
         private NativeRunPublishOperations _lastRun;
+        // The context models the server named for the destination, and those it already shows.
+        private List<PreparedContextModelChoice> _contextChoices;
+        private List<string> _contextPublished = new List<string>();
 
         public RunPublishWindow(RunPublishLaunchOptions options)
         {
@@ -65,6 +69,26 @@ namespace LorleVan.Shared.Windows
             NameBox.IsEnabled = !existing;
             OverwriteGroupsBox.IsChecked = options.OverwriteWebGroups ?? false;
             foreach (var step in _steps) { step.State = ProgressStepState.Pending; step.Detail = null; }
+            LoadContextChoices(existing ? options.ExistingSetId : null);
+        }
+
+        /// <summary>The document's models as context choices, ticked where the set already shows them.</summary>
+        private async void LoadContextChoices(string existingSetId)
+        {
+            ContextList.ItemsSource = _contextChoices = null;
+            try
+            {
+                var doc = Autodesk.Navisworks.Api.Application.ActiveDocument;
+                if (doc == null) return;
+                var choices = (await new ContextModelPublishService(Global.ApiClient, Logger).GetChoicesAsync(doc, existingSetId, CancellationToken.None)).ToList();
+                _contextPublished = choices.Where(c => c.IsSelected).Select(c => c.Name).ToList();
+                ContextList.ItemsSource = _contextChoices = choices;
+            }
+            catch (Exception ex)
+            {
+                Logger.Warn(ex, "The context model choices could not be read");
+                StatusText.Text = "Context models: " + ex.Message;
+            }
         }
 
         private async void Start_Click(object sender, RoutedEventArgs e)
@@ -89,6 +113,10 @@ namespace LorleVan.Shared.Windows
                 var destination = _presenter.Destination(SelectionView.SelectedTests.Select(t => Guid.Parse(t.Guid)));
                 if (destination.ExistingSetId == null) destination.Name = NameBox.Text?.Trim();
                 destination.OverwriteWebGroups = OverwriteGroupsBox.IsChecked == true;
+                // The ticked models are the set's context; none ticked removes what it shows, or leaves a set without any as it is.
+                destination.ContextModels = _contextChoices?.Where(c => c.IsSelected).Select(c => c.Name).ToList() ?? new List<string>();
+                destination.ContextMode = destination.ContextModels.Count > 0 ? PreparedContextMode.Selected
+                    : _contextChoices != null && _contextPublished.Count > 0 ? PreparedContextMode.RemoveAll : PreparedContextMode.Unchanged;
                 var result = await _presenter.RunAsync(ops, destination, GroupBox.IsChecked == true, TitlesBox.IsChecked == true, SetStep, _stop.Token);
                 StatusText.Text = result.State + ". " + result.Message + (result.NeedsRecovery ? " The submission is not confirmed yet; it is kept for recovery." : string.Empty);
             }
