@@ -101,7 +101,7 @@ namespace LorleVan.Tests
             _doc.Grids.ActiveSystem = grid;
 
             var outcome = await PublishAsync(new PreparedPublicationRequest { Name = "Located", TestIds = _testIds, RequestKey = Guid.NewGuid() });
-            Assert.Equal("1 levels, 4 lines | 3 clashes | started for 3 clashes | skipped: not chosen | none assigned | skipped: no matrix assigned",
+            Assert.Equal("1 levels, 4 lines | 3 clashes | started for 3 clashes | skipped: not chosen | skipped: no matrix assigned | skipped: no matrix assigned",
                 string.Join(" | ", outcome.Grid, outcome.Properties, outcome.Locations, outcome.Context, outcome.Matrix, outcome.Analysis));
             Assert.Empty(outcome.Warnings);
 

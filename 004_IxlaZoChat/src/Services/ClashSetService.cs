@@ -337,7 +337,7 @@ namespace IxlaZo.Chat.Services
                 {
                     assignment = await matrix.ReadAsync(setId, ct);
                     if (chosen && assignment.MatrixId != target) assignment = await matrix.ApplyAsync(setId, target, assignment.Revision, ct);
-                    return assignment.MatrixId == null ? "none assigned" : (assignment.Explicit ? "chosen " : "default ") + assignment.MatrixId;
+                    return assignment.MatrixId == null ? (chosen ? "none, as chosen" : "skipped: no matrix assigned") : (assignment.Explicit ? "chosen " : "default ") + assignment.MatrixId;
                 });
                 if (assignment == null) { outcome.NeedsMatrixRecovery = chosen && !ct.IsCancellationRequested; outcome.Analysis = "skipped: the matrix step did not finish"; return; }
                 if (assignment.MatrixId == null) { outcome.Analysis = "skipped: no matrix assigned"; return; }
