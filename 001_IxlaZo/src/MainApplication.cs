@@ -116,9 +116,13 @@ namespace IxlaZo
             };
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
-            // Assumes a WPF Application already exists in the host process; if Application.Current
-            // were null this line would throw and the plugin would fail to construct.
-            System.Windows.Application.Current.DispatcherUnhandledException += Dispatcher_UnhandledException;
+            // The UI-thread handler is attached only when a WPF Application exists in the host
+            // process; when Application.Current is null the plugin still constructs without it.
+            var wpfApplication = System.Windows.Application.Current;
+            if (wpfApplication != null)
+            {
+                wpfApplication.DispatcherUnhandledException += Dispatcher_UnhandledException;
+            }
 
             // The session is initialized before the factories below are assigned, since they read
             // Global.ApiClient and fall back to a new ApiClient only when it is null.
