@@ -84,6 +84,15 @@ namespace LorleVan.Tests
                 await downloader.DownloadAsync(model, null, CancellationToken.None);
                 Assert.Equal(payload, File.ReadAllBytes(final));
 
+                // A partial that already holds every byte (stopped during its hash check): the range
+                // past its end is refused, and the retry still completes the download.
+                server.HonourRange = true;
+                model = CatalogEntry("whole", server, payload);
+                final = Path.Combine(LocalAppData.Models, model.Filename);
+                File.WriteAllBytes(final + ".partial", payload);
+                await downloader.DownloadAsync(model, null, CancellationToken.None);
+                Assert.Equal(payload, File.ReadAllBytes(final));
+
                 model = CatalogEntry("badhash", server, payload);
                 model.Sha256 = new string('0', 64);
                 await Assert.ThrowsAsync<IOException>(() => downloader.DownloadAsync(model, null, CancellationToken.None));
@@ -304,6 +313,13 @@ namespace LorleVan.Tests
                     var range = ctx.Request.Headers["Range"];
                     lock (Ranges) Ranges.Add(range);
                     var from = HonourRange && range != null ? int.Parse(range.Substring(6).TrimEnd('-')) : 0;
+                    if (from >= _payload.Length)
+                    {
+                        ctx.Response.StatusCode = 416;
+                        ctx.Response.AddHeader("Content-Range", "bytes */" + _payload.Length);
+                        ctx.Response.Close();
+                        continue;
+                    }
                     if (from > 0)
                     {
                         ctx.Response.StatusCode = 206;

@@ -119,6 +119,7 @@ namespace LorleVan.LocalAi.Models
                         .SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
                         .ConfigureAwait(false))
                     {
+                        var partialComplete = false;
                         // If the partial sits but the server ignores Range (returns 200 full body),
                         // restart the download from byte 0 rather than appending garbage.
                         if (resumeFrom > 0 && response.StatusCode == HttpStatusCode.OK)
@@ -130,6 +131,18 @@ namespace LorleVan.LocalAi.Models
                             // StreamToPartialAsync open the file with Create, not Append.
                             try { File.Delete(partialPath); } catch { }
                             resumeFrom = 0;
+                        }
+                        else if (resumeFrom > 0 && response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
+                        {
+                            // The partial already holds every byte when its length equals the full
+                            // size; otherwise it is dropped so the next attempt starts fresh.
+                            if (response.Content.Headers.ContentRange?.Length != resumeFrom)
+                            {
+                                try { File.Delete(partialPath); } catch { }
+                                throw new IOException(
+                                    $"Download failed for {model.Id}: HTTP {(int)response.StatusCode}");
+                            }
+                            partialComplete = true;
                         }
                         else if (!response.IsSuccessStatusCode
                             && response.StatusCode != HttpStatusCode.PartialContent)
@@ -145,6 +158,7 @@ namespace LorleVan.LocalAi.Models
                         // catalog size is used for progress instead.
                         if (totalBytes <= 0) totalBytes = model.SizeBytes;
 
+                        if (!partialComplete)
                         await StreamToPartialAsync(
                             response,
                             partialPath,
