@@ -283,21 +283,30 @@ namespace LorleVan.LocalAi.Transcription
          // Completion settles.
          try { StopAsync(); } catch { /* best effort */ }
 
+         WasapiCapture capture;
+         TaskCompletionSource<bool> stopped;
+
          lock (_gate)
          {
-            var capture = _capture;
+            capture = _capture;
+            stopped = _stopped;
             _capture = null;
             _captured = null;
             _converted = null;
-
-            if (capture == null)
-               return;
-
-            // Unsubscribed before Dispose so the device cannot call back into a disposed recorder.
-            capture.DataAvailable -= OnDataAvailable;
-            capture.RecordingStopped -= OnRecordingStopped;
-            try { capture.Dispose(); } catch { /* best effort */ }
          }
+
+         if (capture == null)
+            return;
+
+         // Unsubscribed before Dispose so the device cannot call back into a disposed recorder.
+         // Disposed outside the lock, since it waits for the device thread, which may need the lock.
+         capture.DataAvailable -= OnDataAvailable;
+         capture.RecordingStopped -= OnRecordingStopped;
+         try { capture.Dispose(); } catch { /* best effort */ }
+
+         // The RecordingStopped handler no longer runs for this capture, so Completion settles here.
+         if (stopped != null)
+            stopped.TrySetResult(true);
       }
    }
 
