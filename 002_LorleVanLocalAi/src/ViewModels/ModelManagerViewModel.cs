@@ -220,7 +220,8 @@ namespace LorleVan.LocalAi.ViewModels
 
             // Only one source is tracked. A second download started while another runs replaces
             // it, so Cancel then reaches only the newest one.
-            _activeDownloadCts = new CancellationTokenSource();
+            var cts = new CancellationTokenSource();
+            _activeDownloadCts = cts;
             row.IsDownloading = true;
             try
             {
@@ -233,7 +234,7 @@ namespace LorleVan.LocalAi.ViewModels
                 });
                 StatusMessage = string.Format(LocalizationHelper.GetString("ModelManager_Status_Downloading"), row.Name);
                 await _manager
-                    .DownloadAsync(row.Model, progress, _activeDownloadCts.Token)
+                    .DownloadAsync(row.Model, progress, cts.Token)
                     .ConfigureAwait(true);
                 // These flags are set only after the manager's download completes without
                 // throwing. A cancelled or failed download leaves the model marked as not
@@ -259,8 +260,8 @@ namespace LorleVan.LocalAi.ViewModels
                 row.Refresh();
                 // The source is disposed and cleared only here. Cancel can therefore reach a
                 // disposed source and throw, which CancelActiveDownload swallows.
-                _activeDownloadCts?.Dispose();
-                _activeDownloadCts = null;
+                cts.Dispose();
+                if (_activeDownloadCts == cts) _activeDownloadCts = null;
             }
         }
 
