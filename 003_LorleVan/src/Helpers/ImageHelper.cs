@@ -136,18 +136,21 @@ namespace Helpers
             int exportedFiles = 0;
             try
             {
+                string exportDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "New folder");
+                Directory.CreateDirectory(exportDir);
                 state.DriveIOPlugin(
                     "lcodpimage",
-                    @$"C:\Users\galrinex\Desktop\New folder\" + $"{clashResultName}" + ".PNG",
+                    System.IO.Path.Combine(exportDir, $"{clashResultName}" + ".PNG"),
                     options);
 
                 // The temporary view that exportClashViewPoint added is removed, which assumes it
                 // is still the last saved view.
                 state.SavedViews().RemoveLast();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Logger.Error(ex, "Failed to export final clash image");
+                System.Windows.MessageBox.Show(LorleVan.Shared.Localization.LocalizationHelper.GetString("Error_UnexpectedError"), LorleVan.Shared.Localization.LocalizationHelper.GetString("Error_Title"));
             }
 
             exportedFiles++;
@@ -157,7 +160,6 @@ namespace Helpers
         {
             try
             {
-                Viewpoint currentViewpoint = doc.CurrentViewpoint.Value;
                 ModelItem item1 = result.Item1;
                 ModelItem item2 = result.Item2;
                 ModelItemCollection clashItems = new ModelItemCollection
@@ -210,10 +212,10 @@ namespace Helpers
 
                 doc.CurrentSelection.Clear();
 
-                // The copy is taken from the viewpoint captured before focusing, so the render
-                // settings are applied to the earlier camera. LookFromFrontRightTop then reorients
+                // The copy is taken from the viewpoint captured after focusing, so the render
+                // settings are applied to the focused camera. LookFromFrontRightTop then reorients
                 // the view.
-                Viewpoint newViewpoint = currentViewpoint.CreateCopy();
+                Viewpoint newViewpoint = viewpoint.CreateCopy();
 
 
                 newViewpoint.RenderStyle = ViewpointRenderStyle.SolidWireframe;
@@ -242,7 +244,7 @@ namespace Helpers
 
                 im = doc.ActiveView.GenerateImage(ImageGenerationStyle.SolidWireframe, 500, 500, false);
 
-                string path = @"C:\Users\galrinex\Desktop\navexports\" + test.DisplayName + @"\";
+                string path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "navexports", test.DisplayName) + @"\";
                 string filename = path + result.DisplayName + ".png";
 
                 using (var memStream = new System.IO.MemoryStream())
@@ -263,8 +265,18 @@ namespace Helpers
 
                 doc.Models.ResetAllHidden();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.Error(ex, "Failed to capture clash image");
+                try
+                {
+                    doc?.Models.ResetAllHidden();
+                    doc?.Models.ResetAllPermanentMaterials();
+                }
+                catch (Exception resetEx)
+                {
+                    Logger.Debug(resetEx, "Failed to restore model state after capture");
+                }
             }
         }
 
@@ -503,8 +515,9 @@ namespace Helpers
                 doc.Models.ResetAllHidden();
                 return png;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.Warn(ex, "Clash image capture failed");
                 return null;
             }
         }
@@ -516,7 +529,6 @@ namespace Helpers
             Viewpoint view = new Viewpoint();
             try
             {
-                Viewpoint currentViewpoint = doc.CurrentViewpoint.Value;
                 ModelItem item1 = result.Item1;
                 ModelItem item2 = result.Item2;
                 ModelItemCollection clashItems = new ModelItemCollection
@@ -567,9 +579,9 @@ namespace Helpers
 
                 doc.CurrentSelection.Clear();
 
-                // The returned viewpoint is the one from before focusing, with full-bright
+                // The returned viewpoint is the one captured after focusing, with full-bright
                 // lighting, and not the final oriented view.
-                view = currentViewpoint.CreateCopy();
+                view = viewpoint.CreateCopy();
                 view.Lighting = ViewpointLighting.FullBright;
 
                 doc.Models.ResetAllPermanentMaterials();
@@ -595,8 +607,18 @@ namespace Helpers
 
                 doc.Models.ResetAllHidden();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.Error(ex, "Failed to prepare clash viewpoint");
+                try
+                {
+                    doc?.Models.ResetAllHidden();
+                    doc?.Models.ResetAllPermanentMaterials();
+                }
+                catch (Exception resetEx)
+                {
+                    Logger.Debug(resetEx, "Failed to restore model state after viewpoint preparation");
+                }
             }
 
             return view;
