@@ -737,7 +737,7 @@ namespace IxlaZo.Shared
             catch (Exception ex)
             {
                 Logger.Warn(ex, "Bulk set recommended {Field} threw for set {ClashSetId}", field, clashSetId);
-                return new BulkResult();
+                return new BulkResult { FailedIds = new System.Collections.Generic.List<string>(clashIds ?? new string[0]) };
             }
         }
 
