@@ -65,16 +65,16 @@ namespace IxlaZo.Shared
             var endpoint = $"clash-matrices/{matrixId}/rules/{ruleId}";
 
 
-            var response = await _httpClient.DeleteAsync(endpoint);
+            var response = await ExecuteWithTokenRefreshAsync(() => _httpClient.DeleteAsync(endpoint));
             return response.IsSuccessStatusCode;
         }
         public async Task<bool> UpdateRuleInMatrixAsync(string matrixId, string ruleId, ClashRuleCreateDto updatedRule)
         {
             var endpoint = $"clash-matrices/{matrixId}/rules/{ruleId}";
-            var content = new StringContent(JsonConvert.SerializeObject(updatedRule), Encoding.UTF8, "application/json");
 
 
-            var response = await _httpClient.PutAsync(endpoint, content);
+            var response = await ExecuteWithTokenRefreshAsync(() =>
+                _httpClient.PutAsync(endpoint, BuildJsonContent(JsonConvert.SerializeObject(updatedRule))));
             return response.IsSuccessStatusCode;
         }
         public async Task<bool> CreateMatrixAsync(ClashPriorityAssignmentMatrix matrix)
@@ -91,7 +91,7 @@ namespace IxlaZo.Shared
             var endpoint = $"clash-matrices/{matrixId}";
 
 
-            var response = await _httpClient.DeleteAsync(endpoint);
+            var response = await ExecuteWithTokenRefreshAsync(() => _httpClient.DeleteAsync(endpoint));
             return response.IsSuccessStatusCode;
         }
 
