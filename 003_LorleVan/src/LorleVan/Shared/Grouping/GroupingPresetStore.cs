@@ -22,6 +22,8 @@ namespace LorleVan.Shared.Grouping
             NullValueHandling = NullValueHandling.Ignore
         };
 
+        private static bool lastLoadFailed;
+
         /// <summary>
         /// Every saved preset keyed by name. Never returns null; a missing, blank, or corrupt
         /// store yields an empty dictionary.
@@ -30,6 +32,7 @@ namespace LorleVan.Shared.Grouping
         {
             try
             {
+                lastLoadFailed = false;
                 // Presets live in a single settings string, so every change rewrites the whole
                 // store.
                 string json = Settings.Default.ClashGroupingPresets;
@@ -47,8 +50,9 @@ namespace LorleVan.Shared.Grouping
             catch (Exception ex)
             {
                 Logger.Error(ex, "Failed to load grouping presets");
-                // Any load failure yields an empty store. A following Save then writes that empty
-                // store back with only the new preset, so earlier presets are lost.
+                // Any load failure yields an empty store. Writes are skipped until a load
+                // succeeds, so the stored presets are kept.
+                lastLoadFailed = true;
                 return new Dictionary<string, GroupingPreset>(StringComparer.OrdinalIgnoreCase);
             }
         }
@@ -58,6 +62,12 @@ namespace LorleVan.Shared.Grouping
         /// </summary>
         public static void SaveAll(Dictionary<string, GroupingPreset> presets)
         {
+            if (lastLoadFailed)
+            {
+                Logger.Error("Grouping presets not saved because the stored presets could not be loaded");
+                return;
+            }
+
             try
             {
                 Settings.Default.ClashGroupingPresets = JsonConvert.SerializeObject(
