@@ -51,7 +51,7 @@ namespace LorleVan.Shared.Helpers
                     ClashTestGuid = clashTest.Guid.ToString(),
                     Status = ConvertClashStatus(clashResult.Status),
                     Priority = ConvertClashPriority(clashResult.Priority),
-                    DateFound = clashResult.CreatedTime.Value,
+                    DateFound = clashResult.CreatedTime ?? DateTime.UtcNow,
                     LastModifiedInfo = new ClashModificationInfo
                     {
                         ModifiedById = userId,
