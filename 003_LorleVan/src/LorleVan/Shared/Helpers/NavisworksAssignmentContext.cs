@@ -258,6 +258,7 @@ namespace LorleVan.Shared.Helpers
             document = doc;
             account = Account;
             desiredProject = LocalProjectId;
+            ++requestVersion;
             refreshing = false;
             scope = new ModelSourceMappingScope(LocalOrganizationId, LocalProjectId, federation);
             cache = new ModelSourceMappingCache(CacheRoot);
