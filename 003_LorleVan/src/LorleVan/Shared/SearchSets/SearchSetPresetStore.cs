@@ -159,6 +159,8 @@ public sealed class SearchSetPresetLibrary
             var bucket = GetBucket(documentPath, create: false);
             SearchSetDefinition definition;
             if (!bucket.TryGetValue(oldName, out definition)) return false;
+            if (!string.Equals(oldName, newName, StringComparison.OrdinalIgnoreCase)
+                && bucket.ContainsKey(newName)) return false;
             // The old key is removed first, because a case-only rename such as "walls" to "Walls"
             // maps to the same key under the case-insensitive comparer.
             bucket.Remove(oldName);
