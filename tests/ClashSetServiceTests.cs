@@ -135,6 +135,19 @@ namespace LorleVan.Tests
             Assert.Equal("Wall at beam", native.DisplayName);
             Assert.Equal(clash.Guid, native.Children.OfType<ClashResult>().Single().Guid);
             Assert.Empty(await Global.ApiClient.GetPendingGroupSyncAsync(submission.ClashSetId, CancellationToken.None));
+
+            // A clash moved on the web from a synced group into a new one: the new group gets its own
+            // native group instead of taking over the one the old group still owns.
+            var mep = (ClashTest)_tests.GetTests().First();
+            var owned = mep.Children.OfType<ClashResultGroup>().Single();
+            var (kept, moved) = (mep.Children.OfType<ClashResult>().Single(), owned.Children.OfType<ClashResult>().Single());
+            new ClashGroupingService().ApplyExplicit(_doc, new[] { mep }, new[]
+            {
+                new PendingGroupSyncDto { WebGroupId = "new", Name = "Duct at wall", MemberClashGuids = { moved.Guid.ToString() } },
+                new PendingGroupSyncDto { WebGroupId = "old", Name = "Duct at beam", NavGroupGuid = owned.Guid.ToString(), MemberClashGuids = { kept.Guid.ToString() } },
+            });
+            Assert.Equal(new[] { "Duct at beam: " + kept.Guid, "Duct at wall: " + moved.Guid },
+                ((ClashTest)_tests.GetTests().First()).Children.OfType<ClashResultGroup>().Select(g => g.DisplayName + ": " + string.Join(",", g.Children.OfType<ClashResult>().Select(r => r.Guid))).OrderBy(g => g));
         }
 
         [Fact]

@@ -319,6 +319,16 @@ namespace LorleVan.Shared.Services
                 }
             }
 
+            // Group guids already owned by some web group; these are never adopted by member match.
+            var claimedGuids = new HashSet<Guid>();
+            foreach (var d in defs)
+            {
+                if (d == null) continue;
+                foreach (var s in d.NavGroupGuids ?? new List<string>())
+                    if (Guid.TryParse(s, out var cg)) claimedGuids.Add(cg);
+                if (Guid.TryParse(d.NavGroupGuid, out var cg2)) claimedGuids.Add(cg2);
+            }
+
             // Progress here advances once per web definition.
             int totalSteps = defs.Count;
             int step = 0;
@@ -387,7 +397,7 @@ namespace LorleVan.Shared.Services
                                     // Adding the test name keeps names apart when one web group
                                     // spans several tests.
                                     var testGroupName = includeTestNameInGroupName ? def.Name + " (" + test.DisplayName + ")" : def.Name;
-                                    // Adopt an existing group by any known guid, else one that already holds a wanted member.
+                                    // Adopt an existing group by any known guid, else an unclaimed one that already holds a wanted member.
                                     var group = ((GroupItem)test).Children.OfType<ClashResultGroup>()
                                         .FirstOrDefault(x => knownGuids.Contains(x.Guid));
                                     // The guid match is tried before the member match, so a group
@@ -397,7 +407,7 @@ namespace LorleVan.Shared.Services
                                     {
                                         var want = new HashSet<Guid>(kv.Value);
                                         group = ((GroupItem)test).Children.OfType<ClashResultGroup>()
-                                            .FirstOrDefault(grp => grp.Children.OfType<ClashResult>().Any(r => want.Contains(r.Guid)));
+                                            .FirstOrDefault(grp => !claimedGuids.Contains(grp.Guid) && grp.Children.OfType<ClashResult>().Any(r => want.Contains(r.Guid)));
                                     }
                                     if (group == null) group = CreateGroup(clashTests, test, testGroupName);
 
@@ -419,6 +429,7 @@ namespace LorleVan.Shared.Services
                                                      .Where(r => !wanted.Contains(r.Guid)).Select(r => r.Guid).ToList())
                                             MoveResultOutToRoot(clashTests, test, group, orphan);
                                         keepGuids.Add(group.Guid);
+                                        claimedGuids.Add(group.Guid);
                                     }
 
                                     // One report is added per test touched, so a single web group
