@@ -250,7 +250,7 @@ namespace LorleVan.Shared.Services
                 }
                 tx.Commit();
             }
-            report("Installation complete");
+            progress?.Invoke(new CoordinationMaterializationProgress { Phase = "Installation complete", Completed = completed, Total = searchItems.Count + testItems.Count, SearchSetsCompleted = searchCompleted, SearchSetsTotal = searchItems.Count, ClashTestsCompleted = testsCompleted, ClashTestsTotal = testItems.Count });
             // Sorted by kind, then ordinal key, so the persisted list has a stable order.
             result.InstalledArtifacts = retained.Values.OrderBy(x => x.Kind).ThenBy(x => x.Key, StringComparer.Ordinal).ToList();
             // Only tests still defined by the package are reported as active. Changed ones are
