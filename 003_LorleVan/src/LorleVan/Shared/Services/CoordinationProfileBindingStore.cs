@@ -41,7 +41,7 @@ namespace LorleVan.Shared.Services
             var oldById = (binding.Sources ?? new List<CoordinationModelSourceDescriptor>()).ToDictionary(x => x.SourceId, StringComparer.Ordinal);
             // Reached only when both id sets are equal, so every current source has a stored
             // counterpart; any changed fingerprint reports drift rather than a mismatch.
-            return current.Sources.Any(source => oldById.TryGetValue(source.SourceId, out var old) && !string.Equals(old.Fingerprint, source.Fingerprint, StringComparison.Ordinal))
+            return (current.Sources ?? new List<CoordinationModelSourceDescriptor>()).Any(source => oldById.TryGetValue(source.SourceId, out var old) && !string.Equals(old.Fingerprint, source.Fingerprint, StringComparison.Ordinal))
                 ? CoordinationBindingMatch.FingerprintDrift : CoordinationBindingMatch.Match;
         }
     }
@@ -74,7 +74,7 @@ namespace LorleVan.Shared.Services
             => Load().FirstOrDefault(x => string.Equals(x.FederationIdentity, federationIdentity, StringComparison.Ordinal));
         public void Save(CoordinationProfileBinding binding)
         {
-            var all = Load();
+            var all = File.Exists(_path) ? JsonConvert.DeserializeObject<List<CoordinationProfileBinding>>(File.ReadAllText(_path)) ?? new List<CoordinationProfileBinding>() : new List<CoordinationProfileBinding>();
             // Keeps at most one binding per organization and federation pair; the new one is
             // appended at the end.
             all.RemoveAll(x => string.Equals(x.OrganizationId, binding.OrganizationId, StringComparison.OrdinalIgnoreCase) && string.Equals(x.FederationIdentity, binding.FederationIdentity, StringComparison.Ordinal));
