@@ -46,6 +46,7 @@ namespace LorleVan.Shared.Services
 
 
             LogManager.Configuration = config;
+            Logger = LogManager.GetCurrentClassLogger();
         }
 
     }
