@@ -351,10 +351,10 @@ namespace LorleVan.Shared.Windows
 
             // The distance field is in the document's length unit; the converter passed below turns it into metres.
             double? minDistance = null;
-            // The text is parsed with the invariant culture, so a decimal point is expected
-            // whatever the system locale. Zero, negative or unparsable values leave the distance
-            // filter off.
-            if (double.TryParse(MinDistanceBox.Text, System.Globalization.NumberStyles.Any,
+            // The text is parsed with the invariant culture, with a comma read as a decimal
+            // point, so either separator works whatever the system locale. Zero, negative or
+            // unparsable values leave the distance filter off.
+            if (double.TryParse((MinDistanceBox.Text ?? string.Empty).Replace(',', '.'), System.Globalization.NumberStyles.Float,
                                 System.Globalization.CultureInfo.InvariantCulture, out var d) && d > 0)
                 minDistance = d;
 
