@@ -129,7 +129,7 @@ namespace LorleVan.Shared.Windows
                 // Parsed with the invariant culture, so "0,5" is not read as 0.5. Text that fails
                 // to parse falls back to 0.001.
                 double tolerance = double.TryParse(
-                    ToleranceBox.Text, System.Globalization.NumberStyles.Any,
+                    ToleranceBox.Text, System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out var tol) ? tol : 0.001;
 
                 var options = new ClashMatrixOptions
