@@ -1010,7 +1010,7 @@ namespace LorleVan.Shared.Windows
                     {
                         Width = 150,
                         HorizontalAlignment = HorizontalAlignment.Left,
-                        Name = "PriorityMapping_" + priorityOption.Name.Replace(" ", "").Replace("-", "")
+                        Name = "PriorityMapping_" + new string(priorityOption.Name.Where(ch => char.IsLetterOrDigit(ch) || ch == '_').ToArray())
                     };
                     System.Windows.Controls.Grid.SetColumn(comboBox, 1);
 
