@@ -26,6 +26,7 @@ namespace LorleVan.Shared.Windows
         private TaskCompletionSource<ClashTestPickerResult> _completion;
         private bool _confirmed;
         private bool _projectsLoading;
+        private bool _populatingProjects;
 
         /// <summary>
         /// Publish launch selected from the picker, including the clash set name and server destination.
@@ -181,6 +182,7 @@ namespace LorleVan.Shared.Windows
                 items.AddRange(projects.OrderByDescending(project => project.LastUpdated));
             }
 
+            _populatingProjects = true;
             ProjectComboBox.ItemsSource = items;
             var preferredProjectId = AppSettings.Default.LastChosenProjectId;
             ProjectComboBox.SelectedValue = ClashTestPickerProjectPolicy.RestorePreferredProjectId(items.Select(project => project.Id), preferredProjectId);
@@ -189,6 +191,7 @@ namespace LorleVan.Shared.Windows
             {
                 ProjectComboBox.SelectedIndex = 0;
             }
+            _populatingProjects = false;
         }
 
         private void SelectionView_SelectionChanged(object sender, EventArgs e)
@@ -233,6 +236,11 @@ namespace LorleVan.Shared.Windows
 
         private void ProjectComboBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
+            if (_populatingProjects)
+            {
+                return;
+            }
+
             try
             {
                 AppSettings.Default.LastChosenProjectId = ProjectComboBox.SelectedValue as string ?? string.Empty;
