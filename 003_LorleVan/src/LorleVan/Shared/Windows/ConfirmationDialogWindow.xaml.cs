@@ -84,6 +84,9 @@ namespace LorleVan.Shared.Windows
                 OkButtonText = okButtonText ?? LocalizationHelper.GetString("Button_OK"),
                 CancelButtonText = cancelButtonText ?? LocalizationHelper.GetString("Button_Cancel")
             };
+            // Re-assign the DataContext so the bindings pick up the texts set above.
+            dialog.DataContext = null;
+            dialog.DataContext = dialog;
 
             // ShowDialog returns a nullable bool; closing with the window's close box counts as
             // false.
