@@ -342,6 +342,11 @@ namespace LorleVan.Shared.Windows
                         break;
                 }
             }
+            catch (Exception ex)
+            {
+                Logger.Warn(ex, "MFA verification failed unexpectedly");
+                ShowMfaError(LocalizationHelper.GetString("Login_UnableToLogIn"));
+            }
             finally
             {
                 IsLoading = false;
