@@ -38,7 +38,7 @@ namespace IxlaZo.Chat.ViewModel
         {
             try
             {
-                // With no ApiClient, no fallback is loaded either and the lists stay null.
+                // With no ApiClient, the fallback prompts are loaded instead.
                 if (Global.ApiClient != null)
                 {
                     var backendSuggestions = await Global.ApiClient.GetChatPromptSuggestionsAsync();
@@ -53,6 +53,10 @@ namespace IxlaZo.Chat.ViewModel
                         return;
                     }
                     Logger.Warn("No suggestions received from API, using fallback suggestions");
+                    InitializeFallbackSuggestions();
+                }
+                else
+                {
                     InitializeFallbackSuggestions();
                 }
             }
@@ -95,6 +99,12 @@ namespace IxlaZo.Chat.ViewModel
         // Parameters: searchText
         public void FilterSuggestions(string searchText)
         {
+            // Nothing to filter until initialisation has finished.
+            if (_suggestions == null)
+            {
+                return;
+            }
+
             // Blank text restores the full list as a new copy, so the view sees a fresh reference.
             if (string.IsNullOrWhiteSpace(searchText))
             {
@@ -102,8 +112,7 @@ namespace IxlaZo.Chat.ViewModel
             }
             else
             {
-                // FindAll throws if _suggestions is still null, that is, before initialisation has
-                // finished.
+                // Case-insensitive match against the master list.
                 Suggestions = _suggestions.FindAll(suggestion =>
                     suggestion.ToLower().Contains(searchText.ToLower()));
             }
