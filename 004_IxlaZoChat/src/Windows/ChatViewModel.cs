@@ -431,12 +431,10 @@ namespace IxlaZo.Chat.Windows
         private void SessionContext_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // The flag is cleared in the queued action's finally block, or directly when queueing
-            // fails or is skipped. Every exit path must reset it, or all later changes would be
-            // ignored.
+            // fails or is skipped. Every exit path resets it.
             if (_isProcessingPropertyChange)
             {
-                Logger.Trace("Skipping property change - already processing a change");
-                return;
+                Logger.Trace("Queueing property change behind an earlier change still pending");
             }
 
             Logger.Trace("SessionContext property changed: {PropertyName}", e.PropertyName);
@@ -459,9 +457,9 @@ namespace IxlaZo.Chat.Windows
                     {
                         switch (e.PropertyName)
                         {
-                            // Handles run one at a time: while one queued update is pending, every
-                            // other SessionContext change is dropped, not queued. A change that
-                            // arrives in that window is only seen on its next notification.
+                            // Handles run one at a time in dispatcher order: a SessionContext
+                            // change that arrives while an earlier update is pending is queued
+                            // behind it.
                             case nameof(_sessionContext.SelectedHistoricalChats):
                                 Logger.Debug("Processing SelectedHistoricalChats property change");
                                 // This already runs on the UI thread, but SyncSelectedChats queues
@@ -880,12 +878,11 @@ namespace IxlaZo.Chat.Windows
                 return;
             }
             // AddMessage shares _isUpdatingMessages with SyncMessages. While an earlier add or
-            // sync is still queued on the dispatcher, this message is discarded, not delayed, so
-            // two quick calls from the same thread keep only the first.
+            // sync is still queued on the dispatcher, this message is queued behind it, so quick
+            // calls from the same thread keep their order.
             if (_isUpdatingMessages) // Check if an update is already in progress
             {
-                Logger.Trace("Skipping message addition - update in progress (_isUpdatingMessages was true)");
-                return;
+                Logger.Trace("Queueing message addition behind an update in progress (_isUpdatingMessages was true)");
             }
 
             Logger.Debug("Attempting to add message of type {MessageType}", message.GetType().Name);
@@ -1326,8 +1323,8 @@ namespace IxlaZo.Chat.Windows
                     catch { return false; }
                 });
 
-                // An assembly already in the AppDomain is neither reloaded nor returned, even when
-                // it is the one requested.
+                // An assembly already in the AppDomain is not reloaded, but it is returned when it
+                // is the one requested.
                 if (!isAlreadyLoaded && File.Exists(dllPath))
                 {
                     try
@@ -1351,6 +1348,17 @@ namespace IxlaZo.Chat.Windows
                 else if (isAlreadyLoaded)
                 {
                     Logger.Trace($"Assembly '{assemblyNameWithoutExtension}' is already loaded.");
+                    if (args.Name.StartsWith(assemblyNameWithoutExtension, StringComparison.OrdinalIgnoreCase))
+                    {
+                        loadedAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a =>
+                        {
+                            try
+                            {
+                                return string.Equals(a.GetName().Name, assemblyNameWithoutExtension, StringComparison.OrdinalIgnoreCase);
+                            }
+                            catch { return false; }
+                        });
+                    }
                 }
             }
             if (loadedAssembly != null)
