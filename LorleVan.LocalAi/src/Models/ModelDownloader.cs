@@ -249,7 +249,7 @@ namespace LorleVan.LocalAi.Models
                         // and may come out negative.
                         TimeSpan? etr = bytesPerSec > 0
                             ? TimeSpan.FromSeconds((totalBytes - bytesDownloaded) / bytesPerSec)
-                            : (TimeSpan?)null;
+                            : null;
 
                         progress?.Report(new DownloadProgress
                         {

@@ -212,10 +212,10 @@ namespace LorleVan.LocalAi.Providers
         {
             lock (_gate)
             {
-                var sc = _sidecarSingleton;
-                if (sc == null) return;
+                var sidecar = _sidecarSingleton;
+                if (sidecar == null) return;
                 // Runs inside the lock, so it cannot overlap the creation of a new sidecar.
-                sc.Stop();
+                sidecar.Stop();
                 // Keep the singleton alive; only the process is dropped.
             }
         }

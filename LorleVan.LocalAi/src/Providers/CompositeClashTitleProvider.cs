@@ -130,8 +130,7 @@ namespace LorleVan.LocalAi.Providers
             if (!LocalAiSettings.AutoFallbackToServer) return false;
             // Tier is sourced from settings (cached via SubscriptionTierResolver), so no
             // status fetch per call. Only the Workflow tier allows the cloud fallback.
-            var tier = _tierProvider();
-            return tier == SubscriptionTier.Workflow;
+            return _tierProvider() == SubscriptionTier.Workflow;
         }
 
         private static void LogTelemetry(ClashTitleRequest request, string mode, long latencyMs, string outcome)

@@ -265,11 +265,11 @@ namespace LorleVan.LocalAi.Providers
 
             var items = request.ClashData?.ClashModelItems;
             if (items == null || items.Count != 2) return false;
-            var t1 = items[0]?.Name;
-            var t2 = items[1]?.Name;
-            if (string.IsNullOrEmpty(t1) || string.IsNullOrEmpty(t2)) return false;
+            var firstName = items[0]?.Name;
+            var secondName = items[1]?.Name;
+            if (string.IsNullOrEmpty(firstName) || string.IsNullOrEmpty(secondName)) return false;
 
-            title = t1 + " vs. " + t2;
+            title = firstName + " vs. " + secondName;
             return true;
         }
 

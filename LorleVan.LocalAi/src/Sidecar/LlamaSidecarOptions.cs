@@ -73,24 +73,24 @@ namespace LorleVan.LocalAi.Sidecar
             if (!string.IsNullOrEmpty(ExecutablePath))
                return ExecutablePath;
 
-            string exeDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string assemblyDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // Without an assembly location the bare file name is returned and left to the process
             // search path.
-            if (string.IsNullOrEmpty(exeDir))
+            if (string.IsNullOrEmpty(assemblyDir))
                return "llama-server.exe";
 
             // Two levels up from the assembly directory, for example C:\app\lib\plugin becomes
             // C:\app, giving C:\app\sidecar\llama-server.exe.
-            string libDir = Path.GetDirectoryName(Path.GetDirectoryName(exeDir));
-            if (!string.IsNullOrEmpty(libDir))
+            string installRoot = Path.GetDirectoryName(Path.GetDirectoryName(assemblyDir));
+            if (!string.IsNullOrEmpty(installRoot))
             {
-               var installPath = Path.Combine(libDir, "sidecar", "llama-server.exe");
+               var installPath = Path.Combine(installRoot, "sidecar", "llama-server.exe");
                if (File.Exists(installPath))
                   return installPath;
             }
 
             // Returned even when the file is absent, so callers must check that it exists.
-            return Path.Combine(exeDir, "lib", "sidecar", "llama-server.exe");
+            return Path.Combine(assemblyDir, "lib", "sidecar", "llama-server.exe");
          }
       }
    }

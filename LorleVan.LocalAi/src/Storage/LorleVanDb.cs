@@ -67,8 +67,7 @@ namespace LorleVan.LocalAi.Storage
                         LocalAppData.EnsureExists();
                         // Shared mode lets more than one process open the same file, opening and
                         // closing it around each operation.
-                        var connection = "Filename=" + FilePath + ";Connection=Shared";
-                        _db = new LiteDatabase(connection);
+                        _db = new LiteDatabase("Filename=" + FilePath + ";Connection=Shared");
                         Logger.Debug("Opened LiteDB at {Path}", FilePath);
                     }
                     return _db;

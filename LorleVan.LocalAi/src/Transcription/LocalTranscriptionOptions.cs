@@ -64,10 +64,10 @@ namespace LorleVan.LocalAi.Transcription
                     return "whisper-server.exe";
 
                 // Dev-build sibling — sidecar/whisper/ two levels above the assembly.
-                var bydirName = Path.GetDirectoryName(Path.GetDirectoryName(assemblyDir));
-                if (!string.IsNullOrEmpty(bydirName))
+                var installRoot = Path.GetDirectoryName(Path.GetDirectoryName(assemblyDir));
+                if (!string.IsNullOrEmpty(installRoot))
                 {
-                    var devCandidate = Path.Combine(bydirName, "sidecar", "whisper", "whisper-server.exe");
+                    var devCandidate = Path.Combine(installRoot, "sidecar", "whisper", "whisper-server.exe");
                     if (File.Exists(devCandidate)) return devCandidate;
                 }
 

@@ -131,17 +131,17 @@ namespace LorleVan.LocalAi.Transcription
          {
             downloadProgress = new Progress<DownloadProgress>(p =>
                progress.Report(new LocalTranscriptionProgress(LocalTranscriptionStage.DownloadingModel,
-                  p.TotalBytes > 0 ? (int?)Math.Min(100, (100 * p.BytesDownloaded) / p.TotalBytes) : (int?)null)));
+                  p.TotalBytes > 0 ? (int?)Math.Min(100, (100 * p.BytesDownloaded) / p.TotalBytes) : null)));
          }
 
          var descriptor = new ModelInfo
          {
             Id = "whisper-base-multilingual",
             Name = "Whisper base (multilingual)",
-            Filename = "ggml-base.bin",
-            Url = "https://huggingface.co/ggerganov/whisper.cpp/resolve/5359861c739e955e79d9a303bcbc70fb988958b1/ggml-base.bin",
-            Sha256 = "60ed5bc3dd14eea856493d334349b405782ddcaf0028d4b5df4088345fba2efe",
-            SizeBytes = 147951465L
+            Filename = LocalTranscriptionOptions.ModelFileName,
+            Url = LocalTranscriptionOptions.ModelUrl,
+            Sha256 = LocalTranscriptionOptions.ModelSha256,
+            SizeBytes = LocalTranscriptionOptions.ModelSizeBytes
          };
 
          // The model is fetched only when the file is absent, so an existing file is used as is.

@@ -13,7 +13,7 @@ using LorleVan.Shared.Settings;
 using NLog;
 using IxlaZo.Shared.Models;
 using Application = System.Windows.Application;
-using StopwatchStatic = System.Diagnostics.Stopwatch;
+using Stopwatch = System.Diagnostics.Stopwatch;
 
 namespace LorleVan.LocalAi.ViewModels
 {
@@ -340,7 +340,7 @@ namespace LorleVan.LocalAi.ViewModels
 
             IsTestRunning = true;
             TestOutput = LocalizationHelper.GetString("ModelManager_TestPanel_Generating");
-            var sw = StopwatchStatic.StartNew();
+            var sw = Stopwatch.StartNew();
             try
             {
                 var provider = ClashTitleProviderFactory.CreateLocalProvider();
