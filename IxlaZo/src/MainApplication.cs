@@ -643,13 +643,12 @@ namespace IxlaZo
                         var window = new ClashTitleUpdateWindow();
                         
                         // Ensure keyboard input is properly handled
-                        var dialog = (Window)window;
                         // The window is modeless inside a Windows Forms host; without this interop
                         // call, keyboard input would not reach its text boxes.
-                        ElementHost.EnableModelessKeyboardInterop(dialog);
+                        ElementHost.EnableModelessKeyboardInterop(window);
                         
                         // Show the window after setting up keyboard handling
-                        dialog.Show();
+                        window.Show();
 
                     }
                     catch (Exception ex)
@@ -918,8 +917,8 @@ namespace IxlaZo
                 case "ID_Tab_1_Panel_3_Button_2":
                     {
                         Logger.Debug("Hiding unselected items");
-                        var modelCol = new ModelItemCollection();                 
-                        var selectedCol = new ModelItemCollection();
+                        var itemsToHide = new ModelItemCollection();                 
+                        var itemsToKeep = new ModelItemCollection();
 
                         // Collects every selected item together with its ancestors and
                         // descendants; this whole set stays visible.
@@ -927,35 +926,35 @@ namespace IxlaZo
                         {
                             if (modelItem.AncestorsAndSelf != null)
                             {
-                                selectedCol.AddRange(modelItem.AncestorsAndSelf);
+                                itemsToKeep.AddRange(modelItem.AncestorsAndSelf);
                             }
 
                             if (modelItem.Descendants != null)
                             {
-                                selectedCol.AddRange(modelItem.Descendants);
+                                itemsToKeep.AddRange(modelItem.Descendants);
                             }
                         }
 
                         // The hide candidates are the model roots plus every sibling of an item on
                         // a selected path, so only branches off that path get hidden.
-                        modelCol.AddRange(Autodesk.Navisworks.Api.Application.ActiveDocument.Models.RootItems);
+                        itemsToHide.AddRange(Autodesk.Navisworks.Api.Application.ActiveDocument.Models.RootItems);
 
-                        foreach (var modelItem in selectedCol)
+                        foreach (var modelItem in itemsToKeep)
                         {
                             if (modelItem.Parent != null)
                             {
-                                modelCol.AddRange(modelItem.Parent.Children);
+                                itemsToHide.AddRange(modelItem.Parent.Children);
                             }
                         }
 
                         // Kept items are removed after all candidates are added, because a sibling
                         // added later could be an item on a kept path.
-                        foreach (var modelItem in selectedCol)
+                        foreach (var modelItem in itemsToKeep)
                         {
-                            modelCol.Remove(modelItem);
+                            itemsToHide.Remove(modelItem);
                         }
 
-                        Autodesk.Navisworks.Api.Application.ActiveDocument.Models.SetHidden(modelCol, true);
+                        Autodesk.Navisworks.Api.Application.ActiveDocument.Models.SetHidden(itemsToHide, true);
                         break;
                     }
 

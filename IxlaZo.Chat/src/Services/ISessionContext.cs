@@ -13,6 +13,6 @@ namespace IxlaZo.Chat.Services
         ObservableCollection<AIConversationSummary> HistoricalChats { get; }
         ObservableCollection<AIConversationSummary> SelectedHistoricalChats { get; }
         Task LoadHistoricalChats();
-        (BitmapImage image, string fileName) dumpSavedVP();
+        (BitmapImage image, string fileName) CaptureActiveViewImage();
     }
 }

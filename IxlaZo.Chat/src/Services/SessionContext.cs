@@ -93,7 +93,7 @@ namespace IxlaZo.Chat.Services
             }
         }
 
-        public (BitmapImage image, string fileName) dumpSavedVP()
+        public (BitmapImage image, string fileName) CaptureActiveViewImage()
         { 
              AppDocument currentDoc = Autodesk.Navisworks.Api.Application.ActiveDocument;
 

@@ -45,10 +45,10 @@ namespace IxlaZo.Chat.Windows
 
         private void IncludeObjectsRadioButtons_Checked(object sender, System.Windows.RoutedEventArgs e)
         {
-            RadRadioButton radialRadioButton = sender as RadRadioButton;
-            if (radialRadioButton != null && !string.IsNullOrEmpty(radialRadioButton.ToolTip as string))
+            RadRadioButton radioButton = sender as RadRadioButton;
+            if (radioButton != null && !string.IsNullOrEmpty(radioButton.ToolTip as string))
             {
-                SelectionDescriptionTextBlock.Text = radialRadioButton.ToolTip.ToString();
+                SelectionDescriptionTextBlock.Text = radioButton.ToolTip.ToString();
 
             }
         }
@@ -60,7 +60,7 @@ namespace IxlaZo.Chat.Windows
             var exportedImage = imageEditorUI.ImageEditor?.Image?.Bitmap;
             // A missing image or a failed export shows the same failure message and never invokes
             // the callback.
-            if (exportedImage == null || !_imageService.TryExportImage(exportedImage, "markup.png", out byte[] pathBytes))
+            if (exportedImage == null || !_imageService.TryExportImage(exportedImage, "markup.png", out byte[] pngBytes))
             {
                 UploadFailedText.Visibility = Visibility.Visible;
                 return;
@@ -85,7 +85,7 @@ namespace IxlaZo.Chat.Windows
             {
                 // Any exception counts as a failed send. Left unhandled in this async void
                 // handler, it would surface on the dispatcher.
-                succeeded = await OnSendAsync(pathBytes, userText, hasMarkup);
+                succeeded = await OnSendAsync(pngBytes, userText, hasMarkup);
             }
             catch (Exception exc)
             {

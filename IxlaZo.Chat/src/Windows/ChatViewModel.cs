@@ -289,7 +289,7 @@ namespace IxlaZo.Chat.Windows
 
             _sessionContext.PropertyChanged += SessionContext_PropertyChanged;
             Global.PropertyChanged += Global_PropertyChanged;
-            AppDomain.CurrentDomain.AssemblyResolve += MyResolveEventHandler;
+            AppDomain.CurrentDomain.AssemblyResolve += ResolveMdXamlAssembly;
             _eventHandlersAttached = true;
             Logger.Trace("ChatViewModel event handlers attached");
         }
@@ -305,7 +305,7 @@ namespace IxlaZo.Chat.Windows
 
             _sessionContext.PropertyChanged -= SessionContext_PropertyChanged;
             Global.PropertyChanged -= Global_PropertyChanged;
-            AppDomain.CurrentDomain.AssemblyResolve -= MyResolveEventHandler;
+            AppDomain.CurrentDomain.AssemblyResolve -= ResolveMdXamlAssembly;
             _eventHandlersAttached = false;
             Logger.Trace("ChatViewModel event handlers detached");
         }
@@ -347,9 +347,8 @@ namespace IxlaZo.Chat.Windows
                     CurrentAuthor.Avatar = new BitmapImage(new Uri("pack://application:,,,/IxlaZo.Chat;component/Resources/Images/user.png", UriKind.Absolute));
                     Logger.Trace("User avatar loaded successfully");
 
-                    var userAvatar = new BitmapImage(
+                    AIChatAssistant.Avatar = new BitmapImage(
                         new Uri("pack://application:,,,/IxlaZo.Chat;component/Resources/Images/lorlevan_logo.png", UriKind.RelativeOrAbsolute));
-                    AIChatAssistant.Avatar = userAvatar;
                     Logger.Trace("AI avatar loaded successfully");
                 }
                 catch (Exception ex)
@@ -934,12 +933,12 @@ namespace IxlaZo.Chat.Windows
             Logger.Debug("Adding {Count} suggestions", suggestions?.Count ?? 0);
             try
             {
-                ImageSource aiAvatar = null;
+                ImageSource suggestionIcon = null;
                 try
                 {
                     // The icon is built once per call and shared by every suggestion. If it fails
                     // to load, the suggestions still appear without an icon.
-                    aiAvatar = new BitmapImage(new Uri("pack://application:,,,/IxlaZo.Chat;component/Resources/Images/question.png", UriKind.RelativeOrAbsolute));
+                    suggestionIcon = new BitmapImage(new Uri("pack://application:,,,/IxlaZo.Chat;component/Resources/Images/question.png", UriKind.RelativeOrAbsolute));
                 }
                 catch (Exception imgEx)
                 {
@@ -974,8 +973,7 @@ namespace IxlaZo.Chat.Windows
                         {
                             foreach (var suggestion in suggestions)
                             {
-                                var action = new SuggestedAction(suggestion, aiAvatar);
-                                Suggestions.Add(action);
+                                Suggestions.Add(new SuggestedAction(suggestion, suggestionIcon));
                             }
                         }
                     }
@@ -1255,18 +1253,18 @@ namespace IxlaZo.Chat.Windows
                 // rebuilt by LoadHistoricalChats.
                 await Global.ApiClient.DeleteUserSessionAsync(conversation.SessionId);
 
-                var obsColl = _sessionContext.HistoricalChats;
-                if (obsColl != null)
+                var historicalChats = _sessionContext.HistoricalChats;
+                if (historicalChats != null)
                 {
                     // The collection belongs to the session context and may be bound to UI, so
                     // removal happens on the dispatcher thread.
                     if (_uiDispatcher.CheckAccess())
                     {
-                        obsColl.Remove(conversation);
+                        historicalChats.Remove(conversation);
                     }
                     else
                     {
-                        await _uiDispatcher.InvokeAsync(() => obsColl.Remove(conversation));
+                        await _uiDispatcher.InvokeAsync(() => historicalChats.Remove(conversation));
                     }
                 }
                 else
@@ -1298,7 +1296,7 @@ namespace IxlaZo.Chat.Windows
         /// that is not yet in the AppDomain, but returns only the one whose name matches the
         /// request.
         /// </summary>
-        private Assembly MyResolveEventHandler(object sender, ResolveEventArgs args)
+        private Assembly ResolveMdXamlAssembly(object sender, ResolveEventArgs args)
         {
             var assemblyPath = Path.GetDirectoryName(typeof(ChatViewModel).Assembly.Location);
             var mdXamlDir = Path.Combine(assemblyPath, "MdXaml");

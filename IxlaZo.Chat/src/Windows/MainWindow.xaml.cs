@@ -298,7 +298,7 @@ namespace IxlaZo.Chat.Windows
                     {
                         // Each clash adds both of its sides. Clashes that cannot be resolved add
                         // nothing.
-                        var (args, c1, c2) = NavMethods.GetClashModelItems(c.ClashGuid);
+                        var (_, c1, c2) = NavMethods.GetClashModelItems(c.ClashGuid);
                         if (c1 != null) coll.AddRange(c1);
                         if (c2 != null) coll.AddRange(c2);
                     }
@@ -1271,7 +1271,7 @@ namespace IxlaZo.Chat.Windows
                     return;
                 // The markdown is rebuilt from the raw text, not the current bubble text, and
                 // assigned on the UI thread.
-                var inlined = await Dispatcher.InvokeAsync(() =>
+                await Dispatcher.InvokeAsync(() =>
                     item.Markdown = IxlaZo.Shared.Assistant.ChatImageInliner.Apply(rawMarkdown, map));
             }
             catch (Exception ex)
@@ -1682,7 +1682,7 @@ namespace IxlaZo.Chat.Windows
             {
                 // Only the image part of the saved-viewpoint dump is used. No image means no
                 // editor opens.
-                var viewpointImage = _sessionContext.dumpSavedVP().Item1;
+                var viewpointImage = _sessionContext.CaptureActiveViewImage().Item1;
                 if (viewpointImage == null)
                     return;
                 var addImageWindow = new AddImageWindow(viewpointImage)
@@ -2196,7 +2196,7 @@ namespace IxlaZo.Chat.Windows
                     }
                     catch { /* best-effort */ }
                 }
-                var viewpointImage = _sessionContext.dumpSavedVP().Item1;
+                var viewpointImage = _sessionContext.CaptureActiveViewImage().Item1;
                 if (viewpointImage == null)
                     return;
                 var addImageWindow = new AddImageWindow(viewpointImage)

@@ -29,18 +29,18 @@ public class TimeAgoConverter : IValueConverter
         // 60 days gives 2 months.
         if (ts.Days > 365)
         {
-            var over365years = ts.Days / 365;
+            var years = ts.Days / 365;
             if (ts.Days % 365 != 0)
-                over365years++;
-            return $"Last updated about {over365years} {(over365years == 1 ? "year" : "years")} ago";
+                years++;
+            return $"Last updated about {years} {(years == 1 ? "year" : "years")} ago";
         }
 
         if (ts.Days > 30)
         {
-            var over30days = ts.Days / 30;
+            var months = ts.Days / 30;
             if (ts.Days % 30 != 0)
-                over30days++;
-            return $"Last updated about {over30days} {(over30days == 1 ? "month" : "months")} ago";
+                months++;
+            return $"Last updated about {months} {(months == 1 ? "month" : "months")} ago";
         }
 
         // Below 31 days the whole-unit components are used, so 1 day 23 hours reads as 1 day.
