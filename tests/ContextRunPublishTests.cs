@@ -84,9 +84,9 @@ namespace LorleVan.Tests
             var cells = ContextSpatialPartitioner.Partition(triangles, 300 * ContextGlbBuilder.BytesPerTriangle, 100, 16);
             Assert.All(cells, c => Assert.True(c.TriangleIndices.Count <= 300));
             Assert.Equal(Enumerable.Range(0, 1000), cells.SelectMany(c => c.TriangleIndices).OrderBy(i => i));
-            Assert.Equal(cells.Select(c => c.SpatialKey), ContextSpatialPartitioner.Partition(triangles.AsEnumerable().Reverse().ToList(), 300 * 48, 100, 16).Select(c => c.SpatialKey));
+            Assert.Equal(cells.Select(c => c.SpatialKey), ContextSpatialPartitioner.Partition(triangles.AsEnumerable().Reverse().ToList(), 300 * ContextGlbBuilder.BytesPerTriangle, 100, 16).Select(c => c.SpatialKey));
             // Capped by the cell count, and the current band leaves one cell to each band after it.
-            Assert.Equal(2, ContextSpatialPartitioner.Partition(triangles, 48, 100, 2).Count);
+            Assert.Equal(2, ContextSpatialPartitioner.Partition(triangles, ContextGlbBuilder.BytesPerTriangle, 100, 2).Count);
             Assert.Equal(3, ContextSpatialPartitioner.CellsAvailableToCurrentBand(5, 2));
             Assert.Equal(1, ContextSpatialPartitioner.CellsAvailableToCurrentBand(2, 4));
         }

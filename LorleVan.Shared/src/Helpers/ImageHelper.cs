@@ -26,7 +26,7 @@ namespace Helpers
         /// </summary>
         private static int _captureDiagBudget;
 
-        public static void exportClashViewPoint(string issueName, string clashTestName)
+        public static void ApplyClashViewpoint(string issueName, string clashTestName)
         {
             InwOpState10 state = ComApiBridge.State;
             InwOpClashElement clashElement = null;
@@ -102,7 +102,7 @@ namespace Helpers
             }
         }
 
-        public static void exportFinal(string clashResultName)
+        public static void ExportAppliedClashViewpoint(string clashResultName)
         {
             InwOpState10 state = ComApiBridge.State;
             InwOpClashElement clashElement = null;
@@ -143,7 +143,7 @@ namespace Helpers
                     System.IO.Path.Combine(exportDir, $"{clashResultName}" + ".PNG"),
                     options);
 
-                // The temporary view that exportClashViewPoint added is removed, which assumes it
+                // The temporary view that ApplyClashViewpoint added is removed, which assumes it
                 // is still the last saved view.
                 state.SavedViews().RemoveLast();
             }
@@ -156,7 +156,7 @@ namespace Helpers
             exportedFiles++;
         }
 
-        public static void GetImagesAsync(Document doc, ClashResult result, ClashTest test)
+        public static void SaveClashImage(Document doc, ClashResult result, ClashTest test)
         {
             try
             {
@@ -192,11 +192,11 @@ namespace Helpers
                     }
                 }
 
-                foreach (ModelItem itemToHide in modelItemsToIgnore)
+                foreach (ModelItem keptItem in modelItemsToIgnore)
                 {
-                    if (!ModelItem.ReferenceEquals(itemToHide.Parent, null))
+                    if (!ModelItem.ReferenceEquals(keptItem.Parent, null))
                     {
-                        modelItemsToHide.AddRange(itemToHide.Parent.Children);
+                        modelItemsToHide.AddRange(keptItem.Parent.Children);
                     }
                 }
 
@@ -240,9 +240,7 @@ namespace Helpers
                 doc.ActiveView.LookFromFrontRightTop();
                 doc.ActiveView.RequestDelayedRedraw(ViewRedrawRequests.Default);
 
-                Bitmap im = null;
-
-                im = doc.ActiveView.GenerateImage(ImageGenerationStyle.SolidWireframe, 500, 500, false);
+                Bitmap image = doc.ActiveView.GenerateImage(ImageGenerationStyle.SolidWireframe, 500, 500, false);
 
                 string path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "navexports", test.DisplayName) + @"\";
                 string filename = path + result.DisplayName + ".png";
@@ -255,7 +253,7 @@ namespace Helpers
                     {
                         using (var fileStream = new System.IO.FileStream(filename, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite))
                         {
-                            im.Save(memStream, System.Drawing.Imaging.ImageFormat.Png);
+                            image.Save(memStream, System.Drawing.Imaging.ImageFormat.Png);
                             var binImage = memStream.ToArray();
 
                             fileStream.Write(binImage, 0, binImage.Length);
@@ -357,15 +355,14 @@ namespace Helpers
                 camera = BuildCameraFrom(doc, doc.CurrentViewpoint.Value.CreateCopy());
 
                 // 3. Grab the frame.
-                System.Drawing.Bitmap im = null;
-                im = doc.ActiveView.GenerateImage(ImageGenerationStyle.SolidWireframe, 500, 500, false);
+                System.Drawing.Bitmap image = doc.ActiveView.GenerateImage(ImageGenerationStyle.SolidWireframe, 500, 500, false);
                 // A null bitmap or any exception yields null with camera possibly still set;
                 // callers treat null as the signal to use another capture path.
-                if (im == null) return null;
-                using (im)
+                if (image == null) return null;
+                using (image)
                 using (var ms = new System.IO.MemoryStream())
                 {
-                    im.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                    image.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                     return ms.ToArray();
                 }
             }
@@ -433,8 +430,8 @@ namespace Helpers
                     if (itemToZoomTo.AncestorsAndSelf != null) modelItemsToIgnore.AddRange(itemToZoomTo.AncestorsAndSelf);
                     if (itemToZoomTo.Descendants != null) modelItemsToIgnore.AddRange(itemToZoomTo.Descendants);
                 }
-                foreach (ModelItem itemToHide in modelItemsToIgnore)
-                    if (!ModelItem.ReferenceEquals(itemToHide.Parent, null)) modelItemsToHide.AddRange(itemToHide.Parent.Children);
+                foreach (ModelItem keptItem in modelItemsToIgnore)
+                    if (!ModelItem.ReferenceEquals(keptItem.Parent, null)) modelItemsToHide.AddRange(keptItem.Parent.Children);
                 // Removal happens after collection, so a sibling that is itself on a kept chain is
                 // not hidden.
                 foreach (ModelItem itemToIgnore in modelItemsToIgnore) modelItemsToHide.Remove(itemToIgnore);
@@ -449,15 +446,15 @@ namespace Helpers
                 var red = Autodesk.Navisworks.Api.Color.Red;
                 var green = Autodesk.Navisworks.Api.Color.Green;
 
-                var clickedModelItem = clashItems.ElementAtOrDefault(0);
-                var touchedModelItem = clashItems.ElementAtOrDefault(1);
+                var firstClashItem = clashItems.ElementAtOrDefault(0);
+                var secondClashItem = clashItems.ElementAtOrDefault(1);
                 // Colour is applied to DescendantsAndSelf, so an item whose geometry sits in child
                 // nodes is still painted. Item 1 is red and item 2 is green; when only one item is
                 // given, it is red.
-                if (!ModelItem.ReferenceEquals(clickedModelItem, null))
-                    doc.Models.OverridePermanentColor(clickedModelItem.DescendantsAndSelf, red);
-                if (!ModelItem.ReferenceEquals(touchedModelItem, null))
-                    doc.Models.OverridePermanentColor(touchedModelItem.DescendantsAndSelf, green);
+                if (!ModelItem.ReferenceEquals(firstClashItem, null))
+                    doc.Models.OverridePermanentColor(firstClashItem.DescendantsAndSelf, red);
+                if (!ModelItem.ReferenceEquals(secondClashItem, null))
+                    doc.Models.OverridePermanentColor(secondClashItem.DescendantsAndSelf, green);
 
                 if (diag)
                 {
@@ -490,10 +487,10 @@ namespace Helpers
                 try { doc.Models.ResetAllTemporaryMaterials(); } catch (Exception ex) { if (diag) Logger.Info("CaptureDiag: temp-material reset threw: {Msg}", ex.Message); }
                 try
                 {
-                    if (!ModelItem.ReferenceEquals(clickedModelItem, null))
-                        doc.Models.OverrideTemporaryColor(clickedModelItem.DescendantsAndSelf, red);
-                    if (!ModelItem.ReferenceEquals(touchedModelItem, null))
-                        doc.Models.OverrideTemporaryColor(touchedModelItem.DescendantsAndSelf, green);
+                    if (!ModelItem.ReferenceEquals(firstClashItem, null))
+                        doc.Models.OverrideTemporaryColor(firstClashItem.DescendantsAndSelf, red);
+                    if (!ModelItem.ReferenceEquals(secondClashItem, null))
+                        doc.Models.OverrideTemporaryColor(secondClashItem.DescendantsAndSelf, green);
                 }
                 catch (Exception ex) { Logger.Debug(ex, "Temporary-tier paint failed"); }
 
@@ -501,12 +498,12 @@ namespace Helpers
                 doc.ActiveView.RequestDelayedRedraw(ViewRedrawRequests.Default);
                 // The output is always a 500x500 PNG in solid-wireframe style, whatever the window
                 // size.
-                Bitmap im = doc.ActiveView.GenerateImage(ImageGenerationStyle.SolidWireframe, 500, 500, false);
-                if (im == null) return null;
+                Bitmap image = doc.ActiveView.GenerateImage(ImageGenerationStyle.SolidWireframe, 500, 500, false);
+                if (image == null) return null;
                 byte[] png;
                 using (var ms = new System.IO.MemoryStream())
                 {
-                    im.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                    image.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                     png = ms.ToArray();
                 }
 
@@ -522,7 +519,7 @@ namespace Helpers
             }
         }
 
-        public static Viewpoint GetViewPoints(Document doc, ClashResult result, ClashTest test)
+        public static Viewpoint GetClashViewpoint(Document doc, ClashResult result, ClashTest test)
         {
             // If an exception occurs, the default new viewpoint or the partly set copy is
             // returned.
@@ -559,11 +556,11 @@ namespace Helpers
                     }
                 }
 
-                foreach (ModelItem itemToHide in modelItemsToIgnore)
+                foreach (ModelItem keptItem in modelItemsToIgnore)
                 {
-                    if (!ModelItem.ReferenceEquals(itemToHide.Parent, null))
+                    if (!ModelItem.ReferenceEquals(keptItem.Parent, null))
                     {
-                        modelItemsToHide.AddRange(itemToHide.Parent.Children);
+                        modelItemsToHide.AddRange(keptItem.Parent.Children);
                     }
                 }
 

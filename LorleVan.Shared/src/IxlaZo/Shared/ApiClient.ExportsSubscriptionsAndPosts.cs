@@ -587,9 +587,9 @@ namespace IxlaZo.Shared
         {
             // Any query string on the endpoint is dropped. For example, "jobs/run?x=1" is posted
             // to "jobs/run".
-            var fullUrl = new UriBuilder(new Uri(_httpClient.BaseAddress, endpoint));
-            fullUrl.Query = string.Empty;
-            var url = fullUrl.ToString();
+            var uriBuilder = new UriBuilder(new Uri(_httpClient.BaseAddress, endpoint));
+            uriBuilder.Query = string.Empty;
+            var url = uriBuilder.ToString();
 
             return await ExecuteWithTokenRefreshAsync(async () =>
             {

@@ -107,8 +107,7 @@ namespace IxlaZo.Shared
                     // The absolute URI is built from BaseAddress inside the delegate. A null
                     // BaseAddress throws here and ends in the general catch, which returns the
                     // empty list.
-                    var pollb = new UriBuilder(new Uri(_httpClient.BaseAddress, endpoint));
-                    return await _httpClient.GetAsync(pollb.ToString(), ct);
+                    return await _httpClient.GetAsync(new UriBuilder(new Uri(_httpClient.BaseAddress, endpoint)).ToString(), ct);
                 });
                 if (!response.IsSuccessStatusCode)
                 {

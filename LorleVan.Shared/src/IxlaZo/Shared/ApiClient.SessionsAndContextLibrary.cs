@@ -537,10 +537,10 @@ namespace IxlaZo.Shared
 			// JSON is serialised once. A factory is passed instead of content, so a fresh
 			// StringContent can be built from the same string each time it is called.
 			var json = payload == null ? null : JsonConvert.SerializeObject(payload);
-			// Matrix calls use a fixed two-minute limit, regardless of the named timeouts above.
+			// Matrix calls use the default two-minute limit.
 			using (var response = await SendPublishOperationAsync(method, path,
 				json == null ? (Func<HttpContent>)null : () => BuildJsonContent(json), configure,
-				TimeSpan.FromMinutes(2), ct).ConfigureAwait(false))
+				DefaultTimeout, ct).ConfigureAwait(false))
 			{
 				var text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 				JObject document = null;
@@ -622,7 +622,7 @@ namespace IxlaZo.Shared
 		{
 			using (var response = await SendPublishOperationAsync(HttpMethod.Get,
 				"clash-sets/" + Segment(setId) + "/context-manifest", null, null,
-				TimeSpan.FromMinutes(2), ct).ConfigureAwait(false))
+				DefaultTimeout, ct).ConfigureAwait(false))
 			{
 				await EnsureContextResponse(response, false).ConfigureAwait(false);
 				// Without this header the clear request cannot carry a revision, so the call stops
@@ -662,7 +662,7 @@ namespace IxlaZo.Shared
 			var json = payload == null ? null : JsonConvert.SerializeObject(payload);
 			using (var response = await SendPublishOperationAsync(method, path,
 				json == null ? (Func<HttpContent>)null : () => BuildJsonContent(json), null,
-				TimeSpan.FromMinutes(2), ct).ConfigureAwait(false))
+				DefaultTimeout, ct).ConfigureAwait(false))
 			{
 				await EnsureContextResponse(response, capabilities).ConfigureAwait(false);
 				// 204 gives null for every T.

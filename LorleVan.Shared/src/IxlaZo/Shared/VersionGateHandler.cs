@@ -33,7 +33,7 @@ namespace IxlaZo.Shared
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             var response = await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
-            if ((int)response.StatusCode != 426 || response.Content == null) return response;
+            if (response.StatusCode != System.Net.HttpStatusCode.UpgradeRequired || response.Content == null) return response;
             JObject body = null;
             // Reading buffers the content, so the caller can still read it afterwards.
             try { body = JObject.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false)); } catch (JsonException) { }
