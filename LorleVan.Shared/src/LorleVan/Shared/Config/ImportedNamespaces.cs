@@ -1,4 +1,4 @@
-// Namespaces SetupWindow.xaml.cs imports while using no type from them; declared here so the imports resolve.
+// Namespaces SetupSourceRow.cs imports while using no type from them; declared here so the imports resolve.
 namespace LorleVan.Shared.Config { }
 namespace LorleVan.Shared.Config.ModelProperties { }
 namespace LorleVan.Shared.Config.Project { }

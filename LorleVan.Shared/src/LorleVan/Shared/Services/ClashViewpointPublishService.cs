@@ -108,7 +108,7 @@ namespace LorleVan.Shared.Services
                 progressWindow.SetStatus(LocalizationHelper.GetString("Progress_PublishingAdditionalData"));
                 progressWindow.SetIndeterminate(false);
                 progressWindow.SetProgress(0);
-                progressWindow.ToggleProgressBarColor(false);
+                progressWindow.SetProgressBarErrorColor(false);
             });
 
             // Concurrency gate caps in-flight PNG + GLB uploads at 4.

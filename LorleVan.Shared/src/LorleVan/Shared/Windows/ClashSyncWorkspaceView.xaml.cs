@@ -1244,7 +1244,7 @@ namespace LorleVan.Shared.Windows
         /// <summary>
         /// Finds a ComboBox within a StackPanel by searching for a Grid containing a TextBlock with the specified label text
         /// </summary>
-        private ComboBox FindComboBoxInPanel(StackPanel panel, string statusName)
+        private ComboBox FindComboBoxInPanel(StackPanel panel, string labelText)
         {
             foreach (var child in panel.Children)
             {
@@ -1252,10 +1252,10 @@ namespace LorleVan.Shared.Windows
                 {
                     // The combo is found by exact label text. Two options with the same name
                     // resolve to the first row, so the second row's choice is never read.
-                    var label = grid.Children.OfType<TextBlock>().FirstOrDefault(tb => tb.Text == statusName);
+                    var label = grid.Children.OfType<TextBlock>().FirstOrDefault(tb => tb.Text == labelText);
                     if (label != null)
                     {
-                        // Found the grid containing our status name, return the ComboBox in the same grid
+                        // Found the grid containing the label, return the ComboBox in the same grid
                         return grid.Children.OfType<ComboBox>().FirstOrDefault();
                     }
                 }
@@ -2009,8 +2009,6 @@ namespace LorleVan.Shared.Windows
                                 {
                                     // The comment text is passed as typed; no trimming or
                                     // sanitizing happens here.
-                                    var cleanCommentText = commentText;
-
                                     var commentCollection = new CommentCollection();
                                     // The existing comments are copied first, and the new one is
                                     // appended. The edit call replaces the whole collection, so
@@ -2018,7 +2016,7 @@ namespace LorleVan.Shared.Windows
                                     commentCollection.CopyFrom(navisworksClash.Comments);
 
                                     var commentStatus = CommentStatus.New; // Default status
-                                    var comment = LorleVan.Shared.Helpers.NavCompat.CreateCommentWithAuthor(doc, cleanCommentText, commentStatus, authorName);
+                                    var comment = LorleVan.Shared.Helpers.NavCompat.CreateCommentWithAuthor(doc, commentText, commentStatus, authorName);
 
                                     commentCollection.Add(comment);
                                     clashTests.TestsEditResultComments(navisworksClash, commentCollection);
@@ -2141,7 +2139,7 @@ namespace LorleVan.Shared.Windows
                     {
                         if (child.IsGroup)
                         {
-                            foreach (ClashResult result in ((GroupItem)(child as ClashResultGroup)).Children)
+                            foreach (ClashResult result in (child as ClashResultGroup).Children)
                             {
                                 // The comparison is an ordinal string compare against
                                 // Guid.ToString(), which is lowercase and hyphenated. A guid

@@ -678,14 +678,14 @@ public partial class ClashTitleUpdateWindow : Window
             RestoreButton.IsEnabled = false;
             HashSet<string> selectedIds = new(SelectionView.SelectedTests.Select(test => test.Guid));
             var document = Autodesk.Navisworks.Api.Application.ActiveDocument;
-            var doc = document?.GetClash();
-            if (doc?.TestsData == null)
+            var documentClash = document?.GetClash();
+            if (documentClash?.TestsData == null)
             {
                 return;
             }
 
             var clashGuids = new List<Guid>();
-            foreach (var test in NavCompat.GetTests(doc.TestsData).OfType<ClashTest>())
+            foreach (var test in NavCompat.GetTests(documentClash.TestsData).OfType<ClashTest>())
             {
                 if (!selectedIds.Contains(test.Guid.ToString()))
                 {

@@ -90,10 +90,9 @@ namespace LorleVan.Shared.Windows
 
             // ShowDialog returns a nullable bool; closing with the window's close box counts as
             // false.
-            bool dialogResult = dialog.ShowDialog() == true;
             // Callers get both values at once and decide for themselves whether to store the
             // preference.
-            return (dialogResult, dialog.DoNotShowAgain);
+            return (dialog.ShowDialog() == true, dialog.DoNotShowAgain);
         }
     }
 }

@@ -253,11 +253,11 @@ namespace LorleVan.Shared.Windows
                 // PrepareAsync.
                 ProjectBox.ItemsSource = new[] { new ProjectSummaryDto { Name = "No project" } }.Concat(projects).ToList();
                 ProjectBox.SelectedIndex = 0;
-                var ets = await api.GetAllClashSetsAsync();
+                var clashSetsResult = await api.GetAllClashSetsAsync();
                 // Item2 is the success flag; a failed load is an error rather than an empty
                 // clashset list, so a publish cannot attach to a silently missing destination.
-                if (!ets.Item2) throw new InvalidOperationException("Authorized clashsets could not be loaded. Refresh before publishing.");
-                DestinationBox.ItemsSource = ets.Item1;
+                if (!clashSetsResult.Item2) throw new InvalidOperationException("Authorized clashsets could not be loaded. Refresh before publishing.");
+                DestinationBox.ItemsSource = clashSetsResult.Item1;
                 ScopeText.Text = Path.GetFileName(originalPath) + " · " + ApiEndpoints.EnvironmentTag + " · " + (organization ?? "Personal library");
                 StatusText.Text = "Select the models and destination, then review the publication.";
                 initialized = true;

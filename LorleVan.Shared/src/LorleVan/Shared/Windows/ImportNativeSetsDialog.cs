@@ -223,7 +223,7 @@ namespace LorleVan.Shared.Windows
             // Dropped-condition and simplified-scope totals cover imported sets only, including
             // duplicates collapsed away.
             int dropped = imported.Sum(r => r.Report.DroppedConditions.Count);
-            int scope = imported.Count(r => r.Report.ScopeSimplified);
+            int simplifiedScopeCount = imported.Count(r => r.Report.ScopeSimplified);
 
             var sb = new System.Text.StringBuilder();
             // The first number is the total stored, equal to Added plus Overwritten. Skipped
@@ -239,8 +239,8 @@ namespace LorleVan.Shared.Windows
                     "ImportNativeSets_CollapsedDuplicates", collapsedDupes));
             if (dropped > 0)
                 sb.Append(Environment.NewLine + LocalizationHelper.GetFormattedString("ImportNativeSets_DroppedConditions", dropped));
-            if (scope > 0)
-                sb.Append(Environment.NewLine + LocalizationHelper.GetFormattedString("ImportNativeSets_ScopeSimplified", scope));
+            if (simplifiedScopeCount > 0)
+                sb.Append(Environment.NewLine + LocalizationHelper.GetFormattedString("ImportNativeSets_ScopeSimplified", simplifiedScopeCount));
             if (emptied.Count > 0)
                 sb.Append(Environment.NewLine + LocalizationHelper.GetFormattedString("ImportNativeSets_EmptyConditions", emptied.Count));
             if (failedSets.Count > 0)

@@ -395,7 +395,7 @@ namespace LorleVan.Shared.Windows
             try
             {
                 // Only a FormatException counts as invalid; other exceptions propagate.
-                var addr = new MailAddress(email);
+                _ = new MailAddress(email);
                 return true;
             }
             catch (FormatException)

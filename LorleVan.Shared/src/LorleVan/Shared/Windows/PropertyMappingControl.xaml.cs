@@ -250,9 +250,9 @@ namespace LorleVan.Shared.Windows
                 try { containerFile = activeDoc.CurrentFileName; }
                 catch { }
 
-                foreach (var ndocModel in activeDoc.Models)
+                foreach (var documentModel in activeDoc.Models)
                 {
-                    var rootItem = ndocModel?.RootItem;
+                    var rootItem = documentModel?.RootItem;
                     if (rootItem == null) continue;
 
                     // Prefer each model-backed child level over the outer container wrapper.
@@ -283,7 +283,7 @@ namespace LorleVan.Shared.Windows
 
                     var modelFileName = NavMethods.GetSourceFileNameRecursive(rootItem);
                     if (string.IsNullOrWhiteSpace(modelFileName))
-                        modelFileName = ndocModel.SourceFileName;
+                        modelFileName = documentModel.SourceFileName;
                     AddSourceName(modelFileName, names, seen, containerFile);
                 }
             }
@@ -1951,7 +1951,7 @@ namespace LorleVan.Shared.Windows
             if (_projectListLoaded || _assignmentBusy) return;
             // This fixed id stands for the local federation. It is always offered first and is
             // loaded before any network call, so the workbench can be used offline.
-            var localOption = new ProjectSummaryDto { Id = "__local_federation__", Name = "This federation (local)" };
+            var localOption = new ProjectSummaryDto { Id = NavisworksAssignmentContext.LocalProjectId, Name = "This federation (local)" };
             // Busy is held while the combo is filled so that its SelectionChanged handler returns
             // early. Otherwise it would start a second LoadAssignmentsAsync for the same project.
             _assignmentBusy = true;
@@ -1960,7 +1960,7 @@ namespace LorleVan.Shared.Windows
             // Released before the await because LoadAssignmentsAsync sets and clears the busy flag
             // itself.
             _assignmentBusy = false;
-            await LoadAssignmentsAsync ("__local_federation__");
+            await LoadAssignmentsAsync (NavisworksAssignmentContext.LocalProjectId);
             // Held again while the project list is swapped, so replacing ItemsSource and
             // reselecting the local option do not reload assignments.
             _assignmentBusy = true;
@@ -1992,7 +1992,7 @@ namespace LorleVan.Shared.Windows
                 }
                 // The id may come back from the cache or server. Removing it before the insert
                 // keeps exactly one local entry, at index 0.
-                projects.RemoveAll(p => p.Id == "__local_federation__");
+                projects.RemoveAll(p => p.Id == NavisworksAssignmentContext.LocalProjectId);
                 projects.Insert(0, localOption);
                 AssignmentProjectComboBox.ItemsSource = projects;
                 AssignmentProjectComboBox.SelectedItem = localOption;

@@ -227,9 +227,9 @@ namespace LorleVan.Shared.Windows
         private void RefreshSuggestedFormats()
         {
             if (_dimensions.Count == 0) return;
-            var planned = CombineBox.IsChecked == true
+            var withBase = CombineBox.IsChecked == true
                 && !string.IsNullOrWhiteSpace(ValueSplitPlanner.BaseNameSummary(_baseDefinition));
-            var suggestions = ValueSplitNameFormatter.SuggestedFormats(_dimensions.Count, planned);
+            var suggestions = ValueSplitNameFormatter.SuggestedFormats(_dimensions.Count, withBase);
             var saved = ValueSplitNameFormatStore.Load(_dimensions.Count);
             var options = suggestions
                 .Select((format, index) => new NameFormatOption { Format = format, SuggestedIndex = index })

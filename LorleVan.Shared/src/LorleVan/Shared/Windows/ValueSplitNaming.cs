@@ -76,10 +76,10 @@ namespace LorleVan.Shared.Windows
         {
             ValueSplitNameFormatter.ValidateFormat(format, dimensionCount);
             var all = ReadAll();
-            var existing = all.FindIndex(f => Same(f, name, dimensionCount));
-            if (existing >= 0 && !overwrite) return false;
+            var existingIndex = all.FindIndex(f => Same(f, name, dimensionCount));
+            if (existingIndex >= 0 && !overwrite) return false;
             var entry = new ValueSplitNameFormat { Name = name.Trim(), Format = format, DimensionCount = dimensionCount };
-            if (existing >= 0) all[existing] = entry; else all.Add(entry);
+            if (existingIndex >= 0) all[existingIndex] = entry; else all.Add(entry);
             Write(all);
             return true;
         }

@@ -94,7 +94,7 @@ public partial class TaskProgressWindow : Window
     public void MarkCancelled() => OnUi(() => { if (!_state.IsTerminal && _state.Lifecycle is TaskProgressLifecycleState.Running or TaskProgressLifecycleState.Stopping) _state.MarkCancelled(); ApplyLifecyclePresentation(); });
     public void HideCancelButton() => OnUi(() => { _primaryActionVisible = false; ApplyLifecyclePresentation(); });
     public void ShowCancelButton() => OnUi(() => { _primaryActionVisible = true; ApplyLifecyclePresentation(); });
-    public void ToggleProgressBarColor(bool isError) => OnUi(() => SetAccent(FindBrush(isError ? "ProgressErrorBrush" : "CwActionBlueBrush")));
+    public void SetProgressBarErrorColor(bool isError) => OnUi(() => SetAccent(FindBrush(isError ? "ProgressErrorBrush" : "CwActionBlueBrush")));
     /// <summary>
     /// Built from _baseStatusText so repeated calls replace the suffix rather than stacking it;
     /// e.g. 75 s gives "Step (Remaining: 01:15)". Minutes are not capped at 59.
