@@ -256,8 +256,8 @@ public sealed class ContextLibraryPublishService {
         {
             validateDocument?.Invoke();await EnsureCurrentAsync(ct);
             Report(record.Reservation.Name+" · Attaching the published model to its clashset…");
-            var target2=await AttachLibraryAsync(new[]{record.State.AssetId},target,ct,validateDocument);
-            result.Warnings.AddRange(target2.Warnings);record.AttachedDestinations.Add(target);store.Save(record);
+            var attachResult=await AttachLibraryAsync(new[]{record.State.AssetId},target,ct,validateDocument);
+            result.Warnings.AddRange(attachResult.Warnings);record.AttachedDestinations.Add(target);store.Save(record);
         }
         record.Completed=true;store.Save(record);
         return result;

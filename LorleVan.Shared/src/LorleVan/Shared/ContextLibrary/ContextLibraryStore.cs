@@ -65,9 +65,9 @@ namespace LorleVan.Shared.ContextLibrary
         }
         public IReadOnlyList<ContextLibraryJournalRecord> Pending(string scope)
         {
-            var b = ScopePath(scope);
-            if (!Directory.Exists(b)) return new List<ContextLibraryJournalRecord>();
-            return Directory.EnumerateFiles(b, "journal.json", SearchOption.AllDirectories)
+            var scopeDirectory = ScopePath(scope);
+            if (!Directory.Exists(scopeDirectory)) return new List<ContextLibraryJournalRecord>();
+            return Directory.EnumerateFiles(scopeDirectory, "journal.json", SearchOption.AllDirectories)
                 .Select(file => JsonConvert.DeserializeObject<ContextLibraryJournalRecord>(File.ReadAllText(file)))
                 .Where(x => x != null && x.ScopeKey == scope && !x.Completed && x.ExportComplete).ToList();
         }
@@ -104,9 +104,9 @@ namespace LorleVan.Shared.ContextLibrary
             {
                 // Read, change and write all happen under one lock, so two concurrent Bind calls
                 // cannot drop each other's entry.
-                var b = ReadBindings(scope);
-                b[NativeContextIdentity.Hash(projectId, sourceKey)] = assetId;
-                AtomicWrite(Path.Combine(ScopePath(scope), "bindings.json"), JsonConvert.SerializeObject(b));
+                var bindings = ReadBindings(scope);
+                bindings[NativeContextIdentity.Hash(projectId, sourceKey)] = assetId;
+                AtomicWrite(Path.Combine(ScopePath(scope), "bindings.json"), JsonConvert.SerializeObject(bindings));
             }
         }
         private Dictionary<string, string> ReadBindings(string scope)

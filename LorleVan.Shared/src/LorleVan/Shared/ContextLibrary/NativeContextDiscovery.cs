@@ -35,7 +35,7 @@ namespace LorleVan.Shared.ContextLibrary
             if (doc == null || string.IsNullOrWhiteSpace(doc.CurrentFileName) || !File.Exists(doc.CurrentFileName)) throw new InvalidOperationException("Save this federation before publishing reusable context models.");
             var federation=CoordinationModelScanner.FederationIdentity(doc, null);
             var federationStamp=FileStamp(doc.CurrentFileName);
-            var foundKeys = selectedKeys == null ? null : new HashSet<string>(selectedKeys, StringComparer.Ordinal);
+            var selectedKeySet = selectedKeys == null ? null : new HashSet<string>(selectedKeys, StringComparer.Ordinal);
             var discovered=new List<ResolvedSource>();
             var ordinal = 0;
             foreach (var native in ContextModelPublishService.EnumerateSourceModels(doc))
@@ -50,7 +50,7 @@ namespace LorleVan.Shared.ContextLibrary
                 var sourceKey=NativeContextIdentity.SourceKey(path,locator,native.Model?.SourceGuid.ToString(),federation);
                 // The ordinal is advanced before filtering, so a selected source keeps the key it
                 // had in the unfiltered enumeration.
-                if (foundKeys != null && !foundKeys.Contains(sourceKey)) continue;
+                if (selectedKeySet != null && !selectedKeySet.Contains(sourceKey)) continue;
                 var collector=new List<string>{Transform(native.Model?.Transform),native.Model?.Units.ToString()};
                 var ticks=Stopwatch.StartNew(); int n=0;
                 // The synchronous Read path skips the item walk, so its fingerprint covers only

@@ -160,7 +160,7 @@ namespace LorleVan.Shared.Grouping
             ClashStatus status = ClashConversionHelper.ConvertClashStatus(result.Status);
             double? distance = units != null
                 ? units.ToMeters(result.Distance)
-                : (double?)result.Distance;
+                : result.Distance;
             item.SetClashData(status, StatusLabel(status), distance);
 
             if (system != null)

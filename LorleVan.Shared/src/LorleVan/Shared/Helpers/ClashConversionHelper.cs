@@ -411,10 +411,7 @@ namespace LorleVan.Shared.Helpers
                 }
 
                 // Second try: Try the legacy method with common category names in all languages
-                var property = TryLegacyPropertySearch(item, propertyType);
-                if (property != null) return property;
-
-                return null;
+                return TryLegacyPropertySearch(item, propertyType);
             }
             catch (Exception)
             {

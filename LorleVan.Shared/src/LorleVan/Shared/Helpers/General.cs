@@ -12,7 +12,7 @@ namespace LorleVan.Shared.Helpers
     public static class General
     {
         /// <summary>
-        /// Metres-to-internal scale shared by every caller; it stays 0 until GetUnits runs, and
+        /// Metres-to-internal scale shared by every caller; it stays 0 until SetUnitScale runs, and
         /// while it is 0 ToInternal returns 0 and FromInternal divides by zero.
         /// </summary>
         private static double _Units;
@@ -179,7 +179,7 @@ namespace LorleVan.Shared.Helpers
             return false;
         }
 
-        public static void GetUnits(string units)
+        public static void SetUnitScale(string units)
         {
             var unitScale = 1.0;
 

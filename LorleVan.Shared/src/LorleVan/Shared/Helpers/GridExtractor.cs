@@ -284,7 +284,7 @@ namespace LorleVan.Shared.Helpers
             // e.g. a node at X=250000 allows a 25-unit error.
             double tol = 1e-6;
             int probed = 0;
-            long clashTotalMs = 0;
+            long closestIntersectionMs = 0;
             var calibrateTimer = Stopwatch.StartNew();
 
             foreach (var probe in BuildProbePoints(doc))
@@ -296,7 +296,7 @@ namespace LorleVan.Shared.Helpers
                 // timing is logged separately for that reason.
                 try { isect = system.ClosestIntersection(probe); }
                 catch (Exception ex) { Logger.Debug(ex, "Grid extraction: ClosestIntersection probe failed"); }
-                clashTotalMs += probeTimer.ElapsedMilliseconds;
+                closestIntersectionMs += probeTimer.ElapsedMilliseconds;
                 if (isect == null) continue;
                 try
                 {
@@ -336,7 +336,7 @@ namespace LorleVan.Shared.Helpers
             }
 
             Logger.Info("Grid extraction: probed {0} point(s), {1} ms in ClosestIntersection ({2} ms calibration total) -> {3} distinct intersection(s)",
-                probed, clashTotalMs, calibrateTimer.ElapsedMilliseconds, world.Count);
+                probed, closestIntersectionMs, calibrateTimer.ElapsedMilliseconds, world.Count);
             // With no matched node there is neither a Z sample nor a translation to solve, so
             // calibration fails and the lines are dropped.
             if (world.Count == 0) return null;

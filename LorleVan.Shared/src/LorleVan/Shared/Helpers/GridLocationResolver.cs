@@ -97,12 +97,12 @@ namespace LorleVan.Shared.Helpers
                 catch (Exception ex) { Logger.Debug(ex, "Grid intersection lookup failed"); }
 
                 string? level = node?.Level?.DisplayName;
-                string? node1 = node?.DisplayName;
+                string? nodeName = node?.DisplayName;
                 // The normalized pair of line names is preferred; the node's own name covers a
                 // node whose line names cannot be normalized.
                 string? gridRef = node == null
                     ? null
-                    : GridRefFormatter.Normalize(node.Line1?.DisplayName, node.Line2?.DisplayName) ?? node1;
+                    : GridRefFormatter.Normalize(node.Line1?.DisplayName, node.Line2?.DisplayName) ?? nodeName;
 
                 // Without a level from the intersection, pick one by elevation.
                 if (string.IsNullOrWhiteSpace(level))
@@ -110,7 +110,7 @@ namespace LorleVan.Shared.Helpers
 
                 // A node name alone without a level or grid reference is not treated as a result.
                 if (string.IsNullOrWhiteSpace(level) && string.IsNullOrWhiteSpace(gridRef)) return null;
-                return new GridLocationParts { Level = level, GridRef = gridRef, Node = node1 };
+                return new GridLocationParts { Level = level, GridRef = gridRef, Node = nodeName };
             }
             catch (Exception ex)
             {

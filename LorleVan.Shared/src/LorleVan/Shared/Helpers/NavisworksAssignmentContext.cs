@@ -362,14 +362,14 @@ namespace LorleVan.Shared.Helpers
         public static void ConfirmPhysicalRebindings(ModelSourceMappingSet value, IEnumerable<string> sourceIds)
         {
             RequireScope(value);
-            var confirmed = new HashSet<string>(sourceIds ?? Enumerable.Empty<string>(), StringComparer.Ordinal);
+            var confirmedIds = new HashSet<string>(sourceIds ?? Enumerable.Empty<string>(), StringComparer.Ordinal);
             var sources = NativeSources();
             foreach (var source in sources)
             {
                 var id = GetSourceIdentity(source.Root, sources);
                 // Only sources the caller listed take the current physical name and path. The
                 // draft is then staged, so a later save review finds no mismatch for them.
-                if (!confirmed.Contains(id)) continue;
+                if (!confirmedIds.Contains(id)) continue;
                 var assignment = value.Sources?.SingleOrDefault(x => x != null && x.SourceId == id);
                 if (assignment == null) continue;
                 assignment.SourceFileName = source.Name; assignment.RelativePath = source.Model?.FileName;
@@ -519,8 +519,8 @@ namespace LorleVan.Shared.Helpers
             foreach (var child in test.Children)
             {
                 // Results inside groups are flattened; other child kinds add nothing.
-                var groups = child is Autodesk.Navisworks.Api.Clash.ClashResultGroup g ? g.Children.OfType<Autodesk.Navisworks.Api.Clash.ClashResult>() : child is Autodesk.Navisworks.Api.Clash.ClashResult r ? new[] { r } : Enumerable.Empty<Autodesk.Navisworks.Api.Clash.ClashResult>();
-                foreach (var c in groups)
+                var results = child is Autodesk.Navisworks.Api.Clash.ClashResultGroup g ? g.Children.OfType<Autodesk.Navisworks.Api.Clash.ClashResult>() : child is Autodesk.Navisworks.Api.Clash.ClashResult r ? new[] { r } : Enumerable.Empty<Autodesk.Navisworks.Api.Clash.ClashResult>();
+                foreach (var c in results)
                 {
                     if (c.CompositeItem1 == null || c.CompositeItem2 == null)
                         throw new InvalidOperationException("Clash '" + c.DisplayName + "' has a missing source element. Refresh the model and clash results before continuing.");

@@ -733,12 +733,12 @@ namespace LorleVan.Shared.Helpers
 
                 // 2. Fallback: if no model name was found, or it is an NWD/NWF container name, use the Source File Name
                 // property from the PropertyCategories (LcOaNodeSourceFile)
-                bool isNwfFile = !string.IsNullOrWhiteSpace(modelFileName) && (
+                bool isNavisworksContainer = !string.IsNullOrWhiteSpace(modelFileName) && (
                     modelFileName.EndsWith(".nwd", StringComparison.OrdinalIgnoreCase) ||
                     modelFileName.EndsWith(".nwf", StringComparison.OrdinalIgnoreCase));
 
                 if ((string.IsNullOrWhiteSpace(modelFileName) ||
-                    isNwfFile) &&
+                    isNavisworksContainer) &&
                     item.PropertyCategories != null)
                 {
                     try

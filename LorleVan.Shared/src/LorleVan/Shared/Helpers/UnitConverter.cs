@@ -9,7 +9,7 @@ namespace LorleVan.Shared.Helpers
     /// Why this exists: <see cref="Point3D"/>, <see cref="BoundingBox3D.Min"/>/<c>Max</c>, and
     /// <c>ClashResult.Distance</c> are expressed in the document's active units (millimetres
     /// for typical architectural coordination models, though files can ship in feet / inches / metres).
-    /// Phase 2 spatial filtering, viewpoint pinning, and Navisworks click-through camera framing
+    /// Spatial filtering, viewpoint pinning, and Navisworks click-through camera framing
     /// all assume metres, so we convert at the extraction boundary in
     /// <see cref="ClashConversionHelper"/>.
     ///

@@ -754,8 +754,8 @@ namespace LorleVan.Shared.Navisworks
 
             var clashTestInfo = new Dictionary<string, object>();
             var combinedModelItems = new ModelItemCollection();
-            var cfi1 = new ModelItemCollection();
-            var cfi2 = new ModelItemCollection();
+            var itemsA = new ModelItemCollection();
+            var itemsB = new ModelItemCollection();
 
             foreach (ClashTest test in NavCompat.GetTests(testsData))
             {
@@ -774,12 +774,12 @@ namespace LorleVan.Shared.Navisworks
 								if (result.CompositeItem1 != null)
 								{
 									combinedModelItems.Add(result.CompositeItem1);
-									cfi1.Add(result.CompositeItem1);
+									itemsA.Add(result.CompositeItem1);
 								}
 								if (result.CompositeItem2 != null)
 								{
 									combinedModelItems.Add(result.CompositeItem2);
-									cfi2.Add(result.CompositeItem2);
+									itemsB.Add(result.CompositeItem2);
 								}
 								break;
 							}
@@ -794,12 +794,12 @@ namespace LorleVan.Shared.Navisworks
 							if (result.CompositeItem1 != null)
 							{
 								combinedModelItems.Add(result.CompositeItem1);
-								cfi1.Add(result.CompositeItem1);
+								itemsA.Add(result.CompositeItem1);
 							}
 							if (result.CompositeItem2 != null)
 							{
 								combinedModelItems.Add(result.CompositeItem2);
-								cfi2.Add(result.CompositeItem2);
+								itemsB.Add(result.CompositeItem2);
 							}
 							break;
 						}
@@ -815,8 +815,7 @@ namespace LorleVan.Shared.Navisworks
                     break;
             }
 
-            var combinedModels = (clashTestInfo, cfi1, cfi2);
-            return combinedModels;
+            return (clashTestInfo, itemsA, itemsB);
         }
 
 		#region Clash Properties Methods
@@ -1136,11 +1135,11 @@ namespace LorleVan.Shared.Navisworks
 				// recursively through nested groups.
 				if (TryGetCachedClash(clashGuid, out ClashTest cachedTest, out SavedItem cachedClash))
 				{
-					LcClClashResultHighlighter h = LcClClashResultHighlighter.GetInstance((LcOpState)Autodesk.Navisworks.Api.Application.MainDocument.State);
+					LcClClashResultHighlighter highlighter = LcClClashResultHighlighter.GetInstance((LcOpState)Autodesk.Navisworks.Api.Application.MainDocument.State);
 					// Any running highlight session is ended before a new one starts on the test.
-					if (h.IsResultHighlighting()) h.EndResultHighlighting();
-					h.BeginResultHighlighting(cachedTest);
-					h.HighlightResult(cachedClash, cachedTest);
+					if (highlighter.IsResultHighlighting()) highlighter.EndResultHighlighting();
+					highlighter.BeginResultHighlighting(cachedTest);
+					highlighter.HighlightResult(cachedClash, cachedTest);
 					return true;
 				}
 
@@ -1403,11 +1402,11 @@ namespace LorleVan.Shared.Navisworks
 				var clashItemsSecond = new ModelItemCollection();
 				foreach (SavedItem item in NavCompat.GetTests(tests))
 				{
-					foreach (SavedItem sub_item1 in ((ClashTest)item).Children)
+					foreach (SavedItem testChild in ((ClashTest)item).Children)
 					{
-						if (sub_item1.IsGroup)
+						if (testChild.IsGroup)
 						{
-							var group = sub_item1 as ClashResultGroup;
+							var group = testChild as ClashResultGroup;
 							foreach (ClashResult clashResult in group.Children)
 							{
 								if (clashResult.Guid.ToString() == clashGuid)
@@ -1434,7 +1433,7 @@ namespace LorleVan.Shared.Navisworks
 						}
 						else
 						{
-							var clashResult = sub_item1 as ClashResult;
+							var clashResult = testChild as ClashResult;
 							if (clashResult.Guid.ToString() == clashGuid)
 							{
 								if (clashResult.Item1 != null)
@@ -1528,8 +1527,7 @@ namespace LorleVan.Shared.Navisworks
             if (doc == null || doc.CurrentSelection == null)
                 return new ModelItemCollection(); // Return empty collection instead of null
 
-            var selection = doc.CurrentSelection.SelectedItems;
-            return selection;
+            return doc.CurrentSelection.SelectedItems;
         }
 
         /// <summary>
@@ -1543,8 +1541,7 @@ namespace LorleVan.Shared.Navisworks
             {
                 // When no extraction target is resolved, the item itself is used.
                 var target = PropertyMappingManager.ResolveExtractionTarget(item) ?? item;
-                ElementProperty properties = ClashConversionHelper.GetElementProperty(target);
-                elementProperties.Add(properties);
+                elementProperties.Add(ClashConversionHelper.GetElementProperty(target));
             }
 
             return elementProperties;

@@ -218,7 +218,7 @@ namespace LorleVan.Shared.RunPublish
             MatrixChoiceMode = destination.MatrixChoiceMode,
             SelectedMatrixId = destination.SelectedMatrixId,
             Context = new PreparedContextSelection {
-                Mode = (PreparedContextMode)destination.ContextMode,
+                Mode = destination.ContextMode,
                 SelectedNames = destination.ContextModels.ToList(),
                 LibraryPlan = destination.ContextPlan
             }};

@@ -23,10 +23,10 @@ public sealed class SearchSetPresetLibrary
         private SearchSetPresetLibrary(
             Dictionary<string, SearchSetDefinition> legacy, List<FileBucket> files)
         {
-            // Names re-keys with a case-insensitive comparer and clones each definition.
+            // CloneCaseInsensitive re-keys with a case-insensitive comparer and clones each definition.
             // Dictionaries from deserialization or from callers therefore never share instances
             // with the library.
-            this.legacy = Names(legacy);
+            this.legacy = CloneCaseInsensitive(legacy);
             this.files = files ?? new List<FileBucket>();
         }
 
@@ -61,11 +61,11 @@ public sealed class SearchSetPresetLibrary
                 var existing = byPath.FirstOrDefault(b => PathsEqual(b.DocumentPath, path));
                 if (existing == null)
                     byPath.Add(new FileBucket {
-                        DocumentPath = path, Presets = Names(bucket.Presets) });
+                        DocumentPath = path, Presets = CloneCaseInsensitive(bucket.Presets) });
                 else
                     // A library could contain both spellings. Prefer
                     // the first normalized copy and retain any unique entries.
-                    foreach (var pair in Names(bucket.Presets))
+                    foreach (var pair in CloneCaseInsensitive(bucket.Presets))
                         if (!existing.Presets.ContainsKey(pair.Key))
                             existing.Presets.Add(pair.Key, pair.Value);
             }
@@ -84,12 +84,12 @@ public sealed class SearchSetPresetLibrary
         }
         public Dictionary<string, SearchSetDefinition> LoadLegacy()
         {
-            return Names(legacy);
+            return CloneCaseInsensitive(legacy);
         }
         public Dictionary<string, SearchSetDefinition> LoadForFile(string documentPath)
         {
             // An unknown file gives an empty case-insensitive dictionary, not null.
-            return Names(FindFile(documentPath)?.Presets);
+            return CloneCaseInsensitive(FindFile(documentPath)?.Presets);
         }
         public void SaveAllLegacy(Dictionary<string, SearchSetDefinition> presets)
         {
@@ -102,7 +102,7 @@ public sealed class SearchSetPresetLibrary
             var bucket = FindFile(path);
             if (bucket == null)
             {
-                bucket = new FileBucket { DocumentPath = path, Presets = Names(presets) };
+                bucket = new FileBucket { DocumentPath = path, Presets = CloneCaseInsensitive(presets) };
                 files.Add(bucket);
             }
             else
@@ -223,10 +223,10 @@ public sealed class SearchSetPresetLibrary
             if (documentPath == null) return legacy;
             var bucket = FindFile(documentPath);
             if (bucket != null) return bucket.Presets;
-            if (!create) return Names(null);
+            if (!create) return CloneCaseInsensitive(null);
             bucket = new FileBucket {
                 DocumentPath = NormalizePath(documentPath),
-                Presets = Names(null) };
+                Presets = CloneCaseInsensitive(null) };
             files.Add(bucket);
             return bucket.Presets;
         }
@@ -238,7 +238,7 @@ public sealed class SearchSetPresetLibrary
         /// Always returns a new case-insensitive dictionary with cloned values. Null entries are
         /// kept as null, and a null source gives an empty dictionary.
         /// </summary>
-        private static Dictionary<string, SearchSetDefinition> Names(
+        private static Dictionary<string, SearchSetDefinition> CloneCaseInsensitive(
             Dictionary<string, SearchSetDefinition> source)
         {
             var comparer = StringComparer.OrdinalIgnoreCase;
@@ -255,7 +255,7 @@ public sealed class SearchSetPresetLibrary
         {
             // The source is copied before the target is cleared, so passing the same dictionary as
             // both still works.
-            var normalized = Names(source);
+            var normalized = CloneCaseInsensitive(source);
             target.Clear();
             foreach (var pair in normalized) target.Add(pair.Key, pair.Value);
         }

@@ -272,8 +272,7 @@ namespace LorleVan.Shared.Services
                         session, _service, s,
                         showApply: true, applyImmediately: true);
                     if (owner != null) review.Owner = owner;
-                    var apply = await review.ReviewBatchAsync(token);
-                    result.Apply = apply;
+                    result.Apply = await review.ReviewBatchAsync(token);
                     // A null apply result from the review window means the reviewer closed it
                     // without applying.
                     if (result.Apply == null) result.Cancelled = true;

@@ -62,8 +62,7 @@ namespace LorleVan.Shared.Services
             DocumentClashTests tests;
             try
             {
-                var clash = doc.GetClash();
-                tests = clash.TestsData;
+                tests = doc.GetClash().TestsData;
             }
             catch (Exception ex)
             {

@@ -353,8 +353,8 @@ namespace LorleVan.Shared.Services
             catch { }
             // String.GetHashCode is not stable across processes, so this last-resort fingerprint
             // can differ between runs and cause re-export.
-            int cachedDrawingFallbackHash = (doc?.CurrentFileName ?? "").GetHashCode();
-            return (name, ContextPublishPlanner.Fingerprint(name ?? "model", 0, cachedDrawingFallbackHash));
+            int documentPathHash = (doc?.CurrentFileName ?? "").GetHashCode();
+            return (name, ContextPublishPlanner.Fingerprint(name ?? "model", 0, documentPathHash));
         }
 
         internal static (string Name, string Fingerprint) FingerprintForGroup(List<ContextSourceModel> group, Document doc)
@@ -618,9 +618,7 @@ namespace LorleVan.Shared.Services
             // Phase 2 per model: cluster into bands → spatial cells → build + upload tiles.
             foreach (var prepared in preparedExtracts)
             {
-                var (extractedName, allFragments) = prepared;
-                string modelName = extractedName;
-                var frags = allFragments;
+                var (modelName, frags) = prepared;
                 ThrowIfCancelled(progressWindow, ct);
                 long modelTriangles = frags.Sum(f => f.TriangleCount);
                 originalTriangles += modelTriangles;
@@ -634,13 +632,13 @@ namespace LorleVan.Shared.Services
                 // PerBandBudget.
                 long triangleDivisor = Math.Max(modelTriangles, 1L);
 
-                double zMinMeters = 0, zMaxMeters = 0;
+                double zMinDocUnits = 0, zMaxDocUnits = 0;
                 if (frags.Count > 0)
                 {
-                    zMinMeters = frags.Min(f => f.MinZ);
-                    zMaxMeters = frags.Max(f => f.MaxZ);
+                    zMinDocUnits = frags.Min(f => f.MinZ);
+                    zMaxDocUnits = frags.Max(f => f.MaxZ);
                 }
-                var bands = ContextPublishPlanner.ChooseBands(gridLevels, zMinMeters, zMaxMeters,
+                var bands = ContextPublishPlanner.ChooseBands(gridLevels, zMinDocUnits, zMaxDocUnits,
                     modelTriangles, modelBudget);
                 var groupedBands = frags.GroupBy(f => ContextPublishPlanner.BandFor(bands, f.CenterZ)).ToList();
                 var buildPlans = new List<(string LevelBand, string BandSlug, string SpatialKey, List<NavisworksMeshExtractor.FragmentMesh> Source, long BuilderBudget)>();
@@ -822,12 +820,12 @@ namespace LorleVan.Shared.Services
                 SourceModels = finalSources,
                 Tiles = finalTiles
             };
-            bool api = exportSink == null
+            bool manifestSaved = exportSink == null
                 ? await _apiClient.UploadContextManifestAsync(clashSetId, manifest, ct)
                 : await exportSink.CompleteAsync(manifest, ct);
             // A false result from the manifest upload or sink returns before any deletion, so
             // tiles the old manifest still points to are never removed while it is live.
-            if (!api)
+            if (!manifestSaved)
             {
                 result.State = PreparedPublicationStepState.Warning;
                 result.Warnings.Add("Context manifest was not saved; previous context remains live.");

@@ -30,8 +30,8 @@ namespace LorleVan.Shared.Services
                     // SingleOrDefault throws if two sources share an id, so ambiguous setups fail
                     // instead of choosing one.
                     var source = mapping.SourceAssignments.Sources.SingleOrDefault(x => x.SourceId == group.SourceId);
-                    var properties = mapping.PerSource.FirstOrDefault(x => x.SourceId == group.SourceId);
-                    if (source == null || properties?.ClassProperty == null)
+                    var perSource = mapping.PerSource.FirstOrDefault(x => x.SourceId == group.SourceId);
+                    if (source == null || perSource?.ClassProperty == null)
                     {
                         throw new System.InvalidOperationException(
                             "Refresh the setup: a search set has no reviewed source or class property.");
@@ -52,7 +52,7 @@ namespace LorleVan.Shared.Services
                     // Each group must still carry its class condition and, for ModelProperty
                     // bindings, the discipline condition. Otherwise trimming below would leave a
                     // filter that no longer selects the intended elements.
-                    if (!group.Conditions.Any(x => Matches(x.Property, properties.ClassProperty))
+                    if (!group.Conditions.Any(x => Matches(x.Property, perSource.ClassProperty))
                         || (discipline.Mode == LorleVan.Shared.Models.ModelLabelBindingMode.ModelProperty
                             && (disciplineProperty == null
                                 || !group.Conditions.Any(x => Matches(x.Property, disciplineProperty)))))
@@ -63,7 +63,7 @@ namespace LorleVan.Shared.Services
                     // Keeps only class and discipline conditions. When disciplineProperty is null,
                     // Matches returns false, so only class conditions survive.
                     group.Conditions = group.Conditions
-                        .Where(x => Matches(x.Property, properties.ClassProperty)
+                        .Where(x => Matches(x.Property, perSource.ClassProperty)
                             || Matches(x.Property, disciplineProperty))
                         .ToList();
                     // A source with no level override carrying a binding is searched as a whole,

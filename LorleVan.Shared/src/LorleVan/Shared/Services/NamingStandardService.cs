@@ -62,7 +62,7 @@ namespace LorleVan.Shared.Services
                 ,
                 (
                     LocalizationHelper.GetString("NamingStandard_AiPreferred"),
-                    "AI preferred naming based on available information",
+                    NamingStandardTexts.AiPreferredStructure,
                     LocalizationHelper.GetString("NamingStandard_AiPreferred_Description"),
                     LocalizationHelper.GetString("NamingStandard_AiPreferred_Example")
                 )

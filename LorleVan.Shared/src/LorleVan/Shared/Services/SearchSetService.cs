@@ -134,9 +134,9 @@ namespace LorleVan.Shared.Services
 
                 try
                 {
-                    bool built = def.RequiresComputedEvaluation;
+                    bool computed = def.RequiresComputedEvaluation;
                     SelectionSet set;
-                    if (built)
+                    if (computed)
                     {
                         SearchSetEvaluationResult evaluation = evaluator.Evaluate(def, doc, progress, cancelled);
                         result.UnlocatableItemCount = Math.Max(result.UnlocatableItemCount, evaluation.UnlocatableItemCount);
@@ -153,7 +153,7 @@ namespace LorleVan.Shared.Services
                     }
 
                     set.DisplayName = def.Name;
-                    prepared.Add(Tuple.Create(def, set, built));
+                    prepared.Add(Tuple.Create(def, set, computed));
                 }
                 catch (Exception ex)
                 {
