@@ -77,9 +77,9 @@ namespace LorleVan.Shared.Security
         {
             // Holds the protected Base64 text, or an empty string when there is no token, because
             // Protect returns null for empty input.
-            string plaintextOrEmpty = ProtectedSetting.Protect(refreshToken) ?? string.Empty;
+            string protectedOrEmpty = ProtectedSetting.Protect(refreshToken) ?? string.Empty;
             RefreshTokenPersistence.Replace(
-                plaintextOrEmpty,
+                protectedOrEmpty,
                 () => Settings.Default.RefreshToken,
                 value => Settings.Default.RefreshToken = value,
                 () => Settings.Default.Save());
