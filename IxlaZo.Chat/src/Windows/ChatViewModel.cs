@@ -42,8 +42,6 @@ namespace IxlaZo.Chat.Windows
         private ObservableCollection<MessageBase> _messages;
         private bool _isUpdatingMessages;
 
-        private bool _isProcessingPropertyChange;
-
         public ObservableCollection<MessageBase> Messages
         {
             get => _messages;
@@ -429,24 +427,14 @@ namespace IxlaZo.Chat.Windows
 
         private void SessionContext_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // The flag is cleared in the queued action's finally block, or directly when queueing
-            // fails or is skipped. Every exit path resets it.
-            if (_isProcessingPropertyChange)
-            {
-                Logger.Trace("Queueing property change behind an earlier change still pending");
-            }
-
             Logger.Trace("SessionContext property changed: {PropertyName}", e.PropertyName);
             try
             {
-                _isProcessingPropertyChange = true;
                 Logger.Debug("Queueing UI update via _uiDispatcher for property change: {PropertyName}", e.PropertyName);
-                // BeginInvoke on a dispatcher that is shutting down never runs the action, so the
-                // flag is reset here instead.
+                // BeginInvoke on a dispatcher that is shutting down never runs the action.
                 if (_uiDispatcher.HasShutdownStarted || _uiDispatcher.HasShutdownFinished)
                 {
                     Logger.Warn("_uiDispatcher is shutting down in SessionContext_PropertyChanged. Skipping UI update.");
-                    _isProcessingPropertyChange = false;
                     return;
                 }
 
@@ -502,16 +490,11 @@ namespace IxlaZo.Chat.Windows
                     {
                         Logger.Error(ex, "Error in UI thread processing property change: {PropertyName}. Stack trace: {StackTrace}", e.PropertyName, ex.StackTrace);
                     }
-                    finally
-                    {
-                        _isProcessingPropertyChange = false;
-                    }
                 }));
                 Logger.Trace("UI update queued for property: {PropertyName}", e.PropertyName);
             }
             catch (Exception ex)
             {
-                _isProcessingPropertyChange = false;
                 Logger.Error(ex, "Error queueing UI update for property: {PropertyName}. Stack trace: {StackTrace}", e.PropertyName, ex.StackTrace);
             }
         }
@@ -1312,7 +1295,7 @@ namespace IxlaZo.Chat.Windows
                 var assemblyNameWithoutExtension = Path.GetFileNameWithoutExtension(dllName);
 
                 // Check if the assembly is already in the AppDomain
-                var isAlreadyLoaded = AppDomain.CurrentDomain.GetAssemblies().Any(a =>
+                var alreadyLoaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a =>
                 {
                     try
                     {
@@ -1320,6 +1303,7 @@ namespace IxlaZo.Chat.Windows
                     }
                     catch { return false; }
                 });
+                var isAlreadyLoaded = alreadyLoaded != null;
 
                 // An assembly already in the AppDomain is not reloaded, but it is returned when it
                 // is the one requested.
@@ -1348,14 +1332,7 @@ namespace IxlaZo.Chat.Windows
                     Logger.Trace($"Assembly '{assemblyNameWithoutExtension}' is already loaded.");
                     if (args.Name.StartsWith(assemblyNameWithoutExtension, StringComparison.OrdinalIgnoreCase))
                     {
-                        loadedAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a =>
-                        {
-                            try
-                            {
-                                return string.Equals(a.GetName().Name, assemblyNameWithoutExtension, StringComparison.OrdinalIgnoreCase);
-                            }
-                            catch { return false; }
-                        });
+                        loadedAssembly = alreadyLoaded;
                     }
                 }
             }
