@@ -112,12 +112,13 @@ namespace LorleVan.Shared.Services
             var searchItems = plan.Items.Where(x => x.Kind == CoordinationManagedArtifactKind.SearchSet && (x.Action == CoordinationReconcileAction.Create || x.Action == CoordinationReconcileAction.Update || (removeObsolete && x.Action == CoordinationReconcileAction.Remove))).ToList();
             var testItems = plan.Items.Where(x => x.Kind == CoordinationManagedArtifactKind.ClashTest && (x.Action == CoordinationReconcileAction.Create || x.Action == CoordinationReconcileAction.Update || (removeObsolete && x.Action == CoordinationReconcileAction.Remove))).ToList();
             int completed = 0, searchCompleted = 0, testsCompleted = 0;
+            Action<string> notify = phase => progress?.Invoke(new CoordinationMaterializationProgress { Phase = phase, Completed = completed, Total = searchItems.Count + testItems.Count, SearchSetsCompleted = searchCompleted, SearchSetsTotal = searchItems.Count, ClashTestsCompleted = testsCompleted, ClashTestsTotal = testItems.Count });
             Action<string> report = phase =>
             {
                 // Cancellation is only honoured at progress points. Throwing inside the
                 // transaction disposes it without commit, which rolls back all work done so far.
                 cancellationToken.ThrowIfCancellationRequested();
-                progress?.Invoke(new CoordinationMaterializationProgress { Phase = phase, Completed = completed, Total = searchItems.Count + testItems.Count, SearchSetsCompleted = searchCompleted, SearchSetsTotal = searchItems.Count, ClashTestsCompleted = testsCompleted, ClashTestsTotal = testItems.Count });
+                notify(phase);
             };
             report("Preparing searches");
             // Plain searches are built before the transaction opens. Scoped (branch) searches are
@@ -250,7 +251,8 @@ namespace LorleVan.Shared.Services
                 }
                 tx.Commit();
             }
-            progress?.Invoke(new CoordinationMaterializationProgress { Phase = "Installation complete", Completed = completed, Total = searchItems.Count + testItems.Count, SearchSetsCompleted = searchCompleted, SearchSetsTotal = searchItems.Count, ClashTestsCompleted = testsCompleted, ClashTestsTotal = testItems.Count });
+            // Once committed, a late cancellation no longer throws: the result must reach the caller.
+            notify("Installation complete");
             // Sorted by kind, then ordinal key, so the persisted list has a stable order.
             result.InstalledArtifacts = retained.Values.OrderBy(x => x.Kind).ThenBy(x => x.Key, StringComparer.Ordinal).ToList();
             // Only tests still defined by the package are reported as active. Changed ones are
