@@ -266,15 +266,7 @@ namespace Helpers
             catch (Exception ex)
             {
                 Logger.Error(ex, "Failed to capture clash image");
-                try
-                {
-                    doc?.Models.ResetAllHidden();
-                    doc?.Models.ResetAllPermanentMaterials();
-                }
-                catch (Exception resetEx)
-                {
-                    Logger.Debug(resetEx, "Failed to restore model state after capture");
-                }
+                RestoreModelAfterFailure(doc);
             }
         }
 
@@ -607,18 +599,26 @@ namespace Helpers
             catch (Exception ex)
             {
                 Logger.Error(ex, "Failed to prepare clash viewpoint");
-                try
-                {
-                    doc?.Models.ResetAllHidden();
-                    doc?.Models.ResetAllPermanentMaterials();
-                }
-                catch (Exception resetEx)
-                {
-                    Logger.Debug(resetEx, "Failed to restore model state after viewpoint preparation");
-                }
+                RestoreModelAfterFailure(doc);
             }
 
             return view;
+        }
+
+        /// <summary>
+        /// Shows every item again and drops the clash colours after a capture failed part-way.
+        /// </summary>
+        private static void RestoreModelAfterFailure(Document doc)
+        {
+            try
+            {
+                doc?.Models.ResetAllHidden();
+                doc?.Models.ResetAllPermanentMaterials();
+            }
+            catch (Exception resetEx)
+            {
+                Logger.Debug(resetEx, "Failed to restore model state after a failed capture");
+            }
         }
         /// <summary>
         /// Enables capture diagnostics logging for the next
