@@ -8,6 +8,7 @@ using IxlaZo.Shared;
 using IxlaZo.Shared.Models;
 using LorleVan.LocalAi.Storage;
 using LorleVan.Shared.Entitlement;
+using LorleVan.Shared.Helper;
 using LorleVan.Shared.Models;
 using LorleVan.Shared.Services;
 using LorleVan.WebApiStandIn;
@@ -136,6 +137,17 @@ namespace LorleVan.Tests
             Assert.True(listed);
             var set = Assert.Single(sets, s => s.Name == "Level 1 MEP");
             Assert.Equal(2, set.ClashCount);
+
+            // A start whose result is unknown is not sent again when its lookup fails.
+            int sent = 0;
+            var unknown = await new ClashPublishReliableStartCoordinator(TimeSpan.Zero).StartAsync(key, new ClashPublishCapabilities { SupportsIdempotentCreation = true },
+                (k, t) => { sent++; return Task.FromResult(new ClashPublishStartOutcome { Ambiguous = true, RequestKey = k }); },
+                (k, t) => Task.FromException<ClashPublishStartOutcome>(new HttpRequestException("HTTP 503")), CancellationToken.None);
+            Assert.True(unknown.Ambiguous);
+            Assert.Equal(1, sent);
+            // A lookup the server refuses (here after sign-out) is not read as "nothing stored".
+            await client.LogoutAsync();
+            await Assert.ThrowsAsync<HttpRequestException>(() => client.LookupClashSetCreationRequestAsync(key, CancellationToken.None));
         }
 
         [Fact]

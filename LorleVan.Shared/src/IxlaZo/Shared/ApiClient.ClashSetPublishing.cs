@@ -254,20 +254,17 @@ namespace IxlaZo.Shared
                     cancellationToken).ConfigureAwait(false))
                 {
                     // 404 means the server has no record of the key, so null here signals that
-                    // nothing was stored under it.
+                    // nothing was stored under it. Any other failure leaves that unknown, so it is
+                    // thrown (and logged below) rather than read as "not stored".
                     if (response.StatusCode == HttpStatusCode.NotFound) return null;
-                    if (!response.IsSuccessStatusCode)
-                    {
-                        Logger.Warn("Creation request lookup {RequestKey} got HTTP {StatusCode}", requestKey, response.StatusCode);
-                        return null;
-                    }
+                    response.EnsureSuccessStatusCode();
                     return await ReadManagementPayloadAsync(response, "clash set creation request lookup").ConfigureAwait(false);
                 }
             }
             catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
             {
                 Logger.Warn("Creation request lookup {RequestKey} timed out", requestKey);
-                return null;
+                throw;
             }
             catch (OperationCanceledException)
             {
@@ -276,7 +273,7 @@ namespace IxlaZo.Shared
             catch (Exception ex)
             {
                 Logger.Warn(ex, "Creation request lookup {RequestKey} failed", requestKey);
-                return null;
+                throw;
             }
         }
 

@@ -32,7 +32,11 @@ namespace LorleVan.Shared.Helper
             for (int attempt = 1; outcome.Ambiguous && attempt <= MaxResubmissions; attempt++)
             {
                 await Task.Delay(TimeSpan.FromTicks(_retryDelay.Ticks * attempt), ct).ConfigureAwait(false);
-                var recovered = await lookup(requestKey, ct).ConfigureAwait(false);
+                // A lookup that fails says nothing of what the server stored, so the request is not
+                // sent again and its result stays unknown.
+                ClashPublishStartOutcome recovered;
+                try { recovered = await lookup(requestKey, ct).ConfigureAwait(false); }
+                catch (Exception) when (!ct.IsCancellationRequested) { return outcome; }
                 if (recovered != null) return recovered;
                 // The server holds nothing under the key, so sending it again cannot create a second set.
                 outcome = await submit(requestKey, ct).ConfigureAwait(false);

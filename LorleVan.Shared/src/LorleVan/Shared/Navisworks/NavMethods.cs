@@ -229,14 +229,14 @@ namespace LorleVan.Shared.Navisworks
 			string disciplineProperty = null)
         {
 			// Helper function to create a unique signature for a ModelItem
-			// GUIDs can be null/empty, so we use DisplayName as fallback combined with child count
+			// GUIDs can be null/empty; such an item has no signature, as its name and child count
+			// can be shared by other items
 			string GetItemSignature(ModelItem item)
 			{
 				string guidString = item.InstanceGuid.ToString();
 				if (string.IsNullOrEmpty(guidString) || guidString == Guid.Empty.ToString())
 				{
-					// Fallback: combine DisplayName with child count for uniqueness
-					return $"{item.DisplayName}|{item.Children.Count()}";
+					return null;
 				}
 				return guidString;
 			}
@@ -271,11 +271,10 @@ namespace LorleVan.Shared.Navisworks
                     ModelItem item = stack.Pop();
                     if (item == null) continue;
 
-					// Items are deduplicated by InstanceGuid, or by "DisplayName|childCount" when
-					// the GUID is empty. Two different GUID-less items with the same name and
-					// child count count as one, and the second one's children are never pushed.
+					// Items are deduplicated by InstanceGuid. A GUID-less item is always processed,
+					// since the tree walk reaches each item once.
 					string sig = GetItemSignature(item);
-					if (!processed.Add(sig))
+					if (sig != null && !processed.Add(sig))
 						continue;
 
 					// Extract properties from this item

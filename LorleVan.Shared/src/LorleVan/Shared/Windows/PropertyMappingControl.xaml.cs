@@ -846,7 +846,14 @@ namespace LorleVan.Shared.Windows
                         var selectedCategory = categoryComboBox.Text;
                         if (!string.IsNullOrWhiteSpace(selectedCategory))
                         {
-                            SetFieldMapping(propertyComboBox.Name, new PropertyIdentifier(selectedCategory, typedProperty));
+                            var typedIdentifier = new PropertyIdentifier(selectedCategory, typedProperty);
+                            // The combo shows the field's effective value (at a level, the inherited
+                            // one), so leaving it unchanged stages nothing.
+                            var effective = _elementDraft.Resolve(_currentModelFileName, _currentLevelName);
+                            var edited = effective.Clone();
+                            ApplyIdentifierToField(edited, propertyComboBox.Name, typedIdentifier);
+                            if (JsonConvert.SerializeObject(edited) == JsonConvert.SerializeObject(effective)) return;
+                            SetFieldMapping(propertyComboBox.Name, typedIdentifier);
                         }
                     }
                 }
